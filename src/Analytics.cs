@@ -124,7 +124,7 @@ namespace Elbenix.AirMount
         /// A null device or a null manager reports false right away on the caller's thread.
         /// completeAction may be null.
         /// </summary>
-        public void PostInstallEvent(DeviceAnalytic device, PostCompleteAction completeAction)
+        public void PostInstallEvent(DeviceAnalytic device, PostCompleteAction completeAction = null)
         {
             if (device == null)
             {
@@ -141,7 +141,7 @@ namespace Elbenix.AirMount
             }
         }
 
-        public void PostUninstallEvent(DeviceAnalytic device, PostCompleteAction completeAction)
+        public void PostUninstallEvent(DeviceAnalytic device, PostCompleteAction completeAction = null)
         {
             if (device == null)
             {

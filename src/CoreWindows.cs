@@ -401,6 +401,11 @@ namespace Elbenix.AirMount
 						}
 					}
 
+					if (!IsFirewallRuleAdded())
+					{
+						NotificationManager.Instance.ShowFirewallRuleAlert();
+					}
+
 				});
 			}
 			else
@@ -1360,7 +1365,7 @@ namespace Elbenix.AirMount
                 if (Directory.Exists(logDirPath))
                 {
                     string logArchiveFile = string.Format("LogFiles-{0}.zip", DateTime.Now.ToShortDateString().Replace("/","-"));
-                    logsArchivePath = Path.Combine(logDirPath, logArchiveFile);
+                    logsArchivePath = Path.Combine(Path.GetTempPath(), logArchiveFile);
                     ZipFile.CreateFromDirectory(logDirPath, logsArchivePath, System.IO.Compression.CompressionLevel.Fastest, false);
                 }
 			}
@@ -2012,6 +2017,32 @@ namespace Elbenix.AirMount
         {
         }
 
+		bool Core.ICoreDelegate.CoreShouldAcceptPairingRequestFromDevice(Core.Core core, Core.DeviceInfo device)
+		{
+			return SessionBasedAcceptWhitelist.Instance.DeviceRegistered(device.Uuid);
+		}
+
+		void Core.ICoreDelegate.CoreDidReceivePairingRequestFromDevice(Core.Core core, Core.DeviceInfo device, string appVersion, PairingRequestAcceptanceAction acceptanceAction)
+		{
+			logger.Info("Core Windows ({0}) accepts pairing request from device ({1}) with app version {2}", GetHashCode(), device.DisplayName, appVersion);
+			acceptanceAction(true, null, null);
+		}
+
+		void Core.ICoreDelegate.CoreDidReceiveUnpairingRequestFromDevice(Core.Core core, Core.DeviceInfo device)
+		{
+			SessionBasedAcceptWhitelist.Instance.UnregisterDevice(device.Uuid);
+
+			logger.Info("Core Windows ({0}) will eject device ({1}) as it asks to unpair", GetHashCode(), device.DisplayName);
+			EjectDevice(device);
+		}
+
+		void Core.ICoreDelegate.CoreDidReceiveRequestDevicePropertyFromDevice(Core.Core core, Core.DeviceInfo device)
+		{
+			// pushed files are saved in Pictures, so its drive is the storage this computer offers
+			DriveInfo drive = new DriveInfo(Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures)));
+			core.SendDevicePropertyToDevice(device, new Core.DeviceProperty(drive.TotalSize, drive.AvailableFreeSpace));
+		}
+
 		void Core.ICoreDelegate.CoreDidReceiveReadyToBeMountedFromDevice(Core.Core core, Core.DeviceInfo device)
         {
 			logger.Debug("Core Windows ({0}) did receive ready to be mounted from device ({1})", GetHashCode(), device.DisplayName);
@@ -2325,6 +2356,7 @@ namespace Elbenix.AirMount
 					if (IsMountRetryCounterExhausted(filesystemApp.VolumeUuid))
 					{
 						this.ClearMountRetryCounter(filesystemApp.VolumeUuid);
+						NotificationManager.Instance.ShowMountErrorAlert(filesystemApp.VolumeLabel, error, null, null);
 					}
 					else
 					{
@@ -2444,6 +2476,45 @@ namespace Elbenix.AirMount
 			{
 				logger.Error("Core Windows ({0}) FAILED to close explorer for volume path ({1}) due to {2}", this, volumePath, e.ToString());
 			}
+		}
+
+		void IFilesystemAppDelegate.FilesystemAppWillAllowRead(FilesystemApp filesystemApp, Url logicalUrl)
+		{
+			if (!PhotoResourcePath(new LogicalUrlCoder(logicalUrl).ResourcePath))
+				return;
+
+			string uuid = filesystemApp.VolumeUuid;
+			if (HasFeaturePhotoAccessNoLimit(filesystemNodeManager.Value.NodeWithId(uuid)))
+				return;
+
+			Watchdog wd = null;
+			lock (this.photoAccessWatchdogs)
+			{
+				if (this.photoAccessWatchdogs.ContainsKey(uuid))
+					return;
+
+				wd = new Watchdog(PHOTO_ACCESS_DURATION_LIMIT, (x) =>
+				{
+					this.HandlePhotoAccessTimeout(x);
+				});
+				wd.UserInfo = new Dictionary<string, object>(){ { "uuid", uuid },{ "unmount", false } };
+				this.photoAccessWatchdogs.Set(uuid, wd);
+			}
+
+			NotificationManager.Instance.ShowPhotoAccessLimitAlert(filesystemApp.VolumeLabel, (int)(PHOTO_ACCESS_DURATION_LIMIT / 1000));
+			wd.Start();
+		}
+
+		void IFilesystemAppDelegate.FilesystemAppWillDisallowRead(FilesystemApp filesystemApp, Url logicalUrl)
+		{
+			Watchdog wd = null;
+			lock (this.photoAccessWatchdogs)
+			{
+				if (this.photoAccessWatchdogs.TryGetValue(filesystemApp.VolumeUuid, out wd))
+					this.photoAccessWatchdogs.Remove(filesystemApp.VolumeUuid);
+			}
+
+			wd?.Stop();
 		}
 
         void IFilesystemAppDelegate.FilesystemAppDidUnmount(FilesystemApp filesystemApp, string error)

@@ -61,7 +61,7 @@ namespace Elbenix.AirMount {
             get {
                 if (rootFileMetadata == null) {
                     rootFileMetadata                = new FileMetadata();
-                    rootFileMetadata.Identifier     = new Guid("/").ToString();
+                    rootFileMetadata.Identifier     = Guid.Empty.ToString();
                     rootFileMetadata.ResourcePath   = "/";
                     rootFileMetadata.CreationDate   = System.DateTime.Now;
                     rootFileMetadata.ModificationDate   = rootFileMetadata.CreationDate;

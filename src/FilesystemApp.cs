@@ -112,10 +112,9 @@ namespace Elbenix.AirMount
 
 			this.appDelegate = appDelegate;
 
-			// Both the label and the UUID must be at least 8 characters long, or Substring throws
-			// and construction fails.
-			shortVolumeLabel = filesystem.VolumeLabel.Substring (0, 8);
-			shortVolumeUuid = filesystem.VolumeUUID.Substring (0, 8);
+			// The log prefix keeps at most the first 8 characters of the label and the UUID.
+			shortVolumeLabel = filesystem.VolumeLabel.Substring (0, Math.Min (8, filesystem.VolumeLabel.Length));
+			shortVolumeUuid = filesystem.VolumeUUID.Substring (0, Math.Min (8, filesystem.VolumeUUID.Length));
 
 			// One task at a time drains the shared read scheduler, and the lowest Priority value
 			// runs first. Metadata (0) goes ahead of high-priority content (1), which goes ahead
@@ -184,7 +183,7 @@ namespace Elbenix.AirMount
 			var logicalFile = new FuseLogicalFile (metadata.Identifier, metadata.WindowsResourcePath);
 			var logicalUri = StorageManager.Instance.FileUriForLogicalFile (logicalFile, VolumeUuid, true);
 
-			filesystem.ReceiveMetadata (metadata, null);
+			filesystem.ReceiveMetadata (metadata, logicalUri);
 		}
 
 		public void ReceiveAllMetadata (Url logicalUrl)
@@ -457,7 +456,7 @@ namespace Elbenix.AirMount
 		/// Returns an empty string when no request should be sent, and the URL builders then return
 		/// null. Metadata and thumbnail reads reuse the current session. A new one is started when
 		/// none exists, when the caller marks the request mandatory, or when the path matches
-		/// neither the session ID nor the directory of the session's path. Content reads always get
+		/// neither the session's path nor its directory. Content reads always get
 		/// a new ID.
 		/// </summary>
 		string ReadRequestSessionId (FuseLogicalFile logicalFile, ReadType type, bool mandatory)
@@ -475,7 +474,7 @@ namespace Elbenix.AirMount
 					readRequestSession = new RequestSession (Guid.NewGuid ().ToString (), logicalFile.ResourcePath, VolumeLabel);
 					return readRequestSession.SessionId;
 				}
-				else if (!readRequestSession.SessionId.Equals(logicalFile.ResourcePath) && !DirectoryPathFromResourcePath(readRequestSession.ResourcePath).Equals(logicalFile.ResourcePath))
+				else if (!readRequestSession.ResourcePath.Equals(logicalFile.ResourcePath) && !DirectoryPathFromResourcePath(readRequestSession.ResourcePath).Equals(logicalFile.ResourcePath))
 				{
 					readRequestSession = new RequestSession (Guid.NewGuid ().ToString (), logicalFile.ResourcePath, VolumeLabel);
 					return readRequestSession.SessionId;

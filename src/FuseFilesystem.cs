@@ -261,7 +261,7 @@ namespace Elbenix.AirMount
                 {
                     logger.Info("{0} did unmount volume at {1}", this, VolumePath);
 
-                    // The tree is cached only after a clean unmount. CacheNode has an empty body.
+                    // The tree is cached only after a clean unmount.
                     CacheNode(RootNode);
                 }
 
@@ -290,7 +290,6 @@ namespace Elbenix.AirMount
             fs.ReceiveAllMetadataForLogicalDirectory(logicalFile);
 
             // A directory update caches the whole tree from the root, not just this node.
-            // CacheNode has an empty body.
             FuseNode node = NodeWithPath(logicalFile.ResourcePath);
             if (node != null && node.IsDirectory)
             {
@@ -577,6 +576,9 @@ namespace Elbenix.AirMount
 
         private void CacheNode(FuseNode node)
         {
+            var cache = FilesystemCacheManager.SharedManager.OpenCache(VolumeUUID, VolumeLabel);
+            cache?.Save(node);
+            FilesystemCacheManager.SharedManager.CloseCache(cache);
         }
 
         private IList<FileInformation> ContentsOfDirectoryNode(FuseNode node)
@@ -773,7 +775,7 @@ namespace Elbenix.AirMount
 
         #region IDokanOperations Members
 
-        NtStatus IDokanOperations.CreateFile(string fileName, FileAccess access, FileShare share, FileMode mode, FileOptions options, FileAttributes attributes, DokanFileInfo info)
+        NtStatus IDokanOperations.CreateFile(string fileName, DokanNet.FileAccess access, FileShare share, FileMode mode, FileOptions options, FileAttributes attributes, DokanFileInfo info)
         {
 
             var fs = FilesystemForPath(fileName);
@@ -1055,7 +1057,7 @@ namespace Elbenix.AirMount
 
         void IVirtualFilesystem.FilesystemRequestContentForLogicalFile(VirtualFilesystem filesystem, FuseLogicalFile logicalFile, long offset, long length, TimeSpan timeout, bool highPriority)
         {
-            FuseFilesystemDelegate?.FuseFilesystemRequestContentForLogicalFile(this, logicalFile, offset, length, timeout, highPriority ? FilesystemApp.RequestContentPriority.High : FilesystemApp.RequestContentPriority.Normal);
+            FuseFilesystemDelegate?.FuseFilesystemRequestContentForLogicalFile(this, logicalFile, offset, length, timeout, highPriority ? FilesystemApp.RequestContentPriority.HighPriority : FilesystemApp.RequestContentPriority.NormalPriority);
         }
 
         string IVirtualFilesystem.FilesystemFilePathForLogicalFile(VirtualFilesystem filesystem, FuseLogicalFile logicalFile)
@@ -1095,6 +1097,7 @@ namespace Elbenix.AirMount
 
         void IVirtualFilesystem.FilesystemRequestToExchangeDataBetweenLogicalFiles(VirtualFilesystem filesystem, FuseLogicalFile logicalFile1, FuseLogicalFile logicalFile2)
         {
+            FuseFilesystemDelegate?.FuseFilesystemRequestToExchangeDataBetweenLogicalFile(logicalFile1, logicalFile2);
         }
 
         void IVirtualFilesystem.FilesystemRequestToDeleteLogicalFile(VirtualFilesystem filesystem, FuseLogicalFile logicalFile)

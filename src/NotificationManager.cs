@@ -67,7 +67,7 @@ namespace Elbenix.AirMount {
             });
         }
         
-        public void ShowMountRequestRejectedAlert(string title, string message, object context){
+        public void ShowMountRequestRejectedAlert(string title, string message, object context = null){
             
             Application.Current.Dispatcher.Invoke(() => {
                 
@@ -93,7 +93,7 @@ namespace Elbenix.AirMount {
 			});	
         }
 
-        public void ShowUsbConnectionErrorAlert(object context, CompletionAction completionAction){
+        public void ShowUsbConnectionErrorAlert(object context = null, CompletionAction completionAction = null){
 
             Application.Current.Dispatcher.Invoke(() => {
 
@@ -109,7 +109,7 @@ namespace Elbenix.AirMount {
             });
         }
 
-        public void ShowBluetoothBrokenErrorAlert(string message, object context, CompletionAction completionAction) {
+        public void ShowBluetoothBrokenErrorAlert(string message, object context = null, CompletionAction completionAction = null) {
             
             Application.Current.Dispatcher.Invoke(() => {
 
@@ -141,9 +141,8 @@ namespace Elbenix.AirMount {
 
         public void ShowMountErrorAlert(string volumeLabel, string error, object context, CompletionAction completionAction){
             
-			// Task.Run returns at once, and the dialog and callback run on a thread-pool thread
-			// rather than the dispatcher, so the callback cannot assume the UI thread.
-			Task.Run(() => {
+			// BeginInvoke returns at once; the dialog and callback run on the dispatcher.
+			Application.Current.Dispatcher.BeginInvoke((Action)(() => {
                 
                 string title = Resources.MountFailureAlertTitle;
                 // error is not shown; the message names only the volume label.
@@ -152,7 +151,7 @@ namespace Elbenix.AirMount {
                 DialogWindow window = new DialogWindow();
                 string button = window.Show(title, message, Resources.OK);
                 completionAction?.Invoke(true, context);
-            });
+            }));
         }
 
         public void ShowClearCacheAlert(bool hasMountedDevices, object context, CompletionAction completionAction){
@@ -174,7 +173,7 @@ namespace Elbenix.AirMount {
 
 		public void ShowUsbmuxDaemonConnectionAlert(object context, CompletionAction completionAction){
 			
-			Task.Run(() => {
+			Application.Current.Dispatcher.BeginInvoke((Action)(() => {
 
 				string title = Resources.UsbmuxdConnectionAlertTitle;
 				string message = Resources.UsbmuxdConnectionAlertMessage;
@@ -182,10 +181,10 @@ namespace Elbenix.AirMount {
 				DialogWindow window = new DialogWindow();
 				string button = window.Show(title, message, Resources.OK);
 				completionAction?.Invoke(true, context);
-			});
+			}));
         }
         
-        public void ShowBonjourServiceAlert(object context, CompletionAction completionAction){
+        public void ShowBonjourServiceAlert(object context = null, CompletionAction completionAction = null){
 
             Application.Current.Dispatcher.Invoke(() => {
 
@@ -204,7 +203,7 @@ namespace Elbenix.AirMount {
             });
         }
 
-		public void ShowAppleMobileDeviceServiceAlert(object context, CompletionAction completionAction) {
+		public void ShowAppleMobileDeviceServiceAlert(object context = null, CompletionAction completionAction = null) {
 
 			Application.Current.Dispatcher.Invoke(() => {
 
@@ -222,7 +221,7 @@ namespace Elbenix.AirMount {
 			});
 		}
 
-		public void ShowNoAppleMobileDeviceServiceAlert(object context, CompletionAction completionAction) {
+		public void ShowNoAppleMobileDeviceServiceAlert(object context = null, CompletionAction completionAction = null) {
 
 			Application.Current.Dispatcher.Invoke(() => {
 
@@ -274,7 +273,7 @@ namespace Elbenix.AirMount {
             });
         }
 
-        public void ShowAppUpToDateAlert(string version, object context, CompletionAction completionAction) {
+        public void ShowAppUpToDateAlert(string version, object context = null, CompletionAction completionAction = null) {
             
             Application.Current.Dispatcher.Invoke(() => {
 
@@ -288,11 +287,11 @@ namespace Elbenix.AirMount {
             });
         }
 
-        public void ShowPhotoAccessLimitAlert(string deviceName, int accessDuration, object context, CompletionAction completionAction){
+        public void ShowPhotoAccessLimitAlert(string deviceName, int accessDuration, object context = null, CompletionAction completionAction = null){
 
-			// Runs off the dispatcher like the mount error alert; accessDuration fills the second
+			// Queued on the dispatcher like the mount error alert; accessDuration fills the second
 			// placeholder of the message.
-			Task.Run(() => {
+			Application.Current.Dispatcher.BeginInvoke((Action)(() => {
 
 				string title = string.Format(Resources.PhotoAccessLimitAlertTitle, ApplicationInfo.AppName);
                 string message = string.Format(Resources.PhotoAccessLimitMessage, deviceName, accessDuration);
@@ -301,12 +300,12 @@ namespace Elbenix.AirMount {
 				string button = window.Show(title, message, Resources.OK);
 				bool yes = button.Equals(Resources.OK, StringComparison.Ordinal);
 				completionAction?.Invoke(yes, context);
-			});
+			}));
         }
 
-        public void ShowPhotoAccessTimeoutAlert(string deviceName, int duration, object context, CompletionAction completionAction){
+        public void ShowPhotoAccessTimeoutAlert(string deviceName, int duration, object context = null, CompletionAction completionAction = null){
 
-            Task.Run(() => {
+            Application.Current.Dispatcher.BeginInvoke((Action)(() => {
 
                 string title = string.Format(Resources.PhotoAccessTimeoutAlertTitle, ApplicationInfo.AppName);
                 // Placeholders in order: device name, duration, app name, device name again.
@@ -316,7 +315,7 @@ namespace Elbenix.AirMount {
                 string button = window.Show(title, message, Resources.OK);
                 bool yes = button.Equals(Resources.OK, StringComparison.Ordinal);
                 completionAction?.Invoke(yes, context);
-            });
+            }));
         }
         
 		/// <summary>
@@ -325,7 +324,7 @@ namespace Elbenix.AirMount {
 		/// </summary>
 		public void ShowFirewallRuleAlert(object context = null, CompletionAction completionAction = null){
 
-            Task.Run(() => {
+            Application.Current.Dispatcher.BeginInvoke((Action)(() => {
 
                 string title = string.Format(Resources.FirewallRuleAlertTitle, ApplicationInfo.AppName);
                 string message = string.Format(Resources.FirewallRuleAlertMessage, ApplicationInfo.AppName, ApplicationInfo.AppName);
@@ -334,7 +333,7 @@ namespace Elbenix.AirMount {
 				string button = window.Show(title, message, Resources.OK);
 				bool yes = button.Equals(Resources.OK, StringComparison.Ordinal);
 				completionAction?.Invoke(yes, context);
-			});
+			}));
         }
 
         static NotificationManager instance = null;

@@ -209,12 +209,12 @@ namespace Elbenix.AirMount.Core {
       return peerNetwork.IsConnectionSwitchRequired();
     }
 
-    public void SendTransferSet(TransferSet set, string deviceName, bool withRequestMessage, TransferSetCompletionAction completionAction) {
+    public void SendTransferSet(TransferSet set, string deviceName, bool pushing, TransferSetCompletionAction completion) {
       if (set == null || string.IsNullOrEmpty(deviceName))
         return;
 
-      set.CompletionAction = completionAction;
-      if (withRequestMessage) {
+      set.CompletionAction = completion;
+      if (pushing) {
         protocol.SendMessageRequestToTransfer(LocalDeviceInfo.AdvertisedName, LocalDeviceInfo.DisplayName, 
                                               DeviceInfo.IdentifierFromAdvertisedName(deviceName), 
                                               set.Identifier, set.MixedUTI, null, deviceName);
@@ -273,7 +273,7 @@ namespace Elbenix.AirMount.Core {
       protocol.SendMessageRequestToUnpair(LocalDeviceInfo.AdvertisedName, name, device);
     }
 
-    public void InitiateUnpairingToDevice(DeviceInfo device, bool switchRequired, UnpairingCompletionAction completionAction) {
+    public void InitiateUnpairingToDevice(DeviceInfo device, bool switchConnection, UnpairingCompletionAction completionAction) {
       if (device == null) {
         logger.Warn("Core ({0}) FAILED to unpair and switch due to device is null", GetHashCode());
         completionAction?.Invoke("device is null");
@@ -288,7 +288,7 @@ namespace Elbenix.AirMount.Core {
       }
       context.Set("completion", completionAction);
 
-      protocol.SendMessageRequestToUnpairAndSwitch(LocalDeviceInfo.AdvertisedName, name, switchRequired, device);
+      protocol.SendMessageRequestToUnpairAndSwitch(LocalDeviceInfo.AdvertisedName, name, switchConnection, device);
     }
 
     public void SendRequestToDevice(DeviceInfo device, AMPRequest request) {
@@ -737,7 +737,7 @@ namespace Elbenix.AirMount.Core {
       }
 
       device.PeerId = peer;
-      device.LastConnectionState = peer.UsbConnection ? DeviceInfo.LastConnection.USB : DeviceInfo.LastConnection.WiFi;
+      device.LastConnectionState = peer.UsbConnection ? DeviceInfo.LastConnection.LastConnectionValidOverUSB : DeviceInfo.LastConnection.LastConnectionValidOverWiFi;
 
       var context_ = ContextsWithIdentifier(peer.Name, ContextType.ConnectContext);
       if (context_ != null) {
@@ -1153,6 +1153,11 @@ namespace Elbenix.AirMount.Core {
         return;
       }
 
+      if (coreDelegate != null && !coreDelegate.CoreShouldAcceptPairingRequestFromDevice(this, device)) {
+        protocol.SendMessageRejectPairing(message, null, context);
+        return;
+      }
+
       if (coreDelegate != null) {
         coreDelegate.CoreDidReceivePairingRequestFromDevice(this, device, message.AppVersion, 
           (bool accept, string availableFeatures, string rejectReason) => {
@@ -1228,6 +1233,24 @@ namespace Elbenix.AirMount.Core {
       protocol.SendMessageAck(message, context);
     }
 
+    void IProtocolHandlerDelegate.ProtocolHandlerDidHandleMessageRequestToUnpairAndSwitch(ProtocolHandler handler, MessageRequestToUnpairAndSwitch message, object context) {
+      var deviceName = message.SourceId;
+      var device = TargetManager.TargetDeviceForAdvertisedName(deviceName);
+      if (device == null) {
+        logger.Warn("Core ({0}) FAILED to handle {1} message due to missing device", GetHashCode(), message.Message);
+        return;
+      }
+
+      if (coreDelegate != null)
+        coreDelegate.CoreDidReceiveUnpairingRequestFromDevice(this, device);
+
+      protocol.SendMessageAck(message, context);
+    }
+
+    void IProtocolHandlerDelegate.ProtocolHandlerDidHandleMessageCancelConnectionSwitch(ProtocolHandler handler, MessageCancelConnectionSwitch message, object context) {
+      CancelConnectionSwitch();
+    }
+
     void IProtocolHandlerDelegate.ProtocolHandlerDidHandleMessageReadyToBeMounted(ProtocolHandler handler, MessageReadyToBeMounted message, object context) {
       var deviceName = message.SourceId;
       var device = TargetManager.TargetDeviceForAdvertisedName(deviceName);
@@ -1250,6 +1273,10 @@ namespace Elbenix.AirMount.Core {
 
       if (coreDelegate != null)
         coreDelegate.CoreDidReceiveReadyToBeUnmountedFromDevice(this, device);
+    }
+
+    void IProtocolHandlerDelegate.ProtocolHandlerDidHandleMessageAMPRequest(ProtocolHandler handler, MessageAMPRequest message, object context) {
+      logger.Info("Core ({0}) ignores {1} message from {2}", GetHashCode(), message.Message, message.SourceId);
     }
 
     void IProtocolHandlerDelegate.ProtocolHandlerDidHandleMessageAMPResponse(ProtocolHandler handler, MessageAMPResponse message, object context) {
@@ -1290,6 +1317,18 @@ namespace Elbenix.AirMount.Core {
       }
 
       HandleAMPNotification(message.LogicalUrl, message.Content, device);
+    }
+
+    void IProtocolHandlerDelegate.ProtocolHandlerDidHandleMessageRequestDeviceProperty(ProtocolHandler handler, MessageRequestDeviceProperty message, object context) {
+      var deviceName = message.SourceId;
+      var device = TargetManager.TargetDeviceForAdvertisedName(deviceName);
+      if (device == null) {
+        logger.Warn("Core ({0}) FAILED to handle {1} message due to missing device", GetHashCode(), message.Message);
+        return;
+      }
+
+      if (coreDelegate != null)
+        coreDelegate.CoreDidReceiveRequestDevicePropertyFromDevice(this, device);
     }
 
     void IProtocolHandlerDelegate.ProtocolHandlerDidHandleMessageDeviceProperty(ProtocolHandler handler, MessageDeviceProperty message, object context) {
