@@ -900,13 +900,16 @@ namespace Elbenix.AirMount
 
 		/// <summary>
 		/// Applies metadata for the item that was at the logical file's path, moving the node when
-		/// the path changed. Changes made on the device drop the cached content.
+		/// the path changed (the cached content follows a new identifier). Changes made on the
+		/// device drop the cached content.
 		/// </summary>
 		void ApplyUpdate(FuseLogicalFile logicalFile, FileMetadata metadata, bool changedOnDevice)
 		{
 			string oldPath = logicalFile?.ResourcePath;
+			FuseNode moved = null;
 			if (!string.IsNullOrEmpty(oldPath) && metadata?.WindowsResourcePath != null && !Key(oldPath).Equals(Key(metadata.WindowsResourcePath)))
 			{
+				moved = NodeAtPath(oldPath, false);
 				RemoveNode(oldPath, false);
 				fsDelegate.FilesystemRefreshDirectoryWithPath(this, ParentPath(oldPath));
 			}
@@ -916,6 +919,8 @@ namespace Elbenix.AirMount
 			if (node == null)
 				return;
 
+			if (moved != null && !moved.IsDirectory && moved.Identifier != node.Identifier)
+				FileAdapterManager.SharedManager.UpdateAdapterForPath(CachePath(moved.LogicalFile()), CachePath(node.LogicalFile()), UUID);
 			if (changed && changedOnDevice)
 				DropCache(node, CachePath(node.LogicalFile()));
 			fsDelegate.FilesystemRefreshDirectoryWithPath(this, ParentPath(node.AbsolutePath()));

@@ -73,10 +73,6 @@ namespace DokanNet
 	/// </summary>
 	public sealed class DokanFileInfo
 	{
-		internal DokanFileInfo()
-		{
-		}
-
 		public bool IsDirectory { get; set; }
 
 		/// <summary>

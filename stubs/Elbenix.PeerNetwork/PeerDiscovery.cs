@@ -106,9 +106,10 @@ namespace Elbenix.PeerNetwork
 				return name != null && seen.ContainsKey(name);
 		}
 
-		/// <summary>Where a peer listens; when it has not been seen, queries once a second until timeoutMs.</summary>
+		/// <summary>Where a peer listens; when it has not been seen, opens discovery if needed and queries once a second until timeoutMs.</summary>
 		internal IPEndPoint Resolve(string name, int timeoutMs)
 		{
+			Start(false, false, false);
 			var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
 			for (var attempt = 0; ; attempt++)
 			{
