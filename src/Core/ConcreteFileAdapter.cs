@@ -300,9 +300,11 @@ namespace Elbenix.AirMount.Core
         private bool UploadData(byte[] data, long offset, TimeSpan timeout, Action<byte[], long, TimeSpan> handler)
         {
             // The handler runs on the thread pool so this thread can start waiting at once. The
-            // reply arrives later through DidUploadDataAtOffset.
+            // reply arrives later through DidUploadDataAtOffset; the expectation is taken first so
+            // a reply that comes before the wait starts is not lost.
+            Expectation expectation = UploadExpectationAtOffset(offset);
             Task.Run(() => handler?.Invoke(data, offset, timeout));
-            bool success = UploadWaitAtOffset(offset, timeout);
+            bool success = UploadWaitAtOffset(expectation, timeout);
             if (!success)
             {
                 logger.Error("{0} upload timeout for data at offset ({1}), length ({2})", this, offset, (long)data.Length);
@@ -815,9 +817,8 @@ namespace Elbenix.AirMount.Core
             }
         }
 
-        private bool UploadWaitAtOffset(long offset, TimeSpan timeSpan)
+        private bool UploadWaitAtOffset(Expectation expectation, TimeSpan timeSpan)
         {
-            Expectation expectation = UploadExpectationAtOffset(offset);
             if (expectation == null) return false;
 
             // The flag stays true unless the wait reports an error. A give-up from a failed upload
