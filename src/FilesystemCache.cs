@@ -30,10 +30,7 @@ namespace Elbenix.AirMount
             VolumeUUID  = volumeUUID;
             VolumeLabel = volumeLabel;
             cacheDirPath = StorageManager.Instance.CachesStoragePath;
-            // Every cache writes the same file under the shared caches storage path, so all
-            // volumes share one "root" file; the per-instance lock does not serialize access
-            // across instances.
-            cacheRootPath = Path.Combine(cacheDirPath, "root");
+            cacheRootPath = Path.Combine(cacheDirPath, VolumeUUID);
         }
 
         ~FilesystemCache()

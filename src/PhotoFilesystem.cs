@@ -1046,7 +1046,7 @@ namespace Elbenix.AirMount
 			{
 				if (handle.Modified && upload)
 				{
-					handle.Adapter.Close();
+					handle.Adapter.Close(WRITE_TIMEOUT);
 					var node = NodeAtPath(handle.File.ResourcePath, false);
 					var file = node != null ? node.LogicalFile() : handle.File;
 					fsDelegate.FilesystemRequestToUpdateLogicalFile(this, file, file, true);

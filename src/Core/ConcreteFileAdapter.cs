@@ -49,7 +49,6 @@ namespace Elbenix.AirMount.Core
         /// reports a result.
         /// </summary>
         private Dictionary<string, Expectation> uploadCompleteExpectations;
-        private TimeSpan uploadTimeout;
 
         public ConcreteFileAdapter(string filePath)
 		{
@@ -192,8 +191,6 @@ namespace Elbenix.AirMount.Core
         public bool SaveAndUploadData(byte[] data, long offset, TimeSpan timeout, Action<byte[], long, TimeSpan> handler)
         {
             bool success = true;
-            // Kept so CloseWithHandler can reuse the same timeout for its final upload.
-            uploadTimeout = timeout;
 
             // saving first
             SaveData(data, offset);
@@ -222,13 +219,12 @@ namespace Elbenix.AirMount.Core
             }
 
             long uploadSize = blockMetadata.Length;
-            // A partial upload exists at this block's start, so only the remainder is sent. The
-            // new offset is the uploaded length itself, which matches an absolute position only
-            // when the block starts at 0.
+            // A partial upload exists at this block's start, so only the remainder is sent, from
+            // the end of the uploaded part.
             if (uploadBlockMetadata != null)
             {
                 uploadSize = blockMetadata.Length - uploadBlockMetadata.Length;
-                uploadOffset = uploadBlockMetadata.Length;
+                uploadOffset += uploadBlockMetadata.Length;
             }
 
             // Size of upload data too short, skip
@@ -513,9 +509,10 @@ namespace Elbenix.AirMount.Core
         }
 
         /// <summary>
-        /// Called when it's about to be closed
+        /// Called when it's about to be closed; the last upload waits up to the timeout, as a
+        /// save's upload does
         /// </summary>
-        public void CloseWithHandler(Action<byte[], long, TimeSpan> handler)
+        public void CloseWithHandler(TimeSpan timeout, Action<byte[], long, TimeSpan> handler)
         {
             var largestBlockLength = metadata.LargestBlockLength;
             var blockMetadata = metadata.BlockMetadataWithLength(largestBlockLength);
@@ -539,13 +536,11 @@ namespace Elbenix.AirMount.Core
                     return;
                 }
 
-                offset = uploadBlockMetadata.Length;
+                offset += uploadBlockMetadata.Length;
                 length = blockMetadata.Length - uploadBlockMetadata.Length;
             }
 
-            // Uses the timeout from the last SaveAndUploadData call. If no save happened before,
-            // this is the default zero TimeSpan.
-            if (!UploadDataAtOffset(offset, length, uploadTimeout, handler))
+            if (!UploadDataAtOffset(offset, length, timeout, handler))
             {
                 logger.Error("{0} unable to upload file at offset ({1}), length ({2}) on closing", this, offset, length);
             }

@@ -86,9 +86,9 @@ namespace Elbenix.AirMount.Core
         }
 
         // MARK: Close
-        public void Close()
+        public void Close(TimeSpan timeout)
         {
-            Adapter.CloseWithHandler((byte[] dataToUpload, long offsetToUpload, TimeSpan timeoutToUpload) =>
+            Adapter.CloseWithHandler(timeout, (byte[] dataToUpload, long offsetToUpload, TimeSpan timeoutToUpload) =>
             {
                 // call callback to upload again
                 if (Callback != null)

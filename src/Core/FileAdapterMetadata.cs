@@ -354,8 +354,7 @@ namespace Elbenix.AirMount.Core
 
         /// <summary>
         /// Replaces all records with one block [0, filesize-1] and saves at once, so the whole file
-        /// is treated as present. Zero is rejected, because a block of length zero cannot be told
-        /// apart from the block [0,0].
+        /// is treated as present. Zero is rejected.
         /// </summary>
         public bool TruncateToFilesize(long filesize)
         {
@@ -557,10 +556,6 @@ namespace Elbenix.AirMount.Core
             {
                 lock (this)
                 {
-                    // A block at [0,0] reports a length of 0, not 1.
-                    if (StartOffset == 0 && EndOffset == 0)
-                        return 0;
-
                     return EndOffset - StartOffset + 1;
                 }
             }

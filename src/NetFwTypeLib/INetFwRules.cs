@@ -15,8 +15,13 @@ namespace NetFwTypeLib {
     public interface INetFwRules : IEnumerable {
 
         /// <summary>
-        /// Looks up a rule by name; it dispatches through DispId 4, which is fixed by the native
-        /// type library.
+        /// Keeps the native vtable order: get_Count, Add and Remove come before Item.
+        /// </summary>
+        void _VtblGap1_3();
+
+        /// <summary>
+        /// Looks up a rule by name; the call goes through its native vtable slot, after the three
+        /// members above.
         /// </summary>
         [MethodImpl(MethodImplOptions.InternalCall)]
         [return: MarshalAs(UnmanagedType.Interface)]

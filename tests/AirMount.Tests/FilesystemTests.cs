@@ -14,8 +14,7 @@ namespace AirMount.Tests
 {
 	/// <summary>
 	/// The mounted drive as Dokan drives it: IDokanOperations calls on the FuseFilesystem, served
-	/// by PhotoFilesystem through FilesystemApp and the phone double. The tests share one
-	/// collection because every volume reads and writes the same cached tree file.
+	/// by PhotoFilesystem through FilesystemApp and the phone double.
 	/// </summary>
 	[Collection("Mounted drive")]
 	public sealed class FilesystemTests : IDisposable
@@ -48,10 +47,10 @@ namespace AirMount.Tests
 			return Within(() => Dokan.CreateFile(path, access, FileShare.ReadWrite, mode, FileOptions.None, FileAttributes.Normal, info));
 		}
 
-		List<FileInformation> List(string path)
+		List<FileInformation> List(string path, IDokanOperations volume = null)
 		{
 			IList<FileInformation> files = null;
-			Assert.Equal(DokanResult.Success, Within(() => Dokan.FindFilesWithPattern(path, "*", out files, new DokanFileInfo())));
+			Assert.Equal(DokanResult.Success, Within(() => (volume ?? Dokan).FindFilesWithPattern(path, "*", out files, new DokanFileInfo())));
 			return files.ToList();
 		}
 
@@ -162,6 +161,90 @@ namespace AirMount.Tests
 			FileInformation information;
 			Assert.Equal(DokanResult.Success, Information(@"\DCIM\new.txt", out information));
 			Assert.Equal(5, information.Length);
+		}
+
+		[Fact]
+		public void TwoVolumesMountedOneAfterTheOtherListOnlyTheirOwnFiles()
+		{
+			phone.Add("/DCIM/");
+			phone.App.Mount();
+			var first = List(@"\");
+			phone.App.Unmount();
+
+			using (var other = new PhoneFilesystemDouble())
+			{
+				other.Add("/Camera/");
+				other.App.Mount();
+				var second = List(@"\", other.Filesystem);
+
+				Assert.Equal(new[] { "DCIM" }, first.Select(f => f.FileName));
+				Assert.Equal(new[] { "Camera" }, second.Select(f => f.FileName));
+				Assert.Equal(other.Uuid, Assert.Single(other.Sent(Call.Metadata)).Url.Identifier);
+			}
+		}
+
+		[Fact]
+		public void AOneByteFileIsReadAndAOneByteFileWritten()
+		{
+			phone.Add("/DCIM/");
+			phone.Add("/DCIM/one.txt", new byte[] { 42 });
+			var readInfo = new DokanFileInfo();
+			var writeInfo = new DokanFileInfo();
+			var buffer = new byte[4];
+			int bytesRead = 0, written = 0;
+
+			Assert.Equal(DokanResult.Success, Open(@"\DCIM\one.txt", FileMode.Open, readInfo));
+			var read = Within(() => Dokan.ReadFile(@"\DCIM\one.txt", buffer, out bytesRead, 0, readInfo));
+			Close(@"\DCIM\one.txt", readInfo);
+			Assert.Equal(DokanResult.Success, Open(@"\DCIM\new.txt", FileMode.CreateNew, writeInfo, DokanAccess.WriteData));
+			Assert.Equal(DokanResult.Success, Within(() => Dokan.WriteFile(@"\DCIM\new.txt", new byte[] { 7 }, out written, 0, writeInfo)));
+			Close(@"\DCIM\new.txt", writeInfo);
+
+			Assert.Equal(DokanResult.Success, read);
+			Assert.Equal(new byte[] { 42 }, buffer.Take(bytesRead));
+			var upload = Assert.Single(phone.Sent(Call.Upload));
+			Assert.Equal(new byte[] { 7 }, upload.Data);
+			Assert.Equal(new byte[] { 7 }, phone.ContentOf("/DCIM/new.txt"));
+		}
+
+		[Fact]
+		public void MoreThanFiveMebibytesAppendedAfterTheStartArriveWhole()
+		{
+			var original = Enumerable.Range(0, 777).Select(i => (byte)i).ToArray();
+			var appended = Enumerable.Range(0, 6 * 1024 * 1024).Select(i => (byte)(i / 7)).ToArray();
+			phone.Add("/DCIM/");
+			phone.Add("/DCIM/a.bin", original);
+			var info = new DokanFileInfo();
+			const int chunk = 1024 * 1024;
+
+			Assert.Equal(DokanResult.Success, Open(@"\DCIM\a.bin", FileMode.Open, info, DokanAccess.WriteData));
+			for (int offset = 0; offset < appended.Length; offset += chunk)
+			{
+				int written = 0;
+				var data = appended.Skip(offset).Take(chunk).ToArray();
+				Assert.Equal(DokanResult.Success, Within(() => Dokan.WriteFile(@"\DCIM\a.bin", data, out written, original.Length + offset, info)));
+			}
+			Close(@"\DCIM\a.bin", info);
+
+			Assert.True(original.Concat(appended).SequenceEqual(phone.ContentOf("/DCIM/a.bin")), "the phone's copy differs");
+		}
+
+		[Fact]
+		public void AFileShrunkAndClosedHasTheShorterBytesOnThePhone()
+		{
+			var content = Enumerable.Range(0, 500).Select(i => (byte)i).ToArray();
+			phone.Add("/DCIM/");
+			phone.Add("/DCIM/a.txt", content);
+			var info = new DokanFileInfo();
+			int bytesRead = 0;
+
+			Assert.Equal(DokanResult.Success, Open(@"\DCIM\a.txt", FileMode.Open, info, DokanAccess.WriteData));
+			Assert.Equal(DokanResult.Success, Within(() => Dokan.ReadFile(@"\DCIM\a.txt", new byte[500], out bytesRead, 0, info)));
+			Assert.Equal(DokanResult.Success, Within(() => Dokan.SetEndOfFile(@"\DCIM\a.txt", 200, info)));
+			Close(@"\DCIM\a.txt", info);
+
+			Assert.Equal(content.Take(200), phone.ContentOf("/DCIM/a.txt"));
+			Assert.Equal(200, Assert.Single(phone.Sent(Call.Update)).Metadata.FileSize);
 		}
 
 		[Fact]

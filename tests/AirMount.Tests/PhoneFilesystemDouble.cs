@@ -60,20 +60,15 @@ namespace AirMount.Tests
 
 		public PhoneFilesystemDouble()
 		{
-			// Every volume loads and saves the same tree file (FilesystemCache), so each test starts
-			// without the tree an earlier one left.
-			File.Delete(RootCachePath);
 			Filesystem = new FuseFilesystem(Uuid, Label);
 			App = new FilesystemApp(Filesystem, this);
 		}
-
-		static string RootCachePath => Path.Combine(StorageManager.Instance.CachesStoragePath, "root");
 
 		public void Dispose()
 		{
 			if (Sent(Call.Mounted, 0).Count > Sent(Call.Unmounted, 0).Count)
 				App.Unmount();
-			File.Delete(RootCachePath);
+			File.Delete(Path.Combine(StorageManager.Instance.CachesStoragePath, Uuid));
 			DeleteFolder(Path.Combine(StorageManager.Instance.PrivateStoragePath, "files", Uuid));
 			DeleteFolder(Filesystem.VolumePath);
 		}
@@ -136,6 +131,14 @@ namespace AirMount.Tests
 			{
 				Item item;
 				return items.TryGetValue(Key(path), out item) ? item.Identifier : null;
+			}
+		}
+
+		public byte[] ContentOf(string path)
+		{
+			lock (items)
+			{
+				return items[Key(path)].Content;
 			}
 		}
 
@@ -344,8 +347,9 @@ namespace AirMount.Tests
 		}
 
 		/// <summary>
-		/// Moves the item (and what a folder holds) to the metadata's path and size; the answer
-		/// carries the item's metadata after the update, or before it when refused.
+		/// Moves the item (and what a folder holds) to the metadata's path and size, cutting a file's
+		/// content to that size; the answer carries the item's metadata after the update, or before
+		/// it when refused.
 		/// </summary>
 		public void FilesystemAppRequestToUpdateFile(FilesystemApp filesystemApp, FileMetadata metadata, Url logicalUrl)
 		{
@@ -365,7 +369,11 @@ namespace AirMount.Tests
 						items[to + moved.Substring(from.Length)] = entry;
 					}
 					if (!item.IsDirectory)
+					{
 						item.Size = metadata.FileSize;
+						if (item.Content != null)
+							Array.Resize(ref item.Content, (int)item.Size);
+					}
 				}
 				answer = MetadataOf(Refuse ? from : to, item);
 			}
