@@ -56,6 +56,8 @@ namespace Elbenix.AirMount
 		TaskScheduler normalPriorityReadRequestQueue;
 
 		DispatchGroup readRequestGroup;
+		// The session ID of the device content read that entered readRequestGroup last.
+		string readRequestGroupSessionId;
 
 		TaskCancellationSource readRequestCancelSource;
 
@@ -214,9 +216,10 @@ namespace Elbenix.AirMount
 
 		public void ReceiveData (byte[] data, Url logicalUrl)
 		{
-			// This balances the Enter done in ContentReadAction. Cloud reads never entered the
-			// group, yet their replies also leave it here.
-			readRequestGroup.Leave ();
+			// This balances the Enter done in ContentReadAction. Only the reply of the device read
+			// that entered the group leaves it; cloud reads never entered it.
+			if (new LogicalUrlCoder (logicalUrl).SessionId == readRequestGroupSessionId)
+				readRequestGroup.Leave ();
 
 			var logicalUrlCoder = new LogicalUrlCoder (logicalUrl);
 			var offset = logicalUrlCoder.Offset;
@@ -687,9 +690,9 @@ namespace Elbenix.AirMount
 					if (!directory.Equals(path, StringComparison.OrdinalIgnoreCase))
 					{
 						logger.Debug("will cancel all thumbnail request for directory ({0})", directory);
-						var cancelSource = ThumbnailRequestCancelSource(directory);
-						if (cancelSource != null)
-							cancelSource.Cancel();
+						// The cancelled source is removed, so thumbnails asked later for the
+						// directory get a new one and run.
+						RemoveThumbnailRequestCancelSource(directory);
 			
 						// The group is looked up with get-or-create, so a directory whose group
 						// was already cleared gets a new, empty one here.
@@ -723,13 +726,15 @@ namespace Elbenix.AirMount
 							// Wait then holds the single read slot until the reply comes or the
 							// timeout expires, so at most one device content read is in flight at
 							// a time.
+							readRequestGroupSessionId = new LogicalUrlCoder (url).SessionId;
 							readRequestGroup.Enter ();
 							appDelegate.FilesystemAppRequestsContent (this, url);
 							var timedout = !readRequestGroup.Wait (timeout);
-							// On timeout the drive is told that this offset failed. A late
-							// ReceiveData for the same offset still leaves the group and is passed
-							// on.
+							// On timeout the read leaves the group itself and the drive is told
+							// that this offset failed. A late ReceiveData for the same offset is
+							// still passed on.
 							if (timedout) {
+								readRequestGroup.Leave ();
 								logger.Warn ("{0} FAILED to receive content ({1}) offset ({2}) length ({3})", ToString (), logicalFile.ResourcePath, offset, length);
 								filesystem.FailToReceiveContentDataForLogicalFile (logicalFile, offset);
                             }
@@ -793,6 +798,8 @@ namespace Elbenix.AirMount
 							if (timedout) {
 								logger.Warn("{0} FAILED to write content ({1})", ToString(), logicalFile.ResourcePath);
 								filesystem.DidFailToCreateLogicalFile(logicalFile);
+								// The next write to the path starts with a fresh group.
+								RemoveContentWriteRequestGroup(logicalFile.ResourcePath);
 							}
 						}
 					}

@@ -363,5 +363,49 @@ namespace AirMount.Tests
 			Assert.Equal(DokanResult.FileNotFound, Open(@"\DCIM\missing.jpg", FileMode.Open, new DokanFileInfo()));
 			Assert.Equal(DokanResult.PathNotFound, Open(@"\Nowhere\missing.jpg", FileMode.Open, new DokanFileInfo()));
 		}
+
+		[Fact]
+		public void ReadsAfterAReadThePhoneNeverAnsweredAreAnsweredAtOnce()
+		{
+			phone.Add("/DCIM/");
+			phone.Add("/DCIM/lost.jpg", size: 10);
+			phone.Add("/DCIM/a.jpg", Encoding.ASCII.GetBytes("aaaa"));
+			phone.Add("/DCIM/b.jpg", Encoding.ASCII.GetBytes("bbbb"));
+			var lost = new DokanFileInfo();
+			int bytesRead = 0;
+
+			Assert.Equal(DokanResult.Success, Open(@"\DCIM\lost.jpg", FileMode.Open, lost));
+			// PhotoFilesystem waits 15 s for content
+			Within(() => Dokan.ReadFile(@"\DCIM\lost.jpg", new byte[4], out bytesRead, 0, lost), TimeSpan.FromSeconds(25));
+			Close(@"\DCIM\lost.jpg", lost);
+
+			foreach (var name in new[] { "a.jpg", "b.jpg" })
+			{
+				var path = @"\DCIM\" + name;
+				var info = new DokanFileInfo();
+				var buffer = new byte[4];
+				Assert.Equal(DokanResult.Success, Open(path, FileMode.Open, info));
+				Assert.Equal(DokanResult.Success, Within(() => Dokan.ReadFile(path, buffer, out bytesRead, 0, info)));
+				Close(path, info);
+				Assert.Equal(new string(name[0], 4), Encoding.ASCII.GetString(buffer, 0, bytesRead));
+			}
+		}
+
+		[Fact]
+		public void ThumbnailsOfAFolderAreAskedAgainAfterAnotherFolderWasOpened()
+		{
+			phone.Add("/DCIM/");
+			phone.Add("/DCIM/a.jpg", new byte[3]);
+			phone.Add("/DCIM/b.jpg", new byte[3]);
+			phone.Add("/Camera/");
+
+			List(@"\DCIM");
+			Assert.Null(phone.Filesystem.GetThumbnail(@"\DCIM\a.jpg"));
+			phone.Sent(Call.Thumbnail);
+			List(@"\Camera");
+			Assert.Null(phone.Filesystem.GetThumbnail(@"\DCIM\b.jpg"));
+
+			Assert.Equal(new[] { "/DCIM/a.jpg", "/DCIM/b.jpg" }, Paths(phone.Sent(Call.Thumbnail, 2)));
+		}
 	}
 }

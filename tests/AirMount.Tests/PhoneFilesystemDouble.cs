@@ -25,7 +25,7 @@ namespace AirMount.Tests
 		static readonly TimeSpan RoundTrip = TimeSpan.FromMilliseconds(20);
 		static readonly DateTime Date = new DateTime(2021, 6, 1, 12, 0, 0, DateTimeKind.Local);
 
-		public enum Call { Mounted, Unmounted, Metadata, Content, Create, Upload, CreateDirectory, Delete, DeleteDirectory, Update }
+		public enum Call { Mounted, Unmounted, Metadata, Content, Create, Upload, CreateDirectory, Delete, DeleteDirectory, Update, Thumbnail }
 
 		public sealed class Request
 		{
@@ -276,10 +276,11 @@ namespace AirMount.Tests
 		}
 
 		/// <summary>
-		/// Thumbnails are not served: no test asks for one.
+		/// Thumbnails are recorded, not served.
 		/// </summary>
 		public void FilesystemAppRequestsThumbnail(FilesystemApp filesystemApp, Url logicalUrl)
 		{
+			Record(Call.Thumbnail, logicalUrl);
 		}
 
 		/// <summary>
