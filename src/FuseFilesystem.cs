@@ -175,10 +175,9 @@ namespace Elbenix.AirMount
                     return;
                 }
 
-                // Setting the flag to false is a no-op here, since the early return above already
-                // handled the true case. The flag is set to true inside the task just before
-                // Dokan.Mount is called.
-                mounted = false;
+                // The flag is set under the lock before the mount starts, so a second Mount does
+                // not start another one; the task clears it when Dokan.Mount returns or throws.
+                mounted = true;
 
                 var options = DokanOptions.None;
                 // Dokan.Mount blocks until the volume is unmounted, so it runs on a long-running
@@ -189,7 +188,6 @@ namespace Elbenix.AirMount
                     try
                     {
                         logger.Debug("{0} will be mounted at {1}", this, VolumePath);
-                        mounted = true;
                         // The final argument is the Dokan thread count.
                         Dokan.Mount(this, VolumePath, options, 5);
                         logger.Debug("{0} completed mount at {1}", this, VolumePath);
@@ -205,8 +203,11 @@ namespace Elbenix.AirMount
                         error = ex.Message;
                     }
 
+                    // The volume is no longer mounted, whether it failed to mount or was unmounted.
+                    mounted = false;
+
                     // Success is signalled from the Mounted callback, not here. This path reports
-                    // only failures, and the mounted flag stays true after a failure.
+                    // only failures.
                     if (!string.IsNullOrEmpty(error))
                     {
                         FuseFilesystemDelegate?.FuseFilesystemDidMount(this, error);
@@ -438,8 +439,8 @@ namespace Elbenix.AirMount
         public bool ThumbnailAvailableForLogicalFile(FuseLogicalFile logicalFile)
         {
             FuseNode node = NodeWithPath(logicalFile.ResourcePath);
-            // Throws when no node exists at the path.
-            return node.IsThumbnailAvailable();
+            // False when no node exists at the path.
+            return node != null && node.IsThumbnailAvailable();
         }
 
         public void CreateLogicalFileWithMetadata(FileMetadata metadata, Uri fileURL)

@@ -94,7 +94,8 @@ namespace Elbenix.AirMount
             }
         }
 
-        readonly object nodesLookupTableLock = new object();
+        // One lock for every node, as a device's lookup table is shared by all of its nodes.
+        static readonly object nodesLookupTableLock = new object();
 
         /// <summary>
         /// Name of the file or directory represented by the node.
@@ -574,6 +575,14 @@ namespace Elbenix.AirMount
                     {
                         this.NodesLookupTable.Remove(oldNodePath.PathByTrimmingTrailingSlash());
                         this.NodesLookupTable.Set(this.AbsolutePath().PathByTrimmingTrailingSlash(), this);
+
+                        // A folder's descendants are keyed under its old path as well.
+                        foreach (var key in this.NodesLookupTable.Keys.Where(k => IsDirectory && k.StartsWith(oldNodePath, StringComparison.OrdinalIgnoreCase)).ToList())
+                        {
+                            var node = this.NodesLookupTable[key];
+                            this.NodesLookupTable.Remove(key);
+                            this.NodesLookupTable.Set(node.AbsolutePath().PathByTrimmingTrailingSlash(), node);
+                        }
                     }
                 }
 

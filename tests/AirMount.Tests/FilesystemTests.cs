@@ -392,6 +392,28 @@ namespace AirMount.Tests
 		}
 
 		[Fact]
+		public void AVolumeThatFailedToMountIsNotReportedMountedAndUnmountsNoOther()
+		{
+			using (var other = new PhoneFilesystemDouble(phone.Label))
+			{
+				phone.App.Mount();
+				Assert.Null(Assert.Single(phone.Sent(Call.Mounted)).Error);
+
+				// a phone of the same name has the same mount folder, which is taken
+				other.App.Mount();
+				other.Sent(Call.Mounted);
+				other.App.Mount();
+				var attempts = other.Sent(Call.Mounted, 2);
+				other.App.Unmount();
+				phone.App.Unmount();
+
+				Assert.Equal(2, attempts.Count);
+				Assert.All(attempts, attempt => Assert.NotNull(attempt.Error));
+				Assert.Null(Assert.Single(phone.Sent(Call.Unmounted)).Error);
+			}
+		}
+
+		[Fact]
 		public void ThumbnailsOfAFolderAreAskedAgainAfterAnotherFolderWasOpened()
 		{
 			phone.Add("/DCIM/");

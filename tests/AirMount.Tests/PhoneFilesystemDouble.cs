@@ -49,7 +49,7 @@ namespace AirMount.Tests
 		int lastIdentifier;
 
 		public string Uuid { get; } = Guid.NewGuid().ToString();
-		public string Label { get; } = "Phone-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+		public string Label { get; }
 		public FuseFilesystem Filesystem { get; }
 		public FilesystemApp App { get; }
 
@@ -58,8 +58,12 @@ namespace AirMount.Tests
 		/// </summary>
 		public bool Refuse { get; set; }
 
-		public PhoneFilesystemDouble()
+		/// <summary>
+		/// A phone with the given name, or with a name of its own.
+		/// </summary>
+		public PhoneFilesystemDouble(string label = null)
 		{
+			Label = label ?? "Phone-" + Guid.NewGuid().ToString("N").Substring(0, 8);
 			Filesystem = new FuseFilesystem(Uuid, Label);
 			App = new FilesystemApp(Filesystem, this);
 		}
