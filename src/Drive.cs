@@ -340,6 +340,10 @@ namespace Elbenix.AirMount {
 
             // 2) find the device name
             string deviceName = DeviceNameFromNamespacePath(namespacePath);
+            if (!string.Equals(deviceName, DeviceNameFromNamespacePath(newNamespacePath))) {
+                logger.Error("FAILED to RENAME item from {0} to {1} due to items cannot move between devices", namespacePath, newNamespacePath);
+                return -14;
+            }
 
             // 3) find the filesystem for this device name
             FuseFilesystem fileSystem = FilesystemForDeviceWithName(deviceName);
@@ -372,6 +376,10 @@ namespace Elbenix.AirMount {
 
             // 2) find the device name
             string deviceName = DeviceNameFromNamespacePath(fromNamespacePath);
+            if (!string.Equals(deviceName, DeviceNameFromNamespacePath(toNamespacePath))) {
+                logger.Error("FAILED to MOVE item from {0} to {1} due to items cannot move between devices", fromNamespacePath, toNamespacePath);
+                return -14;
+            }
 
             // 3) find the filesystem for this device name
             FuseFilesystem fileSystem = FilesystemForDeviceWithName(deviceName);

@@ -95,5 +95,31 @@ namespace AirMount.Tests
 			Assert.Null(contents);
 			Assert.Empty(phone.Sent(PhoneFilesystemDouble.Call.Metadata, 0));
 		}
+
+		[Fact]
+		public void AnItemIsNotMovedToAnotherDevice()
+		{
+			phone.Add("/DCIM/");
+			phone.Add("/Camera/");
+			phone.Add("/DCIM/a.jpg", new byte[3]);
+			using (var other = new PhoneFilesystemDouble())
+			{
+				other.Add("/Camera/");
+				Drive.Instance.AddDevice(other.Label, other.Filesystem);
+				try
+				{
+					var move = Task.Run(() => Drive.Instance.MoveItem(@"\" + phone.Label + @"\DCIM\a.jpg", @"\" + other.Label + @"\Camera\a.jpg"));
+					Assert.True(move.Wait(PhoneFilesystemDouble.Wait), "the call did not return in time");
+
+					Assert.Equal(DriveOperationsResult.NotImplemented, move.Result);
+					Assert.Empty(phone.Sent(PhoneFilesystemDouble.Call.Update, 0));
+					Assert.Empty(other.Sent(PhoneFilesystemDouble.Call.Update, 0));
+				}
+				finally
+				{
+					Drive.Instance.RemoveDevice(other.Label);
+				}
+			}
+		}
 	}
 }
