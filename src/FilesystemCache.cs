@@ -85,8 +85,7 @@ namespace Elbenix.AirMount
         }
 
         /// <summary>
-        /// Returns false for a null object or any write failure. OpenWrite does not truncate, so a
-        /// shorter payload leaves the old file's tail bytes after the new data.
+        /// Returns false for a null object or any write failure. The file is rewritten from empty.
         /// </summary>
         public bool Save(object obj)
         {
@@ -98,7 +97,7 @@ namespace Elbenix.AirMount
                 bool success = false;
                 try
                 {
-                    using( FileStream fs = File.OpenWrite( cacheRootPath ) )
+                    using( FileStream fs = File.Create( cacheRootPath ) )
                     {
                         System.Runtime.Serialization.IFormatter busFormatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
                         busFormatter.Serialize( fs, obj );
@@ -205,8 +204,8 @@ namespace Elbenix.AirMount
         }
 
         /// <summary>
-        /// Drops only one reference per cache, so a cache opened twice survives this call. The
-        /// nested CloseCache re-enters the same lock, which Monitor permits on one thread.
+        /// Drops every reference of each cache, so none survives this call. The nested CloseCache
+        /// re-enters the same lock, which Monitor permits on one thread.
         /// </summary>
         public void CloseAllCaches()
         {
@@ -215,6 +214,7 @@ namespace Elbenix.AirMount
                 // The snapshot is needed because CloseCache removes entries while the loop runs.
                 foreach (FilesystemCache cache in caches.Values.ToList())
                 {
+                    cache.RefCount = 0;
                     CloseCache(cache);
                 }
             }
