@@ -219,10 +219,10 @@ namespace Elbenix.AirMount
                     device.ConnectionType = connectionTypes[pickConnection.Next(0, 2)];
                     device.OsVersion = SystemInfo.OSNameFromVersion(versions[pickVersion.Next(0, 8)]);
                     device.ConnectionTimeBegin = DateTime.Now;
-                    RecordMountEvent(device, null);
+                    PostMountEvent(device, null);
                     Thread.Sleep(sleep.Next(1000, 6000));
                     device.ConnectionTimeEnd = DateTime.Now;
-                    RecordUnmountEvent(device, null);
+                    PostUnmountEvent(device, null);
                     Thread.Sleep(new Random().Next(1000, 4000));
                 }
             });
@@ -269,6 +269,7 @@ namespace Elbenix.AirMount
             logger.Debug("Recording analytics install event {0}", device.ToString());
 
             manager.RecordEvent(evt);
+            completeAction?.Invoke(true);
         }
 
         private void RecordUninstallEvent(DeviceAnalytic device, PostCompleteAction completeAction)
@@ -291,6 +292,7 @@ namespace Elbenix.AirMount
             logger.Debug("Recording analytics uninstall event {0}", device.ToString());
 
             manager.RecordEvent(evt);
+            completeAction?.Invoke(true);
         }
 
         private void RecordMountEvent(DeviceAnalytic device, PostCompleteAction completeAction)

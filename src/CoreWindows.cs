@@ -488,6 +488,11 @@ namespace Elbenix.AirMount
 			foreach (string filePath in filePaths)
 			{
 				item = NewTransferSetItem(filePath, resourceName, index, total);
+				if (item == null)
+				{
+					completionAction?.Invoke(false, string.Format("failed to read file {0}", filePath));
+					return;
+				}
 				item.ItemDelegate = set;
 				set.AddItem(item);
 				index += 1;
@@ -1351,6 +1356,7 @@ namespace Elbenix.AirMount
 				while (target == null && logTarget != null && logTarget is NLog.Targets.Wrappers.WrapperTargetBase && depth > 0)
 				{
 					target = (logTarget as NLog.Targets.Wrappers.WrapperTargetBase).WrappedTarget as NLog.Targets.FileTarget;
+					logTarget = (logTarget as NLog.Targets.Wrappers.WrapperTargetBase).WrappedTarget;
                     depth--;
 				}
 
@@ -1874,7 +1880,7 @@ namespace Elbenix.AirMount
                         saveError = string.Format("failed to save incoming file {0} to {1}", fileName, destPath);
 						logger.Warn("Core Windows ({0}) FAILED to save incoming file ({1}) to ({2}) due to {3}", GetHashCode(), fileName, destPath, e.ToString());
 
-						Directory.Delete(Path.GetDirectoryName(filePath));
+						Directory.Delete(Path.GetDirectoryName(filePath), true);
                     }
                 }
                 

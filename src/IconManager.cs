@@ -48,21 +48,25 @@ namespace Elbenix.AirMount
 
             iconPath = IconPathForFileWithIdentifier(identifier);
 
+            Image imageFromFilestream = null;
+            Bitmap iconFromImage = null;
+            bool partial = false;
             try
             {
-                // OpenWrite creates the file before decoding starts, so an early return or
-                // exception leaves an empty or partial icon file that IconForIdentifier will then
-                // report as existing.
+                // OpenWrite creates the file before decoding starts; until the icon is saved the
+                // file is empty or partial, so on an early return or exception the finally below
+                // deletes it and IconForIdentifier does not report it as existing.
                 using (FileStream fileStream = File.OpenWrite(iconPath))
                 {
-                    Image imageFromFilestream = RotatedImageBasedOnEXIFData(filePath);
+                    partial = true;
+                    imageFromFilestream = RotatedImageBasedOnEXIFData(filePath);
                     if (imageFromFilestream == null)
                     {
                         logger.Error("Failed to create icon from filepath ({0}) due to image rotation error", filePath);
                         return null;
                     }
 
-                    Bitmap iconFromImage = IconFromImage(imageFromFilestream, 256, 256);
+                    iconFromImage = IconFromImage(imageFromFilestream, 256, 256);
                     if (iconFromImage == null)
                     {
                         logger.Error("Failed to create icon from filepath ({0}) due to icon from image error", filePath);
@@ -71,6 +75,7 @@ namespace Elbenix.AirMount
                     }
 
                     iconFromImage.Save(fileStream, ImageFormat.Png);
+                    partial = false;
 
                     iconFromImage.Dispose();
                     imageFromFilestream.Dispose();
@@ -79,7 +84,13 @@ namespace Elbenix.AirMount
             catch (Exception e)
             {
                 logger.Error("Failed to create icon from file ({0}) at path ({1}) with identifier ({2}) due to {3}", filePath, iconPath, identifier, e.ToString());
+                iconFromImage?.Dispose();
+                imageFromFilestream?.Dispose();
                 return null;
+            }
+            finally
+            {
+                if (partial) File.Delete(iconPath);
             }
             return iconPath;
         }
@@ -182,9 +193,9 @@ namespace Elbenix.AirMount
 
         /// <summary>
         /// Scales the longer side to the width and keeps the aspect ratio, on a transparent square
-        /// 256 canvas. For example, 1000x500 becomes 256x128 with offsetY 128, so a landscape image
-        /// sits at the bottom; 500x1000 becomes 128x256 with offsetX 64, centred across. The 256
-        /// here is fixed and does not follow the width and height arguments.
+        /// 256 canvas. For example, 1000x500 becomes 256x128 with offsetY 64, centred vertically;
+        /// 500x1000 becomes 128x256 with offsetX 64, centred across. The 256 here is fixed and
+        /// does not follow the width and height arguments.
         /// </summary>
         private Bitmap IconFromImage(Image inputImage, int width, int height)
         {
@@ -198,7 +209,7 @@ namespace Elbenix.AirMount
             {
                 float heightPercentage = scaledWidth / inputImage.Width;
                 scaledHeight = inputImage.Height * heightPercentage;
-                offsetY = 256f - scaledHeight;
+                offsetY = (256f - scaledHeight) / 2.0f;
             }
             else
             {

@@ -545,6 +545,13 @@ namespace Elbenix.AirMount
                         // Restore device menu items
                         this.HideInstructionOnDeviceSection();
                         this.RestoreDeviceSection();
+
+                        // Mounted devices get back their submenu, bold style and connected icon.
+                        lock (this.mountedDevices)
+                        {
+                            foreach (var device in this.mountedDevices.Values.ToList())
+                                this.DidMountDevice(device);
+                        }
                     }
                 }
                 else
@@ -747,10 +754,11 @@ namespace Elbenix.AirMount
         private void RestoreDeviceSection()
         {
             // foundDevices is locked on its own, apart from menuLock; AddMenuForDevice then takes
-            // menuLock and foundDevices again on the same thread, which re-entrancy permits.
+            // menuLock and foundDevices again on the same thread, which re-entrancy permits. The
+            // loop runs over a copy because AddMenuForDevice writes foundDevices.
             lock (this.foundDevices)
             {
-                foreach (var device in this.foundDevices.Values)
+                foreach (var device in this.foundDevices.Values.ToList())
                 {
                     this.AddMenuForDevice(device);
                 }

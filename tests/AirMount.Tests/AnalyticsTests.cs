@@ -50,5 +50,20 @@ namespace AirMount.Tests
 			Assert.False(posted);
 			Assert.Equal(before, Manager().RecordedEvents.Count);
 		}
+
+		[Fact]
+		public void InstallAndUninstallReportSuccessToTheirCallbacks()
+		{
+			var device = new DeviceAnalytic();
+			device.ComputerName = "Laptop";
+			device.OsVersion = "Windows 11";
+			bool? installed = null, uninstalled = null;
+
+			Analytics.Instance.PostInstallEvent(device, ok => installed = ok);
+			Analytics.Instance.PostUninstallEvent(device, ok => uninstalled = ok);
+
+			Assert.True(installed);
+			Assert.True(uninstalled);
+		}
 	}
 }
