@@ -49,8 +49,7 @@ namespace Elbenix.AirMount
                 if (started) return;
                 try
                 {
-                    RegisterCOMClasses();
-                    started = true;
+                    started = RegisterCOMClasses();
                 }
                 catch (Exception e)
                 {
@@ -85,7 +84,7 @@ namespace Elbenix.AirMount
             Task.Run(() => { Drive.Instance.NotifyItemUpdated(path);  });
         }
 
-        private void RegisterCOMClasses()
+        private bool RegisterCOMClasses()
         {
             Guid guidDrive = new Guid("7D235701-5926-4194-BC4B-ECE6FF7DAC8A");
             // SUSPENDED holds back activation requests until CoResumeClassObjects; MULTIPLEUSE
@@ -109,6 +108,7 @@ namespace Elbenix.AirMount
                     logger.Error("Failed to resume Drive COM class object due to error {0}", result.ToString("X"));
                 }
             }
+            return result == 0;
         }
 
         private void UnregisterCOMClasses()

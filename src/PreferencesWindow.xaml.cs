@@ -153,9 +153,10 @@ namespace Elbenix.AirMount
 			try {
 				// The per-user Run key starts the program at logon under its assembly name;
 				// AutoLaunch is saved only if the registry write succeeds.
-				RegistryKey reg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-				System.Reflection.Assembly curAssembly = System.Reflection.Assembly.GetExecutingAssembly();
-				reg.SetValue(curAssembly.GetName().Name, curAssembly.Location);
+				using (RegistryKey reg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true)) {
+					System.Reflection.Assembly curAssembly = System.Reflection.Assembly.GetExecutingAssembly();
+					reg.SetValue(curAssembly.GetName().Name, curAssembly.Location);
+				}
 
 				UserDefaults.Instance.AutoLaunch = true;
 			} catch (Exception e) {
@@ -166,11 +167,12 @@ namespace Elbenix.AirMount
 		private void DisableAppOnStartup()
 		{
 			try {
-				RegistryKey reg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-				System.Reflection.Assembly curAssembly = System.Reflection.Assembly.GetExecutingAssembly();
-				// The false argument means a missing value is not an error, so unchecking twice is
-				// harmless.
-				reg.DeleteValue(curAssembly.GetName().Name, false);
+				using (RegistryKey reg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true)) {
+					System.Reflection.Assembly curAssembly = System.Reflection.Assembly.GetExecutingAssembly();
+					// The false argument means a missing value is not an error, so unchecking twice is
+					// harmless.
+					reg.DeleteValue(curAssembly.GetName().Name, false);
+				}
 
 				UserDefaults.Instance.AutoLaunch = false;
 			} catch (Exception e) {

@@ -222,11 +222,13 @@ namespace Elbenix.AirMount
             value = null;
             try
             {
-                var rk = Registry.LocalMachine.OpenSubKey(path);
-                if (rk == null) return false;
-                value = rk.GetValue(key);
-                // A missing value name comes back as null, which is reported as not found.
-                return value != null;
+                using (var rk = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    if (rk == null) return false;
+                    value = rk.GetValue(key);
+                    // A missing value name comes back as null, which is reported as not found.
+                    return value != null;
+                }
             }
             catch
             {

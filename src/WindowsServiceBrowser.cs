@@ -20,7 +20,7 @@ namespace Elbenix.AirMount
                 {
                     lock (instanceLock)
                     {
-                        instance = new WindowsServiceBrowser();
+                        if (instance == null) instance = new WindowsServiceBrowser();
                     }
                 }
                 return instance;
@@ -39,9 +39,8 @@ namespace Elbenix.AirMount
 
             try
             {
-                // Matches the service name, not the display name, using a case-sensitive ordinal
-                // comparison.
-                var service = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName.Equals(name, StringComparison.Ordinal));
+                // Matches the service name, not the display name, ignoring case as Windows does.
+                var service = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName.Equals(name, StringComparison.OrdinalIgnoreCase));
                 return service != null;
             }
             catch (Exception ex)
@@ -61,8 +60,8 @@ namespace Elbenix.AirMount
             {
                 // A name with no matching service throws when Status is read. That case is
                 // reported as not running.
-                var service = new ServiceController(name);
-                return service.Status == ServiceControllerStatus.Running;
+                using (var service = new ServiceController(name))
+                    return service.Status == ServiceControllerStatus.Running;
             }
             catch (Exception ex)
             {
