@@ -45,7 +45,11 @@ namespace Elbenix.AirMount.Core {
         /// </summary>
         public AMPRequest(string jsonString) {
             if (!string.IsNullOrEmpty(jsonString)) {
-                if (!SetupWithJsonString(jsonString)) logger.Warn("Problem de-serializing JSON string in {0}: {1}", ClassName(), jsonString);
+                try {
+                    if (!SetupWithJsonString(jsonString)) logger.Warn("Problem de-serializing JSON string in {0}: {1}", ClassName(), jsonString);
+                } catch (Exception e) {
+                    logger.Warn("Problem de-serializing JSON string in {0}: {1} due to {2}", ClassName(), jsonString, e.Message);
+                }
             } else {
                 logger.Warn("Problem de-serializing JSON string in {0} as the string is null/empty", ClassName());
             }
@@ -471,7 +475,10 @@ namespace Elbenix.AirMount.Core {
 
         // Public methods ----------------------------------
         public MessageAMPRequest Clone() {
-            return (MessageAMPRequest)this.MemberwiseClone();
+            // The nested request is copied too, as RequestType and RequestUrl write through to it.
+            var clone = (MessageAMPRequest)this.MemberwiseClone();
+            if (Request != null) clone.Request = Request.Clone();
+            return clone;
         }
 
         override public byte[] EncodeToJsonData() {
@@ -740,9 +747,9 @@ namespace Elbenix.AirMount.Core {
         }
 
         public bool DecodeJsonData(byte[] jsonData, object context ) {
-            // With no prefix given, the name of ProtocolMessage is used as the prefix when
+            // With no prefix given, the classes' own prefix (ProtocolMessage.PREFIX) is used when
             // building the class name.
-            var prefix = (string.IsNullOrEmpty(classPrefix)) ? typeof(ProtocolMessage).Name : classPrefix;
+            var prefix = (string.IsNullOrEmpty(classPrefix)) ? ProtocolMessage.PREFIX : classPrefix;
             var message = MessageFromJsonData(jsonData, prefix);
             // A message that cannot be decoded, or a decoder with no delegate, reports false;
             // otherwise the delegate's answer is returned.

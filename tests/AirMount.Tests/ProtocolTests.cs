@@ -122,6 +122,31 @@ namespace AirMount.Tests
 			Assert.Equal("1.3.9", echoed.AppVersion);
 		}
 
+		[Fact]
+		public void DecoderWithoutAPrefixFindsTheMessageClass()
+		{
+			var sender = new Recorder();
+			new ProtocolHandler(sender).SendMessageRequestToPair(Pc, Phone, "1.3.9", null);
+			var receiver = new Recorder();
+
+			Assert.True(new MessageDecoder(null, new ProtocolHandler(receiver)).DecodeJsonData(Assert.Single(sender.Sent), "from-pc"));
+
+			Assert.Equal("1.3.9", Assert.IsType<MessageRequestToPair>(Assert.Single(receiver.Received)).AppVersion);
+		}
+
+		[Fact]
+		public void AmpResponseWithAnUnreadableRequestArrivesWithADefaultRequest()
+		{
+			const string json = "{\"message\":\"AMPResponse\",\"srcid\":\"phone-id\",\"dstid\":\"pc-id\",\"request\":\"{requestType:\"}";
+			var receiver = new Recorder();
+			new ProtocolHandler(receiver).ReceiveData(Encoding.UTF8.GetBytes(json), null);
+
+			var got = Assert.IsType<MessageAMPResponse>(Assert.Single(receiver.Received));
+			Assert.Equal(Phone, got.SourceId);
+			Assert.Equal(AMPRequest.Type.Create, got.Request.RequestType);
+			Assert.Null(got.Request.RequestUrl);
+		}
+
 		/// <summary>
 		/// Keeps what the handler sends and every message it dispatches, with the last context.
 		/// </summary>
