@@ -143,8 +143,9 @@ namespace Elbenix.AirMount.Core {
         watchdog = new Watchdog(CONNECT_TIMEOUT_MS, () => {
           logger.Warn("Core ({0}) connection attempt to ({1}) timeout!", GetHashCode(), device.DisplayName);
           RemoveContextWithIdentifier(name, ContextType.ConnectContext);
-          if (completionAction != null)
-            completionAction(false);
+          object completion = null;
+          if (context.TryGetValue("completion", out completion))
+            ((ConnectCompletionAction)completion)(false);
         });
       context.Set("watchdog", watchdog);
       context.Set("completion", completionAction);
@@ -183,8 +184,9 @@ namespace Elbenix.AirMount.Core {
         watchdog = new Watchdog(DISCONNECT_TIMEOUT_MS, () => {
           logger.Warn("Core ({0}) disconnection attempt to ({1}) timeout!", GetHashCode(), device.DisplayName);
           RemoveContextWithIdentifier(name, ContextType.DisconnectContext);
-          if (completionAction != null)
-            completionAction();
+          object completion = null;
+          if (context.TryGetValue("completion", out completion))
+            ((DisconnectCompletionAction)completion)();
         });
       context.Set("watchdog", watchdog);
       context.Set("completion", completionAction);
@@ -891,8 +893,9 @@ namespace Elbenix.AirMount.Core {
                     peerNetwork.LocalPeerId.Name, session.Metadata.FileName, session.PeerName, session.SessionId);
 
       var set_ = TransferSetManager.TransferSetWithIdentifier(session.Metadata.FileGroupId);
-      var item = set_.itemForIdentifier(session.Metadata.ResourceName);
-      item.Complete = true;
+      var item = set_?.itemForIdentifier(session.Metadata.ResourceName);
+      if (item != null)
+        item.Complete = true;
     }
 
     void IPeerNetworkDelegate.PeerNetworkDidSendIncompleteFileForSession(PeerNetwork.PeerNetwork peerNetwork, FileTransferSession session) {
@@ -965,7 +968,9 @@ namespace Elbenix.AirMount.Core {
                     peerNetwork.LocalPeerId.Name, session.Metadata.FileName, session.PeerName, session.SessionId);
 
       var set_ = TransferSetManager.TransferSetWithIdentifier(session.Metadata.FileGroupId);
-      var item = set_.itemForIdentifier(session.Metadata.ResourceName);
+      var item = set_?.itemForIdentifier(session.Metadata.ResourceName);
+      if (item == null)
+        return;
       item.FileData = session.FileData;
       if (coreDelegate != null) {
         coreDelegate.CoreSavesReceivedTransferSetItem(this, item, (string error) => {
@@ -980,8 +985,9 @@ namespace Elbenix.AirMount.Core {
                     peerNetwork.LocalPeerId.Name, session.Metadata.FileName, session.PeerName, session.SessionId, error);
 
       var set_ = TransferSetManager.TransferSetWithIdentifier(session.Metadata.FileGroupId);
-      var item = set_.itemForIdentifier(session.Metadata.ResourceName);
-      item.Complete = true;
+      var item = set_?.itemForIdentifier(session.Metadata.ResourceName);
+      if (item != null)
+        item.Complete = true;
     }
 
     void IPeerNetworkDelegate.PeerNetworkUpdatesTransferProgressForSession(PeerNetwork.PeerNetwork peerNetwork, float progress, FileTransferSession session) {
@@ -989,6 +995,8 @@ namespace Elbenix.AirMount.Core {
                     peerNetwork.LocalPeerId.Name, session.Outgoing ? "uploads to" : "downloads from", session.PeerName, progress, session.Metadata.FileName, session.SessionId);
 
       var set_ = TransferSetManager.TransferSetWithIdentifier(session.Metadata.FileGroupId);
+      if (set_ == null)
+        return;
       TransferSetItem item = null;
       set_.EnumerateItemsUsingAction((TransferSetItem i, out bool stop) => {
         stop = false;

@@ -45,15 +45,14 @@ namespace Elbenix.AirMount.Core
 		public Dictionary<string, object> UserInfo { get; set; } = null;
 
 		// Calculate ...
-		public UInt32 TotalSize
+		public UInt64 TotalSize
 		{
 			get
 			{
 				lock (itemsLock)
 				{
-					// Sum is unsigned 32-bit, so sizes adding past 4294967295 bytes wrap around
-					// instead of failing.
-					var totalSize = ((UInt32)0);
+					// Summed in 64 bits, so sizes adding past 4294967295 bytes do not wrap around.
+					var totalSize = ((UInt64)0);
 					foreach (var item in items.Values)
 					{
 						totalSize += item.FileSize;
