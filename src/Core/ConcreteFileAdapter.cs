@@ -41,7 +41,8 @@ namespace Elbenix.AirMount.Core
         private Dictionary<string, Expectation> expectations;
         /// <summary>
         /// Start offset string mapped to requested length for each fetch in flight. An entry is
-        /// removed when data is saved at exactly that offset.
+        /// removed when data is saved at exactly that offset, or when a read of an offset it
+        /// covers times out.
         /// </summary>
         private Dictionary<string, long> currentFetchingOffsets;
         /// <summary>
@@ -116,12 +117,12 @@ namespace Elbenix.AirMount.Core
 
         /// <summary>
         /// Writes the bytes at the offset, records the block, wakes waiters, and clears the
-        /// in-flight fetch entry for this offset.
+        /// in-flight fetch entry for this offset. Returns false when the bytes were not written.
         /// </summary>
-        private void SaveData(byte[] data, long offset)
+        private bool SaveData(byte[] data, long offset)
         {
-            if (data == null || data.Length == 0) return;
-            if (string.IsNullOrEmpty(FilePath)) return;
+            if (data == null || data.Length == 0) return true;
+            if (string.IsNullOrEmpty(FilePath)) return false;
 
             long length = (long)data.Length;
 
@@ -134,7 +135,7 @@ namespace Elbenix.AirMount.Core
                 else
                 {
                     logger.Error("{0} FAILED to save data at offset: {1} due to directory cannot be created", this, offset);
-                    return;
+                    return false;
                 }
             }
 
@@ -158,9 +159,10 @@ namespace Elbenix.AirMount.Core
             }
             catch (Exception e)
             {
-                // A failed write is only logged. The block is still recorded below and waiters are
-                // still woken.
+                // A failed write records no block and wakes no waiter, so nothing reads the
+                // missing bytes as present.
                 logger.Error("{0} FAILED to save data at offset: {1}, length: {2} due to {3}", this, offset, length, e.ToString());
+                return false;
             }
 
             // raise event for fetched data
@@ -177,8 +179,12 @@ namespace Elbenix.AirMount.Core
 
                 // Only a fetch keyed by exactly this offset is cleared. A chunk arriving at a
                 // different offset leaves its entry in place.
-                currentFetchingOffsets.Remove(offset.ToString());
+                lock (currentFetchingOffsets)
+                {
+                    currentFetchingOffsets.Remove(offset.ToString());
+                }
             }
+            return true;
         }
 
         /// <summary>
@@ -193,7 +199,7 @@ namespace Elbenix.AirMount.Core
             bool success = true;
 
             // saving first
-            SaveData(data, offset);
+            if (!SaveData(data, offset)) return false;
 
             long largestBlockLength = metadata.LargestBlockLength;
             var blockMetadata = metadata.BlockMetadataWithLength(largestBlockLength);
@@ -342,6 +348,17 @@ namespace Elbenix.AirMount.Core
             else
             {
                 logger.Error("{0} wait timed out for data on offset: {1}, length: {2}", this, offset, length);
+                // The fetch meant to bring this offset failed or got lost: it stops counting as in
+                // flight, so the next read asks again.
+                lock (currentFetchingOffsets)
+                {
+                    foreach (var entry in new Dictionary<string, long>(currentFetchingOffsets))
+                    {
+                        var startOffset = Convert.ToInt64(entry.Key);
+                        if (startOffset <= offset && offset < startOffset + entry.Value)
+                            currentFetchingOffsets.Remove(entry.Key);
+                    }
+                }
                 error = "Timed out error";
                 return null;
             }

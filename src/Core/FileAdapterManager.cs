@@ -257,7 +257,8 @@ namespace Elbenix.AirMount.Core
 
                     // The adapter is opened and closed around the move, so its count goes back to
                     // where it was. If no other user had it open, closing it removes the old key
-                    // before the new key is added.
+                    // before the new key is added; otherwise the old key is removed below, so a
+                    // later open of the original path gets an adapter of its own.
                     adapter = OpenAdapterForPath(originalPath, deviceUUID);
                     bool success = adapter.UpdateFilePath(newPath);
 
@@ -265,9 +266,11 @@ namespace Elbenix.AirMount.Core
 
                     if (success)
                     {
-                        // Drops any stale entry for the new key, then files the moved adapter
-                        // under it. Dictionary.Add would throw if the key were already there.
+                        // Drops the old key and any stale entry for the new key, then files the
+                        // moved adapter under it. Dictionary.Add would throw if the key were
+                        // already there.
                         string newKey = MakeKeyFromPath(newPath, deviceUUID);
+                        fileAdapters.Remove(originalKey);
                         fileAdapters.Remove(newKey);
                         fileAdapters.Add(newKey, adapter);
 

@@ -207,50 +207,55 @@ namespace Elbenix.AirMount.Core
         /// </summary>
         public void AddFileBlockMetadata(FileBlockMetadata chunkMetadata)
         {
-            FileBlockMetadata leftChunk         = LeftChunkForChunk(chunkMetadata);
-            FileBlockMetadata rightChunk        = RightChunkForChunk(chunkMetadata);
-            SortedSet<FileBlockMetadata> middleChunks  = MiddleChunksForChunk(chunkMetadata);
-
-            FileBlockMetadata newChunk = chunkMetadata;
-
-            // When one existing block covers both ends of the new range, the range is already
-            // present and nothing changes.
-            if (leftChunk != null && rightChunk != null && leftChunk == rightChunk)
-                return;
-
-            // If no block overlaps an end of the new range, a block that touches that end exactly
-            // (next byte over) is merged in too.
-            if (leftChunk == null)
-                leftChunk = AdjLeftChunkForChunk(newChunk);
-
-            if (rightChunk == null)
-                rightChunk = AdjRightChunkForChunk(newChunk);
-            
-            if (leftChunk != null)
+            // Under the same lock as the save, so a background save never serializes the set
+            // while it changes.
+            lock (metadataSetLock)
             {
-                // The left block is stretched in place and added back at the end. Its start offset
-                // does not change, so its position in the sorted set stays the same.
-                newChunk = leftChunk;
-                newChunk.EndOffset = chunkMetadata.EndOffset;
-            }
+                FileBlockMetadata leftChunk         = LeftChunkForChunk(chunkMetadata);
+                FileBlockMetadata rightChunk        = RightChunkForChunk(chunkMetadata);
+                SortedSet<FileBlockMetadata> middleChunks  = MiddleChunksForChunk(chunkMetadata);
 
-            if (rightChunk != null)
-            {               
-                newChunk.EndOffset = rightChunk.EndOffset;
-                MetadataSet.Remove(rightChunk);
-            }
+                FileBlockMetadata newChunk = chunkMetadata;
+
+                // When one existing block covers both ends of the new range, the range is already
+                // present and nothing changes.
+                if (leftChunk != null && rightChunk != null && leftChunk == rightChunk)
+                    return;
+
+                // If no block overlaps an end of the new range, a block that touches that end exactly
+                // (next byte over) is merged in too.
+                if (leftChunk == null)
+                    leftChunk = AdjLeftChunkForChunk(newChunk);
+
+                if (rightChunk == null)
+                    rightChunk = AdjRightChunkForChunk(newChunk);
             
-            if (middleChunks.Count > 0)
-            {
-                foreach (var middleChunk in middleChunks)
+                if (leftChunk != null)
                 {
-                    MetadataSet.Remove(middleChunk);
+                    // The left block is stretched in place and added back at the end. Its start offset
+                    // does not change, so its position in the sorted set stays the same.
+                    newChunk = leftChunk;
+                    newChunk.EndOffset = chunkMetadata.EndOffset;
                 }
-            }
+
+                if (rightChunk != null)
+                {               
+                    newChunk.EndOffset = rightChunk.EndOffset;
+                    MetadataSet.Remove(rightChunk);
+                }
             
-            // Add is ignored when a block with the same start offset is already there, because the
-            // set compares blocks by start offset only.
-            MetadataSet.Add(newChunk);     
+                if (middleChunks.Count > 0)
+                {
+                    foreach (var middleChunk in middleChunks)
+                    {
+                        MetadataSet.Remove(middleChunk);
+                    }
+                }
+            
+                // Add is ignored when a block with the same start offset is already there, because the
+                // set compares blocks by start offset only.
+                MetadataSet.Add(newChunk);     
+            }
         }
 
         /// <summary>
@@ -277,14 +282,15 @@ namespace Elbenix.AirMount.Core
         }
 
         /// <summary>
-        /// Moves the side file so it sits next to the new data path, then reloads from the new
-        /// location. On failure the old path is kept.
+        /// Writes the records, moves the side file so it sits next to the new data path, then
+        /// reloads from the new location. On failure the old path is kept.
         /// </summary>
         public bool UpdateFilePath(string filePath)
         {
             lock (metadataSetLock)
             {
                 string metaPath = FileAdapterMetadata.MetadataFilePathFromFilePath(filePath, upload);
+                SaveMetadata();
 
                 try
                 {

@@ -606,7 +606,9 @@ namespace Elbenix.AirMount.Core
 
             try
             {
-                if (!IsPathInsideDirectory(filePath, deviceThumbnailDirectoryPath))
+                // An empty folder means the thumbnail folder could not be had; the bare file name
+                // would then resolve in the working directory.
+                if (String.IsNullOrEmpty(deviceThumbnailDirectoryPath) || !IsPathInsideDirectory(filePath, deviceThumbnailDirectoryPath))
                 {
                     success = false;
                     error = String.Format("File path ({0}) is outside of directory ({1})", filePath, deviceThumbnailDirectoryPath);

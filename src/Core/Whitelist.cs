@@ -158,9 +158,9 @@ namespace Elbenix.AirMount.Core
 
         private void Save()
         {
-            // An empty list is never written, so after the last device is removed the old file on
-            // disk keeps its earlier entries.
-            if ((!persisted) || whitelist == null || whitelist.Count <= 0)
+            // An empty list is written too, so the last device removed does not come back from
+            // the file.
+            if ((!persisted) || whitelist == null)
                 return;
 
             // OpenOrCreate does not shrink the file, so bytes beyond the new end of the data stay

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Elbenix.AirMount.Core;
+using Elbenix.Kit;
 using Xunit;
 
 namespace AirMount.Tests
@@ -100,6 +101,16 @@ namespace AirMount.Tests
 			{
 				list.UnregisterDevice(id);
 			}
+		}
+
+		[Fact]
+		public void ListEmptiedByItsLastRemovalStaysEmptyWhenLoadedAgain()
+		{
+			var list = new SavedList(name);
+			list.RegisterDevice("uuid-a", Devices.Make("Phone"));
+			list.UnregisterDevice("uuid-a");
+
+			Assert.Empty(new SavedList(name).RegisteredDeviceUuidStrings());
 		}
 	}
 
@@ -285,6 +296,68 @@ namespace AirMount.Tests
 
 			public void TransferSetDidUpdateItem(TransferSet set, TransferSetItem item, bool complete) => Completed.Add(complete);
 			public void TransferSetDidUpdateProgress(TransferSet set, float progress) { }
+		}
+	}
+
+	public class StorageManagerTests
+	{
+		[Fact]
+		public void ThumbnailWhoseFolderCannotBeMadeIsNotSaved()
+		{
+			var device = Guid.NewGuid().ToString();
+			var blocker = Path.Combine(StorageManager.Instance.FilesStoragePath, device);
+			var url = new LogicalUrlCoder { Identifier = "item-1", ResourcePath = "/DCIM/a.jpg" }.Url;
+			var strayFile = Path.GetFullPath(StorageManager.Instance.FileNameFromLogicalUrl(url));
+			File.WriteAllText(blocker, "a file where the device's folder goes");
+			bool? saved = null;
+			try
+			{
+				StorageManager.Instance.SaveThumbnailDataFromDevice(device, new byte[] { 1, 2, 3 }, url, (success, fileUri, error) => saved = success);
+
+				Assert.False(saved);
+				Assert.False(File.Exists(strayFile));
+			}
+			finally
+			{
+				File.Delete(blocker);
+				File.Delete(strayFile);
+			}
+		}
+	}
+
+	public class FileAdapterManagerTests : IDisposable
+	{
+		readonly string device = Guid.NewGuid().ToString();
+		readonly string folder = Path.Combine(Path.GetTempPath(), "FileAdapterManagerTests-" + Guid.NewGuid().ToString("N"));
+
+		public void Dispose()
+		{
+			FileAdapterManager.SharedManager.CloseAdaptersWithDeviceUUID(device);
+			try
+			{
+				Directory.Delete(folder, true);
+			}
+			catch (IOException)
+			{
+				// a background save of the block records may still be writing
+			}
+		}
+
+		[Fact]
+		public void MovingAFileStillOpenElsewhereLeavesItsOldPathToANewAdapter()
+		{
+			var from = Path.Combine(folder, "a.data");
+			var to = Path.Combine(folder, "b.data");
+			var manager = FileAdapterManager.SharedManager;
+			var held = manager.OpenAdapterForPath(from, device);
+			held.SaveData(new byte[] { 1, 2, 3 }, 0, 3);
+
+			Assert.True(manager.UpdateAdapterForPath(from, to, device));
+			var reopened = manager.OpenAdapterForPath(from, device);
+
+			Assert.Equal(to, held.FilePath);
+			Assert.Equal(from, reopened.FilePath);
+			Assert.Equal(0, reopened.FilledLength);
 		}
 	}
 }

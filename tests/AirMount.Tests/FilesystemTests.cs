@@ -363,5 +363,51 @@ namespace AirMount.Tests
 			Assert.Equal(DokanResult.FileNotFound, Open(@"\DCIM\missing.jpg", FileMode.Open, new DokanFileInfo()));
 			Assert.Equal(DokanResult.PathNotFound, Open(@"\Nowhere\missing.jpg", FileMode.Open, new DokanFileInfo()));
 		}
+
+		[Fact]
+		public void AWriteTheCacheCannotKeepFailsAndSendsNothing()
+		{
+			var content = Encoding.ASCII.GetBytes("0123456789");
+			phone.Add("/DCIM/");
+			var identifier = phone.Add("/DCIM/a.txt", content);
+			var cache = Path.Combine(Elbenix.AirMount.Core.StorageManager.Instance.FilesStoragePath, phone.Uuid, "data", identifier + ".data");
+			var info = new DokanFileInfo();
+			int written = 0;
+			NtStatus write;
+
+			Directory.CreateDirectory(Path.GetDirectoryName(cache));
+			File.WriteAllBytes(cache, new byte[0]);
+			Assert.Equal(DokanResult.Success, Open(@"\DCIM\a.txt", FileMode.Open, info, DokanAccess.WriteData));
+			// another program holds the cached copy open for reading only
+			using (new FileStream(cache, FileMode.Open, System.IO.FileAccess.Read, FileShare.Read))
+				write = Within(() => Dokan.WriteFile(@"\DCIM\a.txt", Encoding.ASCII.GetBytes("hello"), out written, 0, info));
+			Close(@"\DCIM\a.txt", info);
+
+			Assert.NotEqual(DokanResult.Success, write);
+			Assert.Empty(phone.Sent(Call.Upload, 0));
+			Assert.Equal(content, phone.ContentOf("/DCIM/a.txt"));
+		}
+
+		[Fact]
+		public void AReadWhoseContentNeverCameAsksAgainTheNextTime()
+		{
+			phone.Add("/DCIM/");
+			phone.Add("/DCIM/late.jpg", size: 10);
+			var info = new DokanFileInfo();
+			var buffer = new byte[4];
+			int bytesRead = 0;
+
+			Assert.Equal(DokanResult.Success, Open(@"\DCIM\late.jpg", FileMode.Open, info));
+			// PhotoFilesystem waits 15 s for content
+			var first = Within(() => Dokan.ReadFile(@"\DCIM\late.jpg", buffer, out bytesRead, 0, info), TimeSpan.FromSeconds(25));
+			phone.Add("/DCIM/late.jpg", Encoding.ASCII.GetBytes("0123456789"));
+			var second = Within(() => Dokan.ReadFile(@"\DCIM\late.jpg", buffer, out bytesRead, 0, info));
+			Close(@"\DCIM\late.jpg", info);
+
+			Assert.NotEqual(DokanResult.Success, first);
+			Assert.Equal(DokanResult.Success, second);
+			Assert.Equal("0123", Encoding.ASCII.GetString(buffer, 0, bytesRead));
+			Assert.Equal(2, phone.Sent(Call.Content, 2).Count);
+		}
 	}
 }
