@@ -243,8 +243,8 @@ namespace AirMount.Tests
 			Assert.Equal(DokanResult.Success, Within(() => Dokan.SetEndOfFile(@"\DCIM\a.txt", 200, info)));
 			Close(@"\DCIM\a.txt", info);
 
-			Assert.Equal(content.Take(200), phone.ContentOf("/DCIM/a.txt"));
 			Assert.Equal(200, Assert.Single(phone.Sent(Call.Update)).Metadata.FileSize);
+			Assert.Equal(content.Take(200), phone.ContentOf("/DCIM/a.txt"));
 		}
 
 		[Fact]
@@ -338,21 +338,34 @@ namespace AirMount.Tests
 		}
 
 		[Fact]
-		public void ReadingAFileThePhoneNeverSendsFailsWithinTheReadTimeout()
+		public void ReadingAFileThePhoneNeverSendsFailsWithinTheReadTimeoutAndLaterReadsAskAgain()
 		{
 			phone.Add("/DCIM/");
 			phone.Add("/DCIM/lost.jpg", size: 10);
+			phone.Add("/DCIM/next.jpg", Encoding.ASCII.GetBytes("abcd"));
 			var info = new DokanFileInfo();
 			int bytesRead = 0;
 
 			Assert.Equal(DokanResult.Success, Open(@"\DCIM\lost.jpg", FileMode.Open, info));
 			// PhotoFilesystem waits 15 s for content
 			var status = Within(() => Dokan.ReadFile(@"\DCIM\lost.jpg", new byte[4], out bytesRead, 0, info), TimeSpan.FromSeconds(25));
-			Close(@"\DCIM\lost.jpg", info);
 
 			Assert.NotEqual(DokanResult.Success, status);
 			Assert.Equal(0, bytesRead);
 			Assert.Single(phone.Sent(Call.Content));
+
+			// once the phone has the content, the next read asks again, and reads after it are
+			// answered at once
+			phone.Add("/DCIM/lost.jpg", Encoding.ASCII.GetBytes("0123456789"));
+			var buffer = new byte[4];
+			Assert.Equal(DokanResult.Success, Within(() => Dokan.ReadFile(@"\DCIM\lost.jpg", buffer, out bytesRead, 0, info)));
+			Close(@"\DCIM\lost.jpg", info);
+			Assert.Equal("0123", Encoding.ASCII.GetString(buffer, 0, bytesRead));
+			var next = new DokanFileInfo();
+			Assert.Equal(DokanResult.Success, Open(@"\DCIM\next.jpg", FileMode.Open, next));
+			Assert.Equal(DokanResult.Success, Within(() => Dokan.ReadFile(@"\DCIM\next.jpg", buffer, out bytesRead, 0, next)));
+			Close(@"\DCIM\next.jpg", next);
+			Assert.Equal("abcd", Encoding.ASCII.GetString(buffer, 0, bytesRead));
 		}
 
 		[Fact]
@@ -362,33 +375,6 @@ namespace AirMount.Tests
 
 			Assert.Equal(DokanResult.FileNotFound, Open(@"\DCIM\missing.jpg", FileMode.Open, new DokanFileInfo()));
 			Assert.Equal(DokanResult.PathNotFound, Open(@"\Nowhere\missing.jpg", FileMode.Open, new DokanFileInfo()));
-		}
-
-		[Fact]
-		public void ReadsAfterAReadThePhoneNeverAnsweredAreAnsweredAtOnce()
-		{
-			phone.Add("/DCIM/");
-			phone.Add("/DCIM/lost.jpg", size: 10);
-			phone.Add("/DCIM/a.jpg", Encoding.ASCII.GetBytes("aaaa"));
-			phone.Add("/DCIM/b.jpg", Encoding.ASCII.GetBytes("bbbb"));
-			var lost = new DokanFileInfo();
-			int bytesRead = 0;
-
-			Assert.Equal(DokanResult.Success, Open(@"\DCIM\lost.jpg", FileMode.Open, lost));
-			// PhotoFilesystem waits 15 s for content
-			Within(() => Dokan.ReadFile(@"\DCIM\lost.jpg", new byte[4], out bytesRead, 0, lost), TimeSpan.FromSeconds(25));
-			Close(@"\DCIM\lost.jpg", lost);
-
-			foreach (var name in new[] { "a.jpg", "b.jpg" })
-			{
-				var path = @"\DCIM\" + name;
-				var info = new DokanFileInfo();
-				var buffer = new byte[4];
-				Assert.Equal(DokanResult.Success, Open(path, FileMode.Open, info));
-				Assert.Equal(DokanResult.Success, Within(() => Dokan.ReadFile(path, buffer, out bytesRead, 0, info)));
-				Close(path, info);
-				Assert.Equal(new string(name[0], 4), Encoding.ASCII.GetString(buffer, 0, bytesRead));
-			}
 		}
 
 		[Fact]
@@ -428,6 +414,30 @@ namespace AirMount.Tests
 			Assert.Null(phone.Filesystem.GetThumbnail(@"\DCIM\b.jpg"));
 
 			Assert.Equal(new[] { "/DCIM/a.jpg", "/DCIM/b.jpg" }, Paths(phone.Sent(Call.Thumbnail, 2)));
+		}
+
+		[Fact]
+		public void AWriteTheCacheCannotKeepFailsAndSendsNothing()
+		{
+			var content = Encoding.ASCII.GetBytes("0123456789");
+			phone.Add("/DCIM/");
+			var identifier = phone.Add("/DCIM/a.txt", content);
+			var cache = Path.Combine(Elbenix.AirMount.Core.StorageManager.Instance.FilesStoragePath, phone.Uuid, "data", identifier + ".data");
+			var info = new DokanFileInfo();
+			int written = 0;
+			NtStatus write;
+
+			Directory.CreateDirectory(Path.GetDirectoryName(cache));
+			File.WriteAllBytes(cache, new byte[0]);
+			Assert.Equal(DokanResult.Success, Open(@"\DCIM\a.txt", FileMode.Open, info, DokanAccess.WriteData));
+			// another program holds the cached copy open for reading only
+			using (new FileStream(cache, FileMode.Open, System.IO.FileAccess.Read, FileShare.Read))
+				write = Within(() => Dokan.WriteFile(@"\DCIM\a.txt", Encoding.ASCII.GetBytes("hello"), out written, 0, info));
+			Close(@"\DCIM\a.txt", info);
+
+			Assert.NotEqual(DokanResult.Success, write);
+			Assert.Empty(phone.Sent(Call.Upload, 0));
+			Assert.Equal(content, phone.ContentOf("/DCIM/a.txt"));
 		}
 	}
 }

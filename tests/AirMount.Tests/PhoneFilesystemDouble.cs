@@ -358,10 +358,11 @@ namespace AirMount.Tests
 		/// </summary>
 		public void FilesystemAppRequestToUpdateFile(FilesystemApp filesystemApp, FileMetadata metadata, Url logicalUrl)
 		{
-			var coder = Record(Call.Update, logicalUrl, metadata: metadata);
 			FileMetadata answer;
 			lock (items)
 			{
+				// recorded under the lock, so whoever sees the request sees the update applied
+				var coder = Record(Call.Update, logicalUrl, metadata: metadata);
 				var from = Key(coder.ResourcePath);
 				var to = Key(metadata.ResourcePath);
 				var item = items[from];
