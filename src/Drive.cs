@@ -111,15 +111,15 @@ namespace Elbenix.AirMount {
 
             fileMetadata = null;
             if (string.IsNullOrEmpty(namespacePath)) {
-                return -13;
+                return DriveOperationsResult.InvalidParameter;
             }
 
-            int result = -16;
+            int result = DriveOperationsResult.PathNotFound;
 
             if (namespacePath.Equals(NAMESPACE_ROOT_PATH)) {
                 // this paths leads to list of devices
                 fileMetadata = JSONDataFromDeviceNames();
-                result = 0; // success
+                result = DriveOperationsResult.Success;
             }
             else {
 
@@ -130,7 +130,7 @@ namespace Elbenix.AirMount {
                 FuseFilesystem fileSystem = FilesystemForDeviceWithName(deviceName);
                 if (fileSystem == null) {
                     logger.Debug("Failed to get contents of directory at {0} due to filesystem does not exists", namespacePath);
-                    return -16;
+                    return DriveOperationsResult.PathNotFound;
                 }
 
                 // 3) find the resource path from the namespace path & invoke the item operation
@@ -149,13 +149,13 @@ namespace Elbenix.AirMount {
 
             fileMetadata = null;
             if (string.IsNullOrEmpty(namespacePath))
-                return -16;
+                return DriveOperationsResult.PathNotFound;
 
-            int result = -16;
+            int result = DriveOperationsResult.PathNotFound;
 
             if (namespacePath.Equals(NAMESPACE_ROOT_PATH)) {
                 fileMetadata = RootFileMetadata.JsonData;
-                result = 0; // success
+                result = DriveOperationsResult.Success;
             }
             else {
 
@@ -168,7 +168,7 @@ namespace Elbenix.AirMount {
                     FileMetadata metadata = MetadataForDeviceName(deviceName);
                     if (metadata != null) {
                         fileMetadata = metadata.JsonData;
-                        result = 0; // success
+                        result = DriveOperationsResult.Success;
                     }
                 }
                 else {
@@ -176,7 +176,7 @@ namespace Elbenix.AirMount {
                     FuseFilesystem fileSystem = FilesystemForDeviceWithName(deviceName);
                     if (fileSystem == null) {
                         logger.Debug("Failed to get attributes of item at {0} due to filesystem does not exists", namespacePath);
-                        return -16;
+                        return DriveOperationsResult.PathNotFound;
                     }
 
                     result = fileSystem.AttributesOfItemAtPath(filesystemResourcePath, out fileMetadata);
@@ -254,19 +254,19 @@ namespace Elbenix.AirMount {
 
             if (string.IsNullOrEmpty(namespacePath) || fileMetadata == null) {
                 logger.Error("FAILED to CREATE item at {0} due to {1} is null", namespacePath, (fileMetadata == null ? "metadata" : "path"));
-                return -13;
+                return DriveOperationsResult.InvalidParameter;
             }
 
             // 1) find the resource path from the namespace path
             string filesystemResourcePath = ResourcePathFromNamespacePath(namespacePath);
             if (string.IsNullOrEmpty(filesystemResourcePath)) {
                 logger.Error("FAILED to CREATE item at {0} due to resource path is null", namespacePath);
-                return -16;
+                return DriveOperationsResult.PathNotFound;
             }
 
             if (filesystemResourcePath.Equals(NAMESPACE_ROOT_PATH)) {
                 logger.Error("FAILED to CREATE item at {0} due to access denied for resource path ({1})", namespacePath, filesystemResourcePath);
-                return -1;
+                return DriveOperationsResult.AccessDenied;
             }
 
             // 2) find the device name
@@ -276,7 +276,7 @@ namespace Elbenix.AirMount {
             FuseFilesystem fileSystem = FilesystemForDeviceWithName(deviceName);
             if (fileSystem == null) {
                 logger.Error("FAILED to CREATE item at ({0}) due to filesystem does not exists", namespacePath);
-                return -16;
+                return DriveOperationsResult.PathNotFound;
             }
 
             // 4) get results from the operation and pass on
@@ -292,18 +292,18 @@ namespace Elbenix.AirMount {
             // 1) find the resource path from the namespace path
             if (string.IsNullOrEmpty(namespacePath)) {
                 logger.Error("FAILED to DELETE item at {0} due to path is null", namespacePath);
-                return -13;
+                return DriveOperationsResult.InvalidParameter;
             }
 
             string filesystemResourcePath = ResourcePathFromNamespacePath(namespacePath);
             if (string.IsNullOrEmpty(filesystemResourcePath)) {
                 logger.Error("FAILED to DELETE item at {0} due to resource path is null", namespacePath);
-                return -16;
+                return DriveOperationsResult.PathNotFound;
             }
 
             if (filesystemResourcePath.Equals(NAMESPACE_ROOT_PATH)) {
                 logger.Error("FAILED to DELETE item at {0} due to access denied for resource path ({1})", namespacePath, filesystemResourcePath);
-                return -1;
+                return DriveOperationsResult.AccessDenied;
             }
 
             // 2) find the device name
@@ -313,7 +313,7 @@ namespace Elbenix.AirMount {
             FuseFilesystem fileSystem = FilesystemForDeviceWithName(deviceName);
             if (fileSystem == null) {
                 logger.Error("FAILED to DELETE item at ({0}) due to filesystem does not exists for device ({1})", namespacePath, deviceName);
-                return -16;
+                return DriveOperationsResult.PathNotFound;
             }
 
             // 4) get results from the operation and pass on
@@ -328,28 +328,28 @@ namespace Elbenix.AirMount {
             logger.Debug("will RENAME item from {0} to {1}", namespacePath, newNamespacePath);
             if (string.IsNullOrEmpty(namespacePath) || string.IsNullOrEmpty(newNamespacePath)) {
                 logger.Error("FAILED to RENAME item from {0} to {1} due to path is null", namespacePath, newNamespacePath);
-                return -13;
+                return DriveOperationsResult.InvalidParameter;
             }
 
             string filesystemResourcePath = ResourcePathFromNamespacePath(namespacePath);
             string newFilesystemResourcePath = ResourcePathFromNamespacePath(newNamespacePath);               
             if (string.IsNullOrEmpty(filesystemResourcePath) || string.IsNullOrEmpty(newFilesystemResourcePath)) {
                 logger.Error("FAILED to RENAME item from {0} to {1} due to resource path is null", namespacePath, newNamespacePath);
-                return -16;
+                return DriveOperationsResult.PathNotFound;
             }
 
             // 2) find the device name
             string deviceName = DeviceNameFromNamespacePath(namespacePath);
             if (!string.Equals(deviceName, DeviceNameFromNamespacePath(newNamespacePath))) {
                 logger.Error("FAILED to RENAME item from {0} to {1} due to items cannot move between devices", namespacePath, newNamespacePath);
-                return -14;
+                return DriveOperationsResult.NotImplemented;
             }
 
             // 3) find the filesystem for this device name
             FuseFilesystem fileSystem = FilesystemForDeviceWithName(deviceName);
             if (fileSystem == null) {
                 logger.Error("FAILED to RENAME item from {0} to {1} due to filesystem does not exists for device ({2})", namespacePath, newNamespacePath, deviceName);
-                return -16;
+                return DriveOperationsResult.PathNotFound;
             }
 
             // 4) get results from the operation and pass on
@@ -364,28 +364,28 @@ namespace Elbenix.AirMount {
             logger.Debug("will MOVE item from {0} to {1}", fromNamespacePath, toNamespacePath);
             if (string.IsNullOrEmpty(fromNamespacePath) || string.IsNullOrEmpty(toNamespacePath)) {
                 logger.Error("FAILED to MOVE item from {0} to {1} due to path is null", fromNamespacePath, toNamespacePath);
-                return -13;
+                return DriveOperationsResult.InvalidParameter;
             }
 
             string filesystemFromResourcePath = ResourcePathFromNamespacePath(fromNamespacePath);
             string filesystemToResourcePath = ResourcePathFromNamespacePath(toNamespacePath);
             if (string.IsNullOrEmpty(filesystemFromResourcePath) || string.IsNullOrEmpty(filesystemToResourcePath)) {
                 logger.Error("FAILED to MOVE item from {0} to {1} due to resource path is null", fromNamespacePath, toNamespacePath);
-                return -16;
+                return DriveOperationsResult.PathNotFound;
             }
 
             // 2) find the device name
             string deviceName = DeviceNameFromNamespacePath(fromNamespacePath);
             if (!string.Equals(deviceName, DeviceNameFromNamespacePath(toNamespacePath))) {
                 logger.Error("FAILED to MOVE item from {0} to {1} due to items cannot move between devices", fromNamespacePath, toNamespacePath);
-                return -14;
+                return DriveOperationsResult.NotImplemented;
             }
 
             // 3) find the filesystem for this device name
             FuseFilesystem fileSystem = FilesystemForDeviceWithName(deviceName);
             if (fileSystem == null) {
                 logger.Error("FAILED to MOVE item from {0} to {1} due to filesystem does not exists for device ({2})", fromNamespacePath, toNamespacePath, deviceName);
-                return -16;
+                return DriveOperationsResult.PathNotFound;
             }
 
             // 4) get results from the operation and pass on
@@ -557,7 +557,7 @@ namespace Elbenix.AirMount {
 
             _data.CopyTo(buffer, 0);
             bytesRead = _data.Length;
-            return 0; // success
+            return DriveOperationsResult.Success;
         }
 
         private byte[] LoadDataAtOffset(string filePath, long offset, long length)
