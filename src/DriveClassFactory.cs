@@ -15,7 +15,7 @@ namespace Elbenix.AirMount
             }
 
             // IDispatch and IUnknown requests also receive the IDrive pointer.
-            if (riid == new Guid("7D235701-5926-4194-BC4B-ECE6FF7DAC8A") ||
+            if (riid == new Guid(Drive.ClassId) ||
                 riid == new Guid("00020400-0000-0000-C000-000000000046") ||
                 riid == new Guid("00000000-0000-0000-C000-000000000046"))
             {

@@ -7,7 +7,7 @@ namespace Elbenix.AirMount {
     /// identity, so changing it or reordering members breaks existing clients.
     /// </summary>
     [ComVisible(true)]
-	[Guid("0C1F4D09-A2A1-4F3B-824C-4F8B69A15E8A")]
+	[Guid(Drive.InterfaceId)]
     public interface IDrive {
         void Ping();
 

@@ -7,7 +7,7 @@ namespace Elbenix.AirMount {
     /// or reordering members.
     /// </summary>
     [ComVisible(true)]
-	[Guid("B0F32604-36CB-4E56-A756-1A80F24BEAB3")]
+	[Guid(Drive.EventsId)]
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IDriveEvents {
         [DispId(1)]
