@@ -470,9 +470,8 @@ namespace Elbenix.AirMount
 
         public void ReceiveDeviceProperty(DeviceProperty deviceProperty)
         {
-            // The device values are cast to long; a value above long.MaxValue would not fit.
-            totalStorageInBytes = (long)deviceProperty.TotalStorageInBytes;
-            freeStorageInBytes = (long)deviceProperty.FreeStorageInBytes;
+            totalStorageInBytes = deviceProperty.TotalStorageInBytes;
+            freeStorageInBytes = deviceProperty.FreeStorageInBytes;
         }
 
         private VirtualFilesystem FilesystemForPath(string path)
