@@ -597,7 +597,7 @@ namespace Elbenix.AirMount
             // unlike the metadata listing, which ignores case.
             if (node == RootNode)
             {
-                var newDirContents = dirContents.Where(fileInfo => !fileInfo.FileName.Equals(@DRIVE_DIRECTORY_NAME)).ToList();
+                var newDirContents = dirContents.Where(fileInfo => !fileInfo.FileName.Equals(DRIVE_DIRECTORY_NAME)).ToList();
                 return newDirContents;
             }
             else
@@ -611,7 +611,7 @@ namespace Elbenix.AirMount
             // other directory is listed in full.
             if (node == RootNode && skipDrive)
             {
-                dirContents = node.SubnodesList().Where(n => !n.Name.Equals(@DRIVE_DIRECTORY_NAME, StringComparison.OrdinalIgnoreCase))
+                dirContents = node.SubnodesList().Where(n => !n.Name.Equals(DRIVE_DIRECTORY_NAME, StringComparison.OrdinalIgnoreCase))
                     .Select(s => new FileMetadata
                     {
                         Identifier = s.Identifier,
