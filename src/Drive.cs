@@ -212,8 +212,7 @@ namespace Elbenix.AirMount {
             }
 
             // 3) Invoke to mount path operation
-            string result = fileSystem.GetMountPath(filesystemResourcePath);
-            return result;
+            return fileSystem.GetMountPath(filesystemResourcePath);
         }
 
         public string GetThumbnail(string namespacePath)
@@ -821,8 +820,7 @@ namespace Elbenix.AirMount {
             logger.Debug("Added device with name {0}", deviceName);
 
             Task.Run(() => {
-                string nsPath = NAMESPACE_ROOT_PATH;
-                NotifyItemUpdated(nsPath);
+                NotifyItemUpdated(NAMESPACE_ROOT_PATH);
             });
         }
 
@@ -883,8 +881,7 @@ namespace Elbenix.AirMount {
                     return null;
             }
 
-            FileMetadata metadata = new FileMetadata(metadataJsonString);
-            return metadata;
+            return new FileMetadata(metadataJsonString);
         }
 
         #endregion
@@ -909,8 +906,7 @@ namespace Elbenix.AirMount {
             if (string.IsNullOrEmpty(namespacePath))
                 return null;
 
-            string deviceName = namespacePath.FirstPathComponent();
-            return deviceName;
+            return namespacePath.FirstPathComponent();
         }
 
         private byte[] JSONDataFromDeviceNames()

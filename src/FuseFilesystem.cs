@@ -182,7 +182,7 @@ namespace Elbenix.AirMount
                 var options = DokanOptions.None;
                 // Dokan.Mount blocks until the volume is unmounted, so it runs on a long-running
                 // task and is kept off the caller's thread.
-                Task t = Task.Factory.StartNew(() =>
+                Task.Factory.StartNew(() =>
                 {
                     string error = null;
                     try
@@ -597,8 +597,7 @@ namespace Elbenix.AirMount
             // unlike the metadata listing, which ignores case.
             if (node == RootNode)
             {
-                var newDirContents = dirContents.Where(fileInfo => !fileInfo.FileName.Equals(DRIVE_DIRECTORY_NAME)).ToList();
-                return newDirContents;
+                return dirContents.Where(fileInfo => !fileInfo.FileName.Equals(DRIVE_DIRECTORY_NAME)).ToList();
             }
             else
                 return dirContents;
@@ -733,8 +732,7 @@ namespace Elbenix.AirMount
                 var random = new Random(DateTime.Now.Millisecond);
                 var index = random.Next(length);
 
-                var drivePath = string.Format("{0}:\\", availableLetters.ElementAt(index).ToString());
-                return drivePath;
+                return string.Format("{0}:\\", availableLetters.ElementAt(index).ToString());
             }
             catch (Exception ex)
             {

@@ -25,8 +25,7 @@ namespace Elbenix.AirMount
         public override string ToString()
         {
             // Null members print as the word null so a half-filled file can still be logged.
-            var ret = string.Format("identifier: {0}, resourcePath: {1}", Identifier ?? "null", ResourcePath ?? "null");
-            return ret;
+            return string.Format("identifier: {0}, resourcePath: {1}", Identifier ?? "null", ResourcePath ?? "null");
         }
     }
 }
