@@ -56,7 +56,7 @@ namespace Elbenix.AirMount
         /// </summary>
         public String MetadataString()
         {
-            String timestampString = timestampString = String.Format("{0:F6}",Utils.UnixTimestampFromDateTime(Timestamp));
+            String timestampString = String.Format("{0:F6}",Utils.UnixTimestampFromDateTime(Timestamp));
             return string.Format("{0}{1}{2}", Identifier, DELIMITER.ToString(), timestampString);
         }
 
