@@ -363,11 +363,11 @@ namespace Elbenix.AirMount
             lock (operationLock)
             {
                 // we assume full path key is prepended with "\"
-                string keyPath2 = resourcePath.PathByTrimmingLeadingSlash();
+                string keyPath = resourcePath.PathByTrimmingLeadingSlash();
 
-                if (string.IsNullOrEmpty(keyPath2)) return true;
+                if (string.IsNullOrEmpty(keyPath)) return true;
 
-                string[] pathComponents = keyPath2.PathComponents();
+                string[] pathComponents = keyPath.PathComponents();
                 string currentComponent = pathComponents.FirstOrDefault();
 
                 if (string.IsNullOrEmpty(currentComponent)) return true;
@@ -390,7 +390,7 @@ namespace Elbenix.AirMount
                     }
                 }
 
-                string subPath = keyPath2.PathByTrimmingFirstComponent();
+                string subPath = keyPath.PathByTrimmingFirstComponent();
 
                 // When the node already exists it is not replaced; the walk goes on into it and
                 // returns true on the empty remainder.
