@@ -615,7 +615,7 @@ namespace Elbenix.AirMount
 				fsDelegate.FilesystemRequestContentForLogicalFile(this, file, offset, length, timeout, highPriority);
 		}
 
-		void IFileAdapter.FileAdapterRequestToUploadData(FileAdapter adapter, byte[] data, long ofset, TimeSpan timeout, object context)
+		void IFileAdapter.FileAdapterRequestToUploadData(FileAdapter adapter, byte[] data, long offset, TimeSpan timeout, object context)
 		{
 			var file = context as FuseLogicalFile;
 			if (file == null)
@@ -626,7 +626,7 @@ namespace Elbenix.AirMount
 			if (node != null)
 				file.Filesize = node.Filesize;
 
-			fsDelegate.FilesystemRequestToCreateLogicalFile(this, file, data, ofset, timeout);
+			fsDelegate.FilesystemRequestToCreateLogicalFile(this, file, data, offset, timeout);
 		}
 
 		#endregion

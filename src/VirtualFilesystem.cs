@@ -89,7 +89,7 @@ namespace Elbenix.AirMount {
 
         public virtual void ReceiveAllMetadataForLogicalDirectory(FuseLogicalFile logicalFile) {}
 
-        public virtual void ReceiveThumbnailWithURL(Uri thumbnailURL, FuseLogicalFile LogicalFile) {}
+        public virtual void ReceiveThumbnailWithURL(Uri thumbnailURL, FuseLogicalFile logicalFile) {}
 
         public virtual void FailedToReceiveThumbnailForLogicalFile(FuseLogicalFile logicalFile, bool shallRetry) {}
 
@@ -139,7 +139,7 @@ namespace Elbenix.AirMount {
         public virtual void DidFailToUpdateLogicalFileWithMetadata(FuseLogicalFile logicalFile, FileMetadata metadata) {}
 
         public virtual void ExchangeDataAtFileURL(Uri fileURL, FuseLogicalFile withLogicalFile,
-            Action<bool, Uri> completeionHandler) {}
+            Action<bool, Uri> completionHandler) {}
 
         #endregion
 
