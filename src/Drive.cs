@@ -544,18 +544,18 @@ namespace Elbenix.AirMount {
         {
             logger.Debug("will read offset {0} with buffer length {1} from file at {2}", offset, buffer.Length, filePath);
             bytesRead = 0;
-            byte[] _data = LoadDataAtOffset(filePath, offset, buffer.Length);
-            if (_data == null) {
+            byte[] data = LoadDataAtOffset(filePath, offset, buffer.Length);
+            if (data == null) {
                 logger.Error("Failed to load data at offset: {0}, length: {1} at file: {2}", offset, buffer.Length, filePath);
                 return -1;
             }
 
-            if (_data.Length > buffer.Length) {
-                Array.Resize(ref _data, buffer.Length);
+            if (data.Length > buffer.Length) {
+                Array.Resize(ref data, buffer.Length);
             }
 
-            _data.CopyTo(buffer, 0);
-            bytesRead = _data.Length;
+            data.CopyTo(buffer, 0);
+            bytesRead = data.Length;
             return DriveOperationsResult.Success;
         }
 
