@@ -72,8 +72,8 @@ namespace Elbenix.AirMount
                 {
                     using( FileStream fs = File.OpenRead( cacheRootPath ) )
                     {
-                        System.Runtime.Serialization.IFormatter busFormatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-                        obj = busFormatter.Deserialize( fs );
+                        System.Runtime.Serialization.IFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                        obj = formatter.Deserialize( fs );
                     }
                 }
                 catch (Exception exception)
@@ -99,8 +99,8 @@ namespace Elbenix.AirMount
                 {
                     using( FileStream fs = File.Create( cacheRootPath ) )
                     {
-                        System.Runtime.Serialization.IFormatter busFormatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-                        busFormatter.Serialize( fs, obj );
+                        System.Runtime.Serialization.IFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                        formatter.Serialize( fs, obj );
                         success = true;
                     }
                 }
