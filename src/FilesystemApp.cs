@@ -1240,25 +1240,25 @@ namespace Elbenix.AirMount
 
 		void IFuseFilesystem.FuseFilesystemWillAllowReadOnLogicalFile (FuseFilesystem filesystem, FuseLogicalFile logicalFile)
 		{
-			var url = new LogicalUrlCoder ();
-			url.Identifier = logicalFile.Identifier;
-			url.ResourcePath = logicalFile.ResourcePath.ToUnixPath ();
-			url.Hostname = VolumeLabel;
+			var coder = new LogicalUrlCoder ();
+			coder.Identifier = logicalFile.Identifier;
+			coder.ResourcePath = logicalFile.ResourcePath.ToUnixPath ();
+			coder.Hostname = VolumeLabel;
 			if (appDelegate != null)
-				appDelegate.FilesystemAppWillAllowRead (this, url.Url);
+				appDelegate.FilesystemAppWillAllowRead (this, coder.Url);
 		}
 
 		void IFuseFilesystem.FuseFilesystemWillNotAllowReadOnLogicalFile (FuseFilesystem filesystem, FuseLogicalFile logicalFile)
 		{
-			var url = new LogicalUrlCoder ();
-			url.Identifier = logicalFile.Identifier;
-			url.ResourcePath = logicalFile.ResourcePath.ToUnixPath ();
-			url.Hostname = VolumeLabel;
+			var coder = new LogicalUrlCoder ();
+			coder.Identifier = logicalFile.Identifier;
+			coder.ResourcePath = logicalFile.ResourcePath.ToUnixPath ();
+			coder.Hostname = VolumeLabel;
 			// Only the disallow notice carries a session ID, and a fresh one is generated on every
 			// call.
-			url.SessionId = Guid.NewGuid ().ToString ();
+			coder.SessionId = Guid.NewGuid ().ToString ();
 			if (appDelegate != null)
-				appDelegate.FilesystemAppWillDisallowRead (this, url.Url);
+				appDelegate.FilesystemAppWillDisallowRead (this, coder.Url);
 		}
 
 
