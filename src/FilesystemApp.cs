@@ -679,13 +679,13 @@ namespace Elbenix.AirMount
 
 			Task.Run(() =>
 			{
-				var listThumbnailRequestQueues = new List<string>();
+				var directories = new List<string>();
 				lock(thumbnailRequestQueues)
 				{
-					listThumbnailRequestQueues = thumbnailRequestQueues.Keys.ToList();
+					directories = thumbnailRequestQueues.Keys.ToList();
 				}
 			
-				foreach (var directory in listThumbnailRequestQueues)
+				foreach (var directory in directories)
 				{
 					if (!directory.Equals(path, StringComparison.OrdinalIgnoreCase))
 					{
