@@ -944,8 +944,6 @@ namespace Elbenix.AirMount {
                 return null;
             }
 
-            string[] metadataList = null;
-
             try {
                 string jsonString = Encoding.UTF8.GetString(jsonData);
                 if (string.IsNullOrEmpty(jsonString)) {
@@ -953,8 +951,7 @@ namespace Elbenix.AirMount {
                     return null;
                 }
 
-                metadataList = JsonConvert.DeserializeObject<string[]>(jsonString);
-                return metadataList;
+                return JsonConvert.DeserializeObject<string[]>(jsonString);
             }
             catch (Exception ex) {
                 logger.Error("{0} Failed to de-serialize JSON data to string array due to {1}", this, ex.Message);
