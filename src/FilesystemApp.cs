@@ -1106,7 +1106,7 @@ namespace Elbenix.AirMount
 				var directoryPath = logicalFile.ResourcePath.GetWindowsDirectoryPath();
 				if (string.IsNullOrEmpty (directoryPath))
 				{
-					logger.Error ("Failed to to request thumbnail for logical file ({0}) due to directory path is empty", logicalFile.ResourcePath);
+					logger.Error ("Failed to request thumbnail for logical file ({0}) due to directory path is empty", logicalFile.ResourcePath);
 				}
 				else
 				{

@@ -810,7 +810,7 @@ namespace Elbenix.AirMount
 
         NtStatus IDokanOperations.FlushFileBuffers(string fileName, DokanFileInfo info)
         {
-            logger.Error("{0} - reuest to FlushFileBuffers for filename ({1}), info (isDir: {2})", this, fileName, info.IsDirectory);
+            logger.Error("{0} - request to FlushFileBuffers for filename ({1}), info (isDir: {2})", this, fileName, info.IsDirectory);
 
             var fs = FilesystemForPath(fileName);
             return fs.FlushFileBuffers(fileName, info);
