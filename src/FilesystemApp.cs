@@ -679,13 +679,13 @@ namespace Elbenix.AirMount
 
 			Task.Run(() =>
 			{
-				var listThumbnailRequestQueues = new List<string>();
+				var directories = new List<string>();
 				lock(thumbnailRequestQueues)
 				{
-					listThumbnailRequestQueues = thumbnailRequestQueues.Keys.ToList();
+					directories = thumbnailRequestQueues.Keys.ToList();
 				}
 			
-				foreach (var directory in listThumbnailRequestQueues)
+				foreach (var directory in directories)
 				{
 					if (!directory.Equals(path, StringComparison.OrdinalIgnoreCase))
 					{
@@ -1106,7 +1106,7 @@ namespace Elbenix.AirMount
 				var directoryPath = logicalFile.ResourcePath.GetWindowsDirectoryPath();
 				if (string.IsNullOrEmpty (directoryPath))
 				{
-					logger.Error ("Failed to to request thumbnail for logical file ({0}) due to directory path is empty", logicalFile.ResourcePath);
+					logger.Error ("Failed to request thumbnail for logical file ({0}) due to directory path is empty", logicalFile.ResourcePath);
 				}
 				else
 				{
@@ -1240,25 +1240,25 @@ namespace Elbenix.AirMount
 
 		void IFuseFilesystem.FuseFilesystemWillAllowReadOnLogicalFile (FuseFilesystem filesystem, FuseLogicalFile logicalFile)
 		{
-			var url = new LogicalUrlCoder ();
-			url.Identifier = logicalFile.Identifier;
-			url.ResourcePath = logicalFile.ResourcePath.ToUnixPath ();
-			url.Hostname = VolumeLabel;
+			var coder = new LogicalUrlCoder ();
+			coder.Identifier = logicalFile.Identifier;
+			coder.ResourcePath = logicalFile.ResourcePath.ToUnixPath ();
+			coder.Hostname = VolumeLabel;
 			if (appDelegate != null)
-				appDelegate.FilesystemAppWillAllowRead (this, url.Url);
+				appDelegate.FilesystemAppWillAllowRead (this, coder.Url);
 		}
 
 		void IFuseFilesystem.FuseFilesystemWillNotAllowReadOnLogicalFile (FuseFilesystem filesystem, FuseLogicalFile logicalFile)
 		{
-			var url = new LogicalUrlCoder ();
-			url.Identifier = logicalFile.Identifier;
-			url.ResourcePath = logicalFile.ResourcePath.ToUnixPath ();
-			url.Hostname = VolumeLabel;
+			var coder = new LogicalUrlCoder ();
+			coder.Identifier = logicalFile.Identifier;
+			coder.ResourcePath = logicalFile.ResourcePath.ToUnixPath ();
+			coder.Hostname = VolumeLabel;
 			// Only the disallow notice carries a session ID, and a fresh one is generated on every
 			// call.
-			url.SessionId = Guid.NewGuid ().ToString ();
+			coder.SessionId = Guid.NewGuid ().ToString ();
 			if (appDelegate != null)
-				appDelegate.FilesystemAppWillDisallowRead (this, url.Url);
+				appDelegate.FilesystemAppWillDisallowRead (this, coder.Url);
 		}
 
 

@@ -182,7 +182,7 @@ namespace Elbenix.AirMount
                 var options = DokanOptions.None;
                 // Dokan.Mount blocks until the volume is unmounted, so it runs on a long-running
                 // task and is kept off the caller's thread.
-                Task t = Task.Factory.StartNew(() =>
+                Task.Factory.StartNew(() =>
                 {
                     string error = null;
                     try
@@ -470,9 +470,8 @@ namespace Elbenix.AirMount
 
         public void ReceiveDeviceProperty(DeviceProperty deviceProperty)
         {
-            // The device values are cast to long; a value above long.MaxValue would not fit.
-            totalStorageInBytes = (long)deviceProperty.TotalStorageInBytes;
-            freeStorageInBytes = (long)deviceProperty.FreeStorageInBytes;
+            totalStorageInBytes = deviceProperty.TotalStorageInBytes;
+            freeStorageInBytes = deviceProperty.FreeStorageInBytes;
         }
 
         private VirtualFilesystem FilesystemForPath(string path)
@@ -598,8 +597,7 @@ namespace Elbenix.AirMount
             // unlike the metadata listing, which ignores case.
             if (node == RootNode)
             {
-                var newDirContents = dirContents.Where(fileInfo => !fileInfo.FileName.Equals(@DRIVE_DIRECTORY_NAME)).ToList();
-                return newDirContents;
+                return dirContents.Where(fileInfo => !fileInfo.FileName.Equals(DRIVE_DIRECTORY_NAME)).ToList();
             }
             else
                 return dirContents;
@@ -612,7 +610,7 @@ namespace Elbenix.AirMount
             // other directory is listed in full.
             if (node == RootNode && skipDrive)
             {
-                dirContents = node.SubnodesList().Where(n => !n.Name.Equals(@DRIVE_DIRECTORY_NAME, StringComparison.OrdinalIgnoreCase))
+                dirContents = node.SubnodesList().Where(n => !n.Name.Equals(DRIVE_DIRECTORY_NAME, StringComparison.OrdinalIgnoreCase))
                     .Select(s => new FileMetadata
                     {
                         Identifier = s.Identifier,
@@ -734,8 +732,7 @@ namespace Elbenix.AirMount
                 var random = new Random(DateTime.Now.Millisecond);
                 var index = random.Next(length);
 
-                var drivePath = string.Format("{0}:\\", availableLetters.ElementAt(index).ToString());
-                return drivePath;
+                return string.Format("{0}:\\", availableLetters.ElementAt(index).ToString());
             }
             catch (Exception ex)
             {
@@ -813,7 +810,7 @@ namespace Elbenix.AirMount
 
         NtStatus IDokanOperations.FlushFileBuffers(string fileName, DokanFileInfo info)
         {
-            logger.Error("{0} - reuest to FlushFileBuffers for filename ({1}), info (isDir: {2})", this, fileName, info.IsDirectory);
+            logger.Error("{0} - request to FlushFileBuffers for filename ({1}), info (isDir: {2})", this, fileName, info.IsDirectory);
 
             var fs = FilesystemForPath(fileName);
             return fs.FlushFileBuffers(fileName, info);
