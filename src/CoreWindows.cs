@@ -2102,9 +2102,9 @@ namespace Elbenix.AirMount
 						string[] metadataStrings = this.MetadataStringsFromAMPResponse(content);
 						if (metadataStrings != null)
 						{
-							foreach (string metadataStaring in metadataStrings)
+							foreach (string metadataString in metadataStrings)
 							{
-								Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataStaring);
+								Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataString);
 								if (coder.IsDirectory)
 									node.FilesystemApp.DidCreateDirectory(metadata, url);
 								else
@@ -2150,9 +2150,9 @@ namespace Elbenix.AirMount
 						string[] metadataStrings = this.MetadataStringsFromAMPResponse(content);
 						if (metadataStrings != null)
 						{
-							foreach (string metadataStaring in metadataStrings)
+							foreach (string metadataString in metadataStrings)
 							{
-								Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataStaring);
+								Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataString);
 								node.FilesystemApp.ReceiveMetadata(metadata, url);
 							}
 						}
@@ -2188,9 +2188,9 @@ namespace Elbenix.AirMount
 						string[] metadataStrings = this.MetadataStringsFromAMPResponse(content);
 						if (metadataStrings != null)
 						{
-							foreach (string metadataStaring in metadataStrings)
+							foreach (string metadataString in metadataStrings)
 							{
-								Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataStaring);
+								Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataString);
 								if (error != null)
 								{
 									logger.Warn("Core Windows ({0}) FAILED to update content of path ({1}) due to {2}", GetHashCode(), coder.ResourcePath, error.Description);
@@ -2227,9 +2227,9 @@ namespace Elbenix.AirMount
 						string[] metadataStrings = this.MetadataStringsFromAMPResponse(content);
 						if (metadataStrings != null)
 						{
-							foreach (string metadataStaring in metadataStrings)
+							foreach (string metadataString in metadataStrings)
 							{
-								Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataStaring);
+								Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataString);
 								if (error != null)
 								{
 									logger.Warn("Core Windows ({0}) FAILED to delete content of path ({1}) due to {2}", GetHashCode(), coder.ResourcePath, error.Description);
@@ -2262,9 +2262,9 @@ namespace Elbenix.AirMount
 					string[] metadataStrings = this.MetadataStringsFromAMPResponse(content);
 					if (metadataStrings != null)
 					{
-						foreach (string metadataStaring in metadataStrings)
+						foreach (string metadataString in metadataStrings)
 						{
-							Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataStaring);
+							Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataString);
 							switch (metadata.Status)
 							{
 								case FileMetadata.StatusType.CreateStatus:
