@@ -222,16 +222,16 @@ namespace Elbenix.AirMount
             }
             else
             {
-                string regioistrarPath = Path.Combine(appInstallDirPath, "AMRegistrar.exe");
-                bool regioistarExists = File.Exists(regioistrarPath);
-                if (!regioistarExists)
+                string registrarPath = Path.Combine(appInstallDirPath, "AMRegistrar.exe");
+                bool registrarExists = File.Exists(registrarPath);
+                if (!registrarExists)
                 {
-                    logger.Error("FAILED to construct Registrar path due to app does not exists at {0}", regioistrarPath);
+                    logger.Error("FAILED to construct Registrar path due to app does not exists at {0}", registrarPath);
                     return null;
                 }
                 else
                 {
-                    return regioistrarPath;
+                    return registrarPath;
                 }
             }
         }
