@@ -252,7 +252,7 @@ namespace Elbenix.AirMount
                 info.Verb = "runas";
                 info.WindowStyle = ProcessWindowStyle.Hidden;
 
-                string e = string.Empty;
+                string error = string.Empty;
                 try
                 {
 					logger.Info("Will execute registrar to {0} exe/dll", argument);
@@ -264,17 +264,17 @@ namespace Elbenix.AirMount
                 {
                     // A 1223 error represents a user cancelled operation
                     if (win32e.NativeErrorCode == 1223)
-                        e = string.Format("FAILED to execute Registrar with arg ({0}) due to {1}", argument, "UAC dialog cancelled by user");
+                        error = string.Format("FAILED to execute Registrar with arg ({0}) due to {1}", argument, "UAC dialog cancelled by user");
                     else
-                        e = string.Format("FAILED to execute Registrar with arg ({0}) due to {1}", argument, win32e.Message);
+                        error = string.Format("FAILED to execute Registrar with arg ({0}) due to {1}", argument, win32e.Message);
                 }
-                catch (Exception args)
+                catch (Exception ex)
                 {
-                    e = string.Format("FAILED to execute Registrar with arg ({0}) due to {1}", argument, args.Message);
+                    error = string.Format("FAILED to execute Registrar with arg ({0}) due to {1}", argument, ex.Message);
                 }
 
-                if (!string.IsNullOrEmpty(e))
-                    logger.Error(e);
+                if (!string.IsNullOrEmpty(error))
+                    logger.Error(error);
 
                 logger.Info("Did execute registrar to {0} exe/dll", argument);
             }
