@@ -1221,20 +1221,20 @@ namespace Elbenix.AirMount
 		private bool HasNetwork()
 		{
 			List<NetworkReachability.ReachabilityType> reachabilities = NetworkReachability.Instance.Reachabilities;
-			bool porceedable = true;
+			bool proceedable = true;
 			foreach (NetworkReachability.ReachabilityType rt in reachabilities)
 			{
 				if (rt == NetworkReachability.ReachabilityType.NotReachable)
 				{
-					porceedable = false;
+					proceedable = false;
 					break;
 				}
 			}
 
-			return porceedable;
+			return proceedable;
 		}
 		
-		private void NetworkRecoverd()
+		private void NetworkRecovered()
 		{
 			// assuming desktop's mDNS server never dies, hence won't be restartted.
 			this.ValidateProducts();
@@ -1590,7 +1590,7 @@ namespace Elbenix.AirMount
 			// check if broken networking interfaces are recovered. If so, drive proceed manual mounting of devices being loaded from persistence.
 			if (HasNetwork())
 			{
-				NetworkRecoverd();
+				NetworkRecovered();
 			}
 			else
 			{
