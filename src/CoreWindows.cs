@@ -1383,7 +1383,7 @@ namespace Elbenix.AirMount
 			return logsArchivePath;
 		}
 
-		private bool PhotoResourcePath(string resourcePath)
+		private bool IsPhotoResourcePath(string resourcePath)
 		{
             if (resourcePath.Equals("/") || resourcePath.StartsWith("/Drive"))
             {
@@ -2486,7 +2486,7 @@ namespace Elbenix.AirMount
 
 		void IFilesystemAppDelegate.FilesystemAppWillAllowRead(FilesystemApp filesystemApp, Url logicalUrl)
 		{
-			if (!PhotoResourcePath(new LogicalUrlCoder(logicalUrl).ResourcePath))
+			if (!IsPhotoResourcePath(new LogicalUrlCoder(logicalUrl).ResourcePath))
 				return;
 
 			string uuid = filesystemApp.VolumeUuid;
