@@ -1034,10 +1034,10 @@ namespace Elbenix.AirMount
 						// create filesystem node
 						string uuid = device.Uuid;
 						string displayName = device.DisplayName;
-						FuseFilesystem fuseFile = new FuseFilesystem(uuid, displayName);
-						FilesystemApp filesystemApp = new FilesystemApp(fuseFile, this);
+						FuseFilesystem fuseFilesystem = new FuseFilesystem(uuid, displayName);
+						FilesystemApp filesystemApp = new FilesystemApp(fuseFilesystem, this);
 
-						FilesystemNode node = new FilesystemNode(uuid, device, AvailableFeaturesFromJSONString(rejectReason), fuseFile, filesystemApp);
+						FilesystemNode node = new FilesystemNode(uuid, device, AvailableFeaturesFromJSONString(rejectReason), fuseFilesystem, filesystemApp);
 						filesystemNodeManager.Value.AddNodeWithId(node, uuid);
 						
 						// mount device
