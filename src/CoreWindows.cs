@@ -1171,8 +1171,7 @@ namespace Elbenix.AirMount
         {
             try
             {
-                 string[] metatdata = JsonConvert.DeserializeObject<string[]>(content);
-                return metatdata;
+                return JsonConvert.DeserializeObject<string[]>(content);
             }
             catch (Exception e)
             {
@@ -1550,8 +1549,7 @@ namespace Elbenix.AirMount
 
             try
             {
-                string[] payload = JsonConvert.DeserializeObject<string[]>(jsonString);
-                return payload;
+                return JsonConvert.DeserializeObject<string[]>(jsonString);
             }
             catch (Exception e)
             {

@@ -124,8 +124,7 @@ namespace Elbenix.AirMount
         {
             if (string.IsNullOrEmpty(identifier)) return null;
 			// The file takes an .ico name even though its content is saved as PNG.
-			var iconPath = $@"{storagePath}\{identifier}.ico";
-			return iconPath;
+			return $@"{storagePath}\{identifier}.ico";
         }
 
         private Image RotatedImageBasedOnEXIFData(string filePath)
