@@ -109,15 +109,15 @@ namespace Elbenix.AirMount
 
 		private void UpdateClearCacheButton()
 		{
-			bool grayOutButton = false;
+			bool allowClearCache = false;
 			if (windowDelegate != null) {
-				grayOutButton = windowDelegate.ShouldAllowPreferencesWindowToClearCache(this);
+				allowClearCache = windowDelegate.ShouldAllowPreferencesWindowToClearCache(this);
 			}
 			// The delegate's answer enables the button, and the size is shown only when clearing
 			// is allowed; otherwise the label shows the empty-cache text.
-			clearCacheButton.IsEnabled = grayOutButton;
+			clearCacheButton.IsEnabled = allowClearCache;
 
-			if (grayOutButton) {
+			if (allowClearCache) {
 				UpdateCacheSizeLabel(CacheSizeString());
 			} else {
 				UpdateCacheSizeLabel(null);
