@@ -1382,14 +1382,14 @@ namespace Elbenix.AirMount
         {
             // The menu is only rebuilt when its mode must change: limited to normal, or normal to
             // limited; other reachability changes leave it alone.
-            var shouldTransist = false;
+            var shouldTransit = false;
 
             if (this.menuDisabled)
-                shouldTransist = this.ShallEnableNormalMenu();
+                shouldTransit = this.ShallEnableNormalMenu();
             else
-                shouldTransist = !this.ShallEnableNormalMenu();
+                shouldTransit = !this.ShallEnableNormalMenu();
 
-            if (shouldTransist)
+            if (shouldTransit)
             {
                 // Update menu and device section
                 this.UpdateMenuOnNetworkReachabilityChanged();
