@@ -965,8 +965,8 @@ namespace Elbenix.AirMount
                 var result = this.menu.Items.Find(name, false);
                 if (result.Length > 0)
                 {
-                    if (result[0] is System.Windows.Forms.ToolStripMenuItem)          return (System.Windows.Forms.ToolStripMenuItem)result[0];
-                    if (result[0] is System.Windows.Forms.ToolStripSeparator) return (System.Windows.Forms.ToolStripSeparator)result[0];
+                    if (result[0] is System.Windows.Forms.ToolStripMenuItem)          return result[0];
+                    if (result[0] is System.Windows.Forms.ToolStripSeparator) return result[0];
                 }
 
                 return null;
@@ -982,8 +982,8 @@ namespace Elbenix.AirMount
                 var result = item.DropDownItems.Find(name, false);
                 if (result.Length > 0)
                 {
-                    if (result[0] is System.Windows.Forms.ToolStripMenuItem)          return (System.Windows.Forms.ToolStripMenuItem)result[0];
-                    if (result[0] is System.Windows.Forms.ToolStripSeparator) return (System.Windows.Forms.ToolStripSeparator)result[0];
+                    if (result[0] is System.Windows.Forms.ToolStripMenuItem)          return result[0];
+                    if (result[0] is System.Windows.Forms.ToolStripSeparator) return result[0];
                 }
 
                 return null;
