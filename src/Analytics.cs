@@ -40,7 +40,7 @@ namespace Elbenix.AirMount
 
         private const string API_URL = "https://analytics-gateway.example/production";
         private const string APP_ID = "YOUR_MOBILE_ANALYTICS_APP_ID";
-        private const string CIPD = "YOUR_COGNITO_IDENTITY_POOL_ID";
+        private const string COGNITO_IDENTITY_POOL_ID = "YOUR_COGNITO_IDENTITY_POOL_ID";
         private const string API_KEY = "YOUR_API_GATEWAY_KEY";
 
         private const string DEVICE_RESOURCE = "am-device";
@@ -86,7 +86,7 @@ namespace Elbenix.AirMount
                 // analytics endpoint.
                 manager = MobileAnalyticsManager.GetOrCreateInstance(
                     APP_ID,
-                    new CognitoAWSCredentials(CIPD, Amazon.RegionEndpoint.USEast1),
+                    new CognitoAWSCredentials(COGNITO_IDENTITY_POOL_ID, Amazon.RegionEndpoint.USEast1),
                     Amazon.RegionEndpoint.USEast1,
                     config);
                 // Delivery failures reported later by the manager arrive here and are only logged;
