@@ -222,16 +222,16 @@ namespace Elbenix.AirMount
             }
             else
             {
-                string regioistrarPath = Path.Combine(appInstallDirPath, "AMRegistrar.exe");
-                bool regioistarExists = File.Exists(regioistrarPath);
-                if (!regioistarExists)
+                string registrarPath = Path.Combine(appInstallDirPath, "AMRegistrar.exe");
+                bool registrarExists = File.Exists(registrarPath);
+                if (!registrarExists)
                 {
-                    logger.Error("FAILED to construct Registrar path due to app does not exists at {0}", regioistrarPath);
+                    logger.Error("FAILED to construct Registrar path due to app does not exists at {0}", registrarPath);
                     return null;
                 }
                 else
                 {
-                    return regioistrarPath;
+                    return registrarPath;
                 }
             }
         }
@@ -252,7 +252,7 @@ namespace Elbenix.AirMount
                 info.Verb = "runas";
                 info.WindowStyle = ProcessWindowStyle.Hidden;
 
-                string e = string.Empty;
+                string error = string.Empty;
                 try
                 {
 					logger.Info("Will execute registrar to {0} exe/dll", argument);
@@ -264,17 +264,17 @@ namespace Elbenix.AirMount
                 {
                     // A 1223 error represents a user cancelled operation
                     if (win32e.NativeErrorCode == 1223)
-                        e = string.Format("FAILED to execute Registrar with arg ({0}) due to {1}", argument, "UAC dialog cancelled by user");
+                        error = string.Format("FAILED to execute Registrar with arg ({0}) due to {1}", argument, "UAC dialog cancelled by user");
                     else
-                        e = string.Format("FAILED to execute Registrar with arg ({0}) due to {1}", argument, win32e.Message);
+                        error = string.Format("FAILED to execute Registrar with arg ({0}) due to {1}", argument, win32e.Message);
                 }
-                catch (Exception args)
+                catch (Exception ex)
                 {
-                    e = string.Format("FAILED to execute Registrar with arg ({0}) due to {1}", argument, args.Message);
+                    error = string.Format("FAILED to execute Registrar with arg ({0}) due to {1}", argument, ex.Message);
                 }
 
-                if (!string.IsNullOrEmpty(e))
-                    logger.Error(e);
+                if (!string.IsNullOrEmpty(error))
+                    logger.Error(error);
 
                 logger.Info("Did execute registrar to {0} exe/dll", argument);
             }
@@ -1034,10 +1034,10 @@ namespace Elbenix.AirMount
 						// create filesystem node
 						string uuid = device.Uuid;
 						string displayName = device.DisplayName;
-						FuseFilesystem fuseFile = new FuseFilesystem(uuid, displayName);
-						FilesystemApp filesystemApp = new FilesystemApp(fuseFile, this);
+						FuseFilesystem fuseFilesystem = new FuseFilesystem(uuid, displayName);
+						FilesystemApp filesystemApp = new FilesystemApp(fuseFilesystem, this);
 
-						FilesystemNode node = new FilesystemNode(uuid, device, AvailableFeaturesFromJSONString(rejectReason), fuseFile, filesystemApp);
+						FilesystemNode node = new FilesystemNode(uuid, device, AvailableFeaturesFromJSONString(rejectReason), fuseFilesystem, filesystemApp);
 						filesystemNodeManager.Value.AddNodeWithId(node, uuid);
 						
 						// mount device
@@ -1171,8 +1171,7 @@ namespace Elbenix.AirMount
         {
             try
             {
-                 string[] metatdata = JsonConvert.DeserializeObject<string[]>(content);
-                return metatdata;
+                return JsonConvert.DeserializeObject<string[]>(content);
             }
             catch (Exception e)
             {
@@ -1221,20 +1220,20 @@ namespace Elbenix.AirMount
 		private bool HasNetwork()
 		{
 			List<NetworkReachability.ReachabilityType> reachabilities = NetworkReachability.Instance.Reachabilities;
-			bool porceedable = true;
+			bool proceedable = true;
 			foreach (NetworkReachability.ReachabilityType rt in reachabilities)
 			{
 				if (rt == NetworkReachability.ReachabilityType.NotReachable)
 				{
-					porceedable = false;
+					proceedable = false;
 					break;
 				}
 			}
 
-			return porceedable;
+			return proceedable;
 		}
 		
-		private void NetworkRecoverd()
+		private void NetworkRecovered()
 		{
 			// assuming desktop's mDNS server never dies, hence won't be restartted.
 			this.ValidateProducts();
@@ -1383,7 +1382,7 @@ namespace Elbenix.AirMount
 			return logsArchivePath;
 		}
 
-		private bool PhotoResourcePath(string resourcePath)
+		private bool IsPhotoResourcePath(string resourcePath)
 		{
             if (resourcePath.Equals("/") || resourcePath.StartsWith("/Drive"))
             {
@@ -1550,8 +1549,7 @@ namespace Elbenix.AirMount
 
             try
             {
-                string[] payload = JsonConvert.DeserializeObject<string[]>(jsonString);
-                return payload;
+                return JsonConvert.DeserializeObject<string[]>(jsonString);
             }
             catch (Exception e)
             {
@@ -1590,7 +1588,7 @@ namespace Elbenix.AirMount
 			// check if broken networking interfaces are recovered. If so, drive proceed manual mounting of devices being loaded from persistence.
 			if (HasNetwork())
 			{
-				NetworkRecoverd();
+				NetworkRecovered();
 			}
 			else
 			{
@@ -2102,9 +2100,9 @@ namespace Elbenix.AirMount
 						string[] metadataStrings = this.MetadataStringsFromAMPResponse(content);
 						if (metadataStrings != null)
 						{
-							foreach (string metadataStaring in metadataStrings)
+							foreach (string metadataString in metadataStrings)
 							{
-								Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataStaring);
+								Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataString);
 								if (coder.IsDirectory)
 									node.FilesystemApp.DidCreateDirectory(metadata, url);
 								else
@@ -2150,9 +2148,9 @@ namespace Elbenix.AirMount
 						string[] metadataStrings = this.MetadataStringsFromAMPResponse(content);
 						if (metadataStrings != null)
 						{
-							foreach (string metadataStaring in metadataStrings)
+							foreach (string metadataString in metadataStrings)
 							{
-								Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataStaring);
+								Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataString);
 								node.FilesystemApp.ReceiveMetadata(metadata, url);
 							}
 						}
@@ -2188,9 +2186,9 @@ namespace Elbenix.AirMount
 						string[] metadataStrings = this.MetadataStringsFromAMPResponse(content);
 						if (metadataStrings != null)
 						{
-							foreach (string metadataStaring in metadataStrings)
+							foreach (string metadataString in metadataStrings)
 							{
-								Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataStaring);
+								Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataString);
 								if (error != null)
 								{
 									logger.Warn("Core Windows ({0}) FAILED to update content of path ({1}) due to {2}", GetHashCode(), coder.ResourcePath, error.Description);
@@ -2227,9 +2225,9 @@ namespace Elbenix.AirMount
 						string[] metadataStrings = this.MetadataStringsFromAMPResponse(content);
 						if (metadataStrings != null)
 						{
-							foreach (string metadataStaring in metadataStrings)
+							foreach (string metadataString in metadataStrings)
 							{
-								Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataStaring);
+								Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataString);
 								if (error != null)
 								{
 									logger.Warn("Core Windows ({0}) FAILED to delete content of path ({1}) due to {2}", GetHashCode(), coder.ResourcePath, error.Description);
@@ -2262,9 +2260,9 @@ namespace Elbenix.AirMount
 					string[] metadataStrings = this.MetadataStringsFromAMPResponse(content);
 					if (metadataStrings != null)
 					{
-						foreach (string metadataStaring in metadataStrings)
+						foreach (string metadataString in metadataStrings)
 						{
-							Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataStaring);
+							Elbenix.Kit.FileMetadata metadata = new Elbenix.Kit.FileMetadata(metadataString);
 							switch (metadata.Status)
 							{
 								case FileMetadata.StatusType.CreateStatus:
@@ -2486,7 +2484,7 @@ namespace Elbenix.AirMount
 
 		void IFilesystemAppDelegate.FilesystemAppWillAllowRead(FilesystemApp filesystemApp, Url logicalUrl)
 		{
-			if (!PhotoResourcePath(new LogicalUrlCoder(logicalUrl).ResourcePath))
+			if (!IsPhotoResourcePath(new LogicalUrlCoder(logicalUrl).ResourcePath))
 				return;
 
 			string uuid = filesystemApp.VolumeUuid;

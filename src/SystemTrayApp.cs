@@ -965,8 +965,8 @@ namespace Elbenix.AirMount
                 var result = this.menu.Items.Find(name, false);
                 if (result.Length > 0)
                 {
-                    if (result[0] is System.Windows.Forms.ToolStripMenuItem)          return (System.Windows.Forms.ToolStripMenuItem)result[0];
-                    if (result[0] is System.Windows.Forms.ToolStripSeparator) return (System.Windows.Forms.ToolStripSeparator)result[0];
+                    if (result[0] is System.Windows.Forms.ToolStripMenuItem)          return result[0];
+                    if (result[0] is System.Windows.Forms.ToolStripSeparator) return result[0];
                 }
 
                 return null;
@@ -982,8 +982,8 @@ namespace Elbenix.AirMount
                 var result = item.DropDownItems.Find(name, false);
                 if (result.Length > 0)
                 {
-                    if (result[0] is System.Windows.Forms.ToolStripMenuItem)          return (System.Windows.Forms.ToolStripMenuItem)result[0];
-                    if (result[0] is System.Windows.Forms.ToolStripSeparator) return (System.Windows.Forms.ToolStripSeparator)result[0];
+                    if (result[0] is System.Windows.Forms.ToolStripMenuItem)          return result[0];
+                    if (result[0] is System.Windows.Forms.ToolStripSeparator) return result[0];
                 }
 
                 return null;
@@ -1382,14 +1382,14 @@ namespace Elbenix.AirMount
         {
             // The menu is only rebuilt when its mode must change: limited to normal, or normal to
             // limited; other reachability changes leave it alone.
-            var shouldTransist = false;
+            var shouldTransit = false;
 
             if (this.menuDisabled)
-                shouldTransist = this.ShallEnableNormalMenu();
+                shouldTransit = this.ShallEnableNormalMenu();
             else
-                shouldTransist = !this.ShallEnableNormalMenu();
+                shouldTransit = !this.ShallEnableNormalMenu();
 
-            if (shouldTransist)
+            if (shouldTransit)
             {
                 // Update menu and device section
                 this.UpdateMenuOnNetworkReachabilityChanged();
