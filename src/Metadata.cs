@@ -38,15 +38,15 @@ namespace Elbenix.AirMount
             String identifier = tokens.FirstOrDefault();
             String timestampString = tokens.LastOrDefault();
 
-            double millisecondsSinceEpoch = 0;
+            double secondsSinceEpoch = 0;
             // TryParse uses the current culture, so a decimal separator other than the one written
             // may fail or misparse.
-            if (!double.TryParse(timestampString, out millisecondsSinceEpoch))
+            if (!double.TryParse(timestampString, out secondsSinceEpoch))
             {
                 logger.Error("Failed to parse timestamp: {0}", timestampString);
                 return null;
             }
-            DateTime timestamp = Utils.DateTimeFromUnixTimestamp(millisecondsSinceEpoch);
+            DateTime timestamp = Utils.DateTimeFromUnixTimestamp(secondsSinceEpoch);
             return new CompactMetadata(identifier: identifier, timestamp: timestamp);
         }
 
