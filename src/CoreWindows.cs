@@ -394,7 +394,7 @@ namespace Elbenix.AirMount
 						{
 							logger.Warn("{0} is not running", CoreWindows.AMDS_SERVICE_NAME);
 
-							if (UserDefaults.Instance.ShowApplServiceAlert)
+							if (UserDefaults.Instance.ShowAppleServiceAlert)
 							{
 								NotificationManager.Instance.ShowAppleMobileDeviceServiceAlert();
 							}

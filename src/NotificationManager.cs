@@ -212,9 +212,9 @@ namespace Elbenix.AirMount {
 				string message = string.Format(Resources.AppleMobileDeviceServiceAlertMessage, appName);
 
 				DialogWindow window = new DialogWindow();
-				// Same opt-out pattern, stored in ShowApplServiceAlert.
+				// Same opt-out pattern, stored in ShowAppleServiceAlert.
 				string button = window.Show(title, message, Resources.OK, (check) => {
-					UserDefaults.Instance.ShowApplServiceAlert = !check;
+					UserDefaults.Instance.ShowAppleServiceAlert = !check;
 				});
 
 				completionAction?.Invoke(true, context);

@@ -84,7 +84,7 @@ namespace Elbenix.AirMount
             }
         }
 
-        public bool ShowApplServiceAlert
+        public bool ShowAppleServiceAlert
         {
             get
             {
