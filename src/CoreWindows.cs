@@ -652,7 +652,7 @@ namespace Elbenix.AirMount
 				List<FilesystemNode> nodes = filesystemNodeManager.Value.AllNodes();
 				foreach (FilesystemNode node in nodes)
 				{
-					logger.Info("Core Windows ({0}) ejectes device ({1})", this.GetHashCode(), node.Device.DisplayName);
+					logger.Info("Core Windows ({0}) ejects device ({1})", this.GetHashCode(), node.Device.DisplayName);
                     node.FilesystemApp.Unmount();
 				}
 			});
@@ -1235,7 +1235,7 @@ namespace Elbenix.AirMount
 		
 		private void NetworkRecovered()
 		{
-			// assuming desktop's mDNS server never dies, hence won't be restartted.
+			// assuming desktop's mDNS server never dies, hence won't be restarted.
 			this.ValidateProducts();
 
 			this.RestoreMountedDevices(this.devicesToBeMounted);
@@ -1418,7 +1418,7 @@ namespace Elbenix.AirMount
 			{
                 NotificationManager.Instance.ShowPhotoAccessTimeoutAlert(node.FilesystemApp.VolumeLabel, 5);
 
-				// request tunnel to unmount yet, only after the last ack check (get maximum opportunity for tunnel activies to finish if any)
+				// request tunnel to unmount yet, only after the last ack check (get maximum opportunity for tunnel activities to finish if any)
 				Watchdog newWd = new Watchdog(PHOTO_ACCESS_TIMEOUT_ACK, (x) =>
 				{
 					this.HandlePhotoAccessTimeout(x);
@@ -1981,7 +1981,7 @@ namespace Elbenix.AirMount
 
         void Core.ICoreDelegate.CoreDidReceiveDisconnectRequestFromDevice(Core.Core core, Core.DeviceInfo device)
         {
-			logger.Debug("Core Windows ({0}) receives disconenct request from ({1})", GetHashCode(), device.DisplayName);
+			logger.Debug("Core Windows ({0}) receives disconnect request from ({1})", GetHashCode(), device.DisplayName);
 			
 			// decline if any & still in progress or pending transfers
 			uint in_progress_or_pending = core.TransferSetManager.CountCombinedForDevice(device);
@@ -2567,7 +2567,7 @@ namespace Elbenix.AirMount
 				// notify system tray of success
 				this.systemTrayApp.DidEjectDevice(node.Device);
 
-				// unpair if there's network (otherwise disconnection is trigged later when network is down)
+				// unpair if there's network (otherwise disconnection is triggered later when network is down)
 				if (HasNetwork())
 				{
 					Core.UnpairingCompletionAction doDisconnect = (unpairError) =>
@@ -2599,7 +2599,7 @@ namespace Elbenix.AirMount
 			// eject
 			this.filesystemNodeManager.Value.DeleteNodeWithId(filesystemApp.VolumeUuid);
 
-            // retry mounting if it's requested (e.g., qiuck replug and replay)
+            // retry mounting if it's requested (e.g., quick replug and replay)
 			if (shallRemount && device != null && !IsMountRetryCounterExhausted(filesystemApp.VolumeUuid))
 			{
 				Task.Delay(1000).ContinueWith(t =>

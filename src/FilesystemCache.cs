@@ -115,7 +115,7 @@ namespace Elbenix.AirMount
     }
 
     /// <summary>
-    /// Manage the creation and the destruction of all FilesystemCache objets
+    /// Manage the creation and the destruction of all FilesystemCache objects
     /// </summary>
     public sealed class FilesystemCacheManager
     {

@@ -38,7 +38,7 @@ namespace Elbenix.AirMount
 		public void AddProgress(string identifier, string deviceName)
 		{
 			// The cancel button callback can be triggered from Dokan, this is something that needs to get back to the device object so we use C# delegates and specifically closures (lambdas) that capture the device object
-			// The below code enables multiple simulatenous ProgressWindows
+			// The below code enables multiple simultaneous ProgressWindows
 
 			if (string.IsNullOrEmpty(identifier) || string.IsNullOrEmpty(deviceName)) return;
 
@@ -122,7 +122,7 @@ namespace Elbenix.AirMount
 
 		private void DropCancelled(string identifier)
 		{
-			// User cancelled Drag n Drop opreation, notify Dokan and remove ProgressWindow
+			// User cancelled Drag n Drop operation, notify Dokan and remove ProgressWindow
 			Drive.Instance.NotifyDropCancelled(identifier);
 			// Removed from the map after a cancel, so a later CloseProgress for the same
 			// identifier logs window not found.

@@ -128,7 +128,7 @@ namespace Elbenix.AirMount
         }
 
         /// <summary>
-        /// Retrieves the operatiing system's Major Version
+        /// Retrieves the operating system's Major Version
         /// </summary>
         private static uint MajorVersion
         {

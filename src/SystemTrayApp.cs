@@ -419,7 +419,7 @@ namespace Elbenix.AirMount
 
 
 
-                // Prefernce
+                // Preference
                 var systemPreferenceItem = new System.Windows.Forms.ToolStripMenuItem();
                 systemPreferenceItem.Text    = Resources.Preferences;
                 systemPreferenceItem.Name    = SystemTrayApp.Preferences;
