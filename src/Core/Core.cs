@@ -893,7 +893,7 @@ namespace Elbenix.AirMount.Core {
                     peerNetwork.LocalPeerId.Name, session.Metadata.FileName, session.PeerName, session.SessionId);
 
       var set_ = TransferSetManager.TransferSetWithIdentifier(session.Metadata.FileGroupId);
-      var item = set_?.itemForIdentifier(session.Metadata.ResourceName);
+      var item = set_?.ItemForIdentifier(session.Metadata.ResourceName);
       if (item != null)
         item.Complete = true;
     }
@@ -929,7 +929,7 @@ namespace Elbenix.AirMount.Core {
         TransferSetManager.AddTransferSet(set_);
       }
 
-      var item = set_.itemForIdentifier(session.Metadata.ResourceName);
+      var item = set_.ItemForIdentifier(session.Metadata.ResourceName);
       if (item == null) {
         item = new TransferSetItem();
         item.Identifier = session.Metadata.ResourceName;
@@ -968,7 +968,7 @@ namespace Elbenix.AirMount.Core {
                     peerNetwork.LocalPeerId.Name, session.Metadata.FileName, session.PeerName, session.SessionId);
 
       var set_ = TransferSetManager.TransferSetWithIdentifier(session.Metadata.FileGroupId);
-      var item = set_?.itemForIdentifier(session.Metadata.ResourceName);
+      var item = set_?.ItemForIdentifier(session.Metadata.ResourceName);
       if (item == null)
         return;
       item.FileData = session.FileData;
@@ -985,7 +985,7 @@ namespace Elbenix.AirMount.Core {
                     peerNetwork.LocalPeerId.Name, session.Metadata.FileName, session.PeerName, session.SessionId, error);
 
       var set_ = TransferSetManager.TransferSetWithIdentifier(session.Metadata.FileGroupId);
-      var item = set_?.itemForIdentifier(session.Metadata.ResourceName);
+      var item = set_?.ItemForIdentifier(session.Metadata.ResourceName);
       if (item != null)
         item.Complete = true;
     }

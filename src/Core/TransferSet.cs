@@ -175,7 +175,7 @@ namespace Elbenix.AirMount.Core
 			}
 		}
 
-		public TransferSetItem itemForIdentifier(string identifier)
+		public TransferSetItem ItemForIdentifier(string identifier)
 		{
 			if (string.IsNullOrEmpty(identifier)) return null;
 

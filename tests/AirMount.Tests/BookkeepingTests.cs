@@ -244,7 +244,7 @@ namespace AirMount.Tests
 				var set = manager.TransferSetWithIdentifier(groupId);
 				set.AddItem(new TransferSetItem { Identifier = resourceName, Index = (uint)set.Count, Total = 2 });
 
-				var item = manager.TransferSetWithIdentifier(groupId).itemForIdentifier(resourceName);
+				var item = manager.TransferSetWithIdentifier(groupId).ItemForIdentifier(resourceName);
 				Assert.Equal(groupId, item.TransferSetIdentifier);
 				Assert.True(item.Pushed);
 				item.Complete = true;
