@@ -34,7 +34,7 @@ namespace Elbenix.AirMount.Core
 		private const uint ADVERTISED_NAME_MAX_LENGTH = 63;
 		private static NLog.Logger logger = NLog.LogManager.GetLogger(typeof(DeviceInfo).Name);
 		private const string IDENTIFIER_KEY = "identifier";
-		private const string PLATOFRM_CODE_KEY = "platformCode";
+		private const string PLATFORM_CODE_KEY = "platformCode";
 		private const string DISPLAY_NAME_KEY = "displayName";
 		private const string PEER_ID_KEY = "peerID";
 		private const string NEARBY_KEY = "nearby";
@@ -408,7 +408,7 @@ namespace Elbenix.AirMount.Core
 				dict.Add(IDENTIFIER_KEY, this.Identifier);
 
 			if (!string.IsNullOrEmpty(this.PlatformCode))
-				dict.Add(PLATOFRM_CODE_KEY, this.PlatformCode);
+				dict.Add(PLATFORM_CODE_KEY, this.PlatformCode);
 
 			if (!string.IsNullOrEmpty(this.DisplayName))
 				dict.Add(DISPLAY_NAME_KEY, this.DisplayName);
@@ -485,7 +485,7 @@ namespace Elbenix.AirMount.Core
 			return new Dictionary<string, string>
 			{
 				{ DISPLAY_NAME_KEY, DisplayName == null ? string.Empty : this.DisplayName },
-				{ PLATOFRM_CODE_KEY, PlatformCode == null ? string.Empty : this.PlatformCode },
+				{ PLATFORM_CODE_KEY, PlatformCode == null ? string.Empty : this.PlatformCode },
 				{ NEARBY_KEY, this.Nearby.ToString() },
 				{ LAST_CONNECTION_KEY, this.LastConnectionState.ToString() }
 			}.PrettyPrint();
@@ -542,7 +542,7 @@ namespace Elbenix.AirMount.Core
 				if (dict.TryGetValue(IDENTIFIER_KEY, out value))
 					this.Identifier = (string)value;
 
-				if (dict.TryGetValue(PLATOFRM_CODE_KEY, out value))
+				if (dict.TryGetValue(PLATFORM_CODE_KEY, out value))
 					this.PlatformCode = (string)value;
 
 				if (dict.TryGetValue(DISPLAY_NAME_KEY, out value))
