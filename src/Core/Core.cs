@@ -611,15 +611,15 @@ namespace Elbenix.AirMount.Core {
 
     private void NetworkReachability_NetworkReachabilityChanged(object sender, NetworkReachabilityChangedEventArgs e) {
       var networkInfos = e.NetworkInfos;
-      var None = true;
+      var unreachable = true;
       foreach (var type in networkInfos.Keys) {
         logger.Debug("Core ({0}) is notified of reachability {1}", GetHashCode(), type);
-        None = type == NetworkReachability.ReachabilityType.None;
+        unreachable = type == NetworkReachability.ReachabilityType.None;
         if (type == NetworkReachability.ReachabilityType.None)
           break;
       }
 
-      if (None) {
+      if (unreachable) {
         var toRunLevel = (uint)3;
         runLevel.SetMaximumRunLevel(toRunLevel, (uint currentRunLevel, bool runLevelChanged) => {
           if (runLevelChanged)
@@ -892,8 +892,8 @@ namespace Elbenix.AirMount.Core {
       logger.Debug("PeerNetwork ({0}) did send file ({1}) to ({2}) for session ({3})", 
                     peerNetwork.LocalPeerId.Name, session.Metadata.FileName, session.PeerName, session.SessionId);
 
-      var set_ = TransferSetManager.TransferSetWithIdentifier(session.Metadata.FileGroupId);
-      var item = set_?.ItemForIdentifier(session.Metadata.ResourceName);
+      var set = TransferSetManager.TransferSetWithIdentifier(session.Metadata.FileGroupId);
+      var item = set?.ItemForIdentifier(session.Metadata.ResourceName);
       if (item != null)
         item.Complete = true;
     }
@@ -913,8 +913,8 @@ namespace Elbenix.AirMount.Core {
     }
 
     Uri IPeerNetworkDelegate.PeerNetworkIncomingFileUriForSession(PeerNetwork.PeerNetwork peerNetwork, FileTransferSession session) {
-      var set_ = TransferSetManager.TransferSetWithIdentifier(session.Metadata.FileGroupId);
-      if (set_ == null) {
+      var set = TransferSetManager.TransferSetWithIdentifier(session.Metadata.FileGroupId);
+      if (set == null) {
         var device = TargetManager.TargetDeviceForAdvertisedName(session.PeerName);
         if (device == null) {
           logger.Warn("PeerNetwork ({0}) will discard incoming file ({1}) due to missing device ({2})",
@@ -922,14 +922,14 @@ namespace Elbenix.AirMount.Core {
           return null;
         }
 
-        set_ = new TransferSet(session.Metadata.FileGroupId, device);
-        set_.Outgoing = false;
-        set_.SetDelegate = this;
-        set_.Pushed = session.Metadata.Pushed;
-        TransferSetManager.AddTransferSet(set_);
+        set = new TransferSet(session.Metadata.FileGroupId, device);
+        set.Outgoing = false;
+        set.SetDelegate = this;
+        set.Pushed = session.Metadata.Pushed;
+        TransferSetManager.AddTransferSet(set);
       }
 
-      var item = set_.ItemForIdentifier(session.Metadata.ResourceName);
+      var item = set.ItemForIdentifier(session.Metadata.ResourceName);
       if (item == null) {
         item = new TransferSetItem();
         item.Identifier = session.Metadata.ResourceName;
@@ -938,13 +938,13 @@ namespace Elbenix.AirMount.Core {
         item.TransferSessionId = session.SessionId;
         item.Complete = false;
         item.Outgoing = false;
-        item.TransferSetIdentifier = set_.Identifier;
-        set_.AddItem(item);
+        item.TransferSetIdentifier = set.Identifier;
+        set.AddItem(item);
       }
 
       Uri fileUrl = null;
       string containerPath = null, setId = null;
-      if (coreDelegate != null &&  coreDelegate.CoreShouldWriteIncomingFileDataForTransferSet(this, set_)) {
+      if (coreDelegate != null &&  coreDelegate.CoreShouldWriteIncomingFileDataForTransferSet(this, set)) {
         containerPath = StorageManager.Instance.PublicStoragePath;
         setId = session.Metadata.FileGroupId;
         var fileName = session.Metadata.FileName;
@@ -957,7 +957,7 @@ namespace Elbenix.AirMount.Core {
         }
         item.FilePath = filePath;
         fileUrl = item.FileUri;
-        set_.ContainerPath = System.IO.Path.Combine(containerPath, setId);
+        set.ContainerPath = System.IO.Path.Combine(containerPath, setId);
       }
 
       return fileUrl;
@@ -967,14 +967,14 @@ namespace Elbenix.AirMount.Core {
       logger.Debug("PeerNetwork ({0}) did receive file ({1}) from ({2}) for session ({3})",
                     peerNetwork.LocalPeerId.Name, session.Metadata.FileName, session.PeerName, session.SessionId);
 
-      var set_ = TransferSetManager.TransferSetWithIdentifier(session.Metadata.FileGroupId);
-      var item = set_?.ItemForIdentifier(session.Metadata.ResourceName);
+      var set = TransferSetManager.TransferSetWithIdentifier(session.Metadata.FileGroupId);
+      var item = set?.ItemForIdentifier(session.Metadata.ResourceName);
       if (item == null)
         return;
       item.FileData = session.FileData;
       if (coreDelegate != null) {
         coreDelegate.CoreSavesReceivedTransferSetItem(this, item, (string error) => {
-          set_.Error = error;
+          set.Error = error;
           item.Complete = true;
         });
       }
@@ -984,8 +984,8 @@ namespace Elbenix.AirMount.Core {
       logger.Debug("PeerNetwork ({0}) did fail to receive file ({1}) from ({2}) for session ({3}) due to {4}",
                     peerNetwork.LocalPeerId.Name, session.Metadata.FileName, session.PeerName, session.SessionId, error);
 
-      var set_ = TransferSetManager.TransferSetWithIdentifier(session.Metadata.FileGroupId);
-      var item = set_?.ItemForIdentifier(session.Metadata.ResourceName);
+      var set = TransferSetManager.TransferSetWithIdentifier(session.Metadata.FileGroupId);
+      var item = set?.ItemForIdentifier(session.Metadata.ResourceName);
       if (item != null)
         item.Complete = true;
     }
@@ -994,11 +994,11 @@ namespace Elbenix.AirMount.Core {
       logger.Debug("PeerNetwork ({0}) {1} ({2}) progress ({3}) for file ({4}) for session ({5})",
                     peerNetwork.LocalPeerId.Name, session.Outgoing ? "uploads to" : "downloads from", session.PeerName, progress, session.Metadata.FileName, session.SessionId);
 
-      var set_ = TransferSetManager.TransferSetWithIdentifier(session.Metadata.FileGroupId);
-      if (set_ == null)
+      var set = TransferSetManager.TransferSetWithIdentifier(session.Metadata.FileGroupId);
+      if (set == null)
         return;
       TransferSetItem item = null;
-      set_.EnumerateItemsUsingAction((TransferSetItem i, out bool stop) => {
+      set.EnumerateItemsUsingAction((TransferSetItem i, out bool stop) => {
         stop = false;
         if (i.TransferSessionId.Equals(session.SessionId)) {
           item = i;
@@ -1044,8 +1044,8 @@ namespace Elbenix.AirMount.Core {
       if (context is DataTransferSession) {
         protocol.SendMessageAck(message, context);
 
-        var set_ = message.TransferSetId;
-        TransferSetManager.CompleteTransferSet(set_, true, message.Error, true);
+        var transferSetId = message.TransferSetId;
+        TransferSetManager.CompleteTransferSet(transferSetId, true, message.Error, true);
       }
     }
 
@@ -1071,8 +1071,8 @@ namespace Elbenix.AirMount.Core {
             RemoveContextWithIdentifier(destinationId, ContextType.UnpairContext);
           }
         } else if (attachedMessage is MessageAcceptPairing) {
-          var message_ = (MessageAcceptPairing)attachedMessage;
-          var requestMessage = new MessageRequestToPair(message_.ForMessage);
+          var acceptMessage = (MessageAcceptPairing)attachedMessage;
+          var requestMessage = new MessageRequestToPair(acceptMessage.ForMessage);
           var deviceName = requestMessage.SourceId;
           var device = TargetManager.TargetDeviceForAdvertisedName(deviceName);
           if (device != null && coreDelegate != null)
@@ -1121,11 +1121,11 @@ namespace Elbenix.AirMount.Core {
           return;
         }
 
-        var set_ = forMessage.TransferSetId;
-        var set__ = TransferSetManager.TransferSetWithIdentifier(set_);
-        if (set__ != null) {
-          set__.Pushed = true;
-          SendTransferSet(set__, peerName, false, set__.CompletionAction);
+        var transferSetId = forMessage.TransferSetId;
+        var set = TransferSetManager.TransferSetWithIdentifier(transferSetId);
+        if (set != null) {
+          set.Pushed = true;
+          SendTransferSet(set, peerName, false, set.CompletionAction);
         }
       });
     }
@@ -1141,8 +1141,8 @@ namespace Elbenix.AirMount.Core {
           return;
         }
 
-        var set_ = forMessage.TransferSetId;
-        TransferSetManager.CompleteTransferSet(set_, false, "transfer rejected", true);
+        var transferSetId = forMessage.TransferSetId;
+        TransferSetManager.CompleteTransferSet(transferSetId, false, "transfer rejected", true);
       });
     }
 
