@@ -576,7 +576,7 @@ namespace Elbenix.AirMount.Core {
           return;
         }
 
-        var attachedMessage = MessageDecoder.MessageFromJsonString(json, "Message");
+        var attachedMessage = MessageDecoder.MessageFromJsonString(json, ProtocolMessage.PREFIX);
         completionAction?.Invoke(attachedMessage);
       } catch (Exception e) {
         logger.Warn("Problem processing attached message ({0}) due to {1}", message.ToString(), e.ToString());
