@@ -568,8 +568,7 @@ namespace Elbenix.AirMount.Core {
 
       try {
         var property = message.GetType().GetProperty("ForMessage");
-        var obj = property.GetValue(message);
-        var json = obj as string;
+        var json = property.GetValue(message) as string;
         if (string.IsNullOrEmpty(json)) {
           logger.Warn("Problem processing attached message ({0}) due to property retrieval failure", message.ToString());
           completionAction?.Invoke(null);
@@ -1044,8 +1043,7 @@ namespace Elbenix.AirMount.Core {
       if (context is DataTransferSession) {
         protocol.SendMessageAck(message, context);
 
-        var transferSetId = message.TransferSetId;
-        TransferSetManager.CompleteTransferSet(transferSetId, true, message.Error, true);
+        TransferSetManager.CompleteTransferSet(message.TransferSetId, true, message.Error, true);
       }
     }
 
@@ -1121,8 +1119,7 @@ namespace Elbenix.AirMount.Core {
           return;
         }
 
-        var transferSetId = forMessage.TransferSetId;
-        var set = TransferSetManager.TransferSetWithIdentifier(transferSetId);
+        var set = TransferSetManager.TransferSetWithIdentifier(forMessage.TransferSetId);
         if (set != null) {
           set.Pushed = true;
           SendTransferSet(set, peerName, false, set.CompletionAction);
@@ -1141,8 +1138,7 @@ namespace Elbenix.AirMount.Core {
           return;
         }
 
-        var transferSetId = forMessage.TransferSetId;
-        TransferSetManager.CompleteTransferSet(transferSetId, false, "transfer rejected", true);
+        TransferSetManager.CompleteTransferSet(forMessage.TransferSetId, false, "transfer rejected", true);
       });
     }
 
