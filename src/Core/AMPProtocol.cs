@@ -81,10 +81,9 @@ namespace Elbenix.AirMount.Core {
         // Private Methods -------------------------------------
         private bool SetupWithJsonString(string jsonString) {
 
-            var obj = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
-            if (obj.GetType() == typeof(Dictionary<string, object>)) {
+            var dict = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
+            if (dict.GetType() == typeof(Dictionary<string, object>)) {
 
-                var dict = (Dictionary<string, object>)obj;
                 object value;
 
                 // The type arrives as a JSON integer and is cast without a range check, so a value
@@ -384,10 +383,9 @@ namespace Elbenix.AirMount.Core {
                 string logicalUrl = (string)value;
 
                 try {
-                    var obj = JsonConvert.DeserializeObject<Dictionary<string, object>>(logicalUrl);
-                    if (obj.GetType() == typeof(Dictionary<string, object>)) {
+                    var dict = JsonConvert.DeserializeObject<Dictionary<string, object>>(logicalUrl);
+                    if (dict.GetType() == typeof(Dictionary<string, object>)) {
 
-                        var dict = (Dictionary<string, object>)obj;
                         if (dict.TryGetValue(LOGICAL_URL_KEY, out value)) this.LogicalUrl = new Url((string)value);
 
                     }
@@ -705,9 +703,8 @@ namespace Elbenix.AirMount.Core {
 
             try {
 
-                var obj = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
-                if (obj.GetType() == typeof(Dictionary<string, object>)) {
-                    var dict = (Dictionary<string, object>)obj;
+                var dict = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
+                if (dict.GetType() == typeof(Dictionary<string, object>)) {
 
                     object value;
                     // A missing "message" field leaves the name empty, so the type name becomes

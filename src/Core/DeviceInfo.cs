@@ -531,11 +531,9 @@ namespace Elbenix.AirMount.Core
 		{
 			// A JSON array or scalar throws here instead of reaching the else branch; the byte[]
 			// constructor catches it, the string constructor does not.
-			var obj = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
-			if (obj.GetType() == typeof(Dictionary<string, object>))
+			var dict = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
+			if (dict.GetType() == typeof(Dictionary<string, object>))
 			{
-				var dict = (Dictionary<string, object>)obj;
-
 				object value;
 				// Direct casts: a key present with a non-string JSON value throws, and fields
 				// already set stay as they are.
