@@ -67,8 +67,7 @@ namespace Elbenix.AirMount.Core {
             dict.Add(OFFSET_KEY, Offset);
             dict.Add(LENGTH_KEY, Length);
 
-            var jsonString = JsonConvert.SerializeObject(dict);
-            return jsonString;
+            return JsonConvert.SerializeObject(dict);
         }
 
         /// <summary>

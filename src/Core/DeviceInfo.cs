@@ -201,8 +201,7 @@ namespace Elbenix.AirMount.Core
 		/// <returns>The Base64 UUID string.</returns>
 		public static string Base64UuidStringFromUuid(string uuid)
 		{
-			var g = new Guid(uuid);
-			return g.Base64String();
+			return new Guid(uuid).Base64String();
 		}
 
 		/// <summary>
@@ -220,8 +219,7 @@ namespace Elbenix.AirMount.Core
 			{
 				// The Guid byte constructor throws unless exactly 16 bytes are given; a valid
 				// Base64 string of another length is not caught here.
-				var guid = new Guid(decodedBytes);
-				return guid;
+				return new Guid(decodedBytes);
 			}
 			else
 			{
@@ -548,8 +546,7 @@ namespace Elbenix.AirMount.Core
 
 				if (dict.TryGetValue(PEER_ID_KEY, out value))
 				{
-					string peerString = (string)value;
-					this.PeerId = new PeerID(peerString);
+					this.PeerId = new PeerID((string)value);
 				}
 
 				if (dict.TryGetValue(NEARBY_KEY, out value))
