@@ -80,8 +80,7 @@ namespace Elbenix.AirMount.Core
         /// <param name="context">The sending context</param>
         public void SendMessageReceiveComplete(string transferSetId, string error, object context)
         {
-            MessageReceiveComplete message = new MessageReceiveComplete(transferSetId, error);
-            SendMessage(message, context);
+            SendMessage(new MessageReceiveComplete(transferSetId, error), context);
         }
 
         /// <summary>
@@ -91,8 +90,7 @@ namespace Elbenix.AirMount.Core
         /// <param name="context">The sending context</param>
         public void SendMessageAck(ProtocolMessage forMessage, object context)
         {
-            MessageAck message = new MessageAck(forMessage);
-            SendMessage(message, context);
+            SendMessage(new MessageAck(forMessage), context);
         }
 
         /// <summary>
@@ -126,9 +124,7 @@ namespace Elbenix.AirMount.Core
             // The reply is then built from the stripped request.
             forMessage.RemoveThumbnails();
 
-            MessageAcceptTransfer message = new MessageAcceptTransfer(forMessage);
-
-            SendMessage(message, context);
+            SendMessage(new MessageAcceptTransfer(forMessage), context);
         }
 
         /// <summary>
@@ -142,9 +138,7 @@ namespace Elbenix.AirMount.Core
             // transfer is refused.
             forMessage.RemoveThumbnails();
 
-            MessageRejectTransfer message = new MessageRejectTransfer(forMessage);
-
-            SendMessage(message, context);
+            SendMessage(new MessageRejectTransfer(forMessage), context);
         }
 
         /// <summary>
@@ -154,8 +148,7 @@ namespace Elbenix.AirMount.Core
         /// <param name="context">The sending context</param>
         public void SendMessageRequestToDisconnect(string senderId, object context)
         {
-            MessageRequestToDisconnect message = new MessageRequestToDisconnect(senderId, false);
-            SendMessage(message, context);
+            SendMessage(new MessageRequestToDisconnect(senderId, false), context);
         }
 
         /// <summary>
@@ -167,8 +160,7 @@ namespace Elbenix.AirMount.Core
         /// <param name="context">The sending context</param>
         public void SendMessageRequestToPair(string senderId, string receiverId, string appVersion, object context)
         {
-            MessageRequestToPair message = new MessageRequestToPair(senderId, receiverId, appVersion);
-            SendMessage(message, context);
+            SendMessage(new MessageRequestToPair(senderId, receiverId, appVersion), context);
         }
 
         /// <summary>
@@ -179,8 +171,7 @@ namespace Elbenix.AirMount.Core
         /// <param name="context">The sending context</param>
         public void SendMessageAcceptPairing(MessageRequestToPair forMessage, string availableFeatures, object context)
         {
-            MessageAcceptPairing message = new MessageAcceptPairing(forMessage, availableFeatures);
-            SendMessage(message, context);
+            SendMessage(new MessageAcceptPairing(forMessage, availableFeatures), context);
         }
 
         /// <summary>
@@ -191,8 +182,7 @@ namespace Elbenix.AirMount.Core
         /// <param name="context">The sending context</param>
         public void SendMessageRejectPairing(MessageRequestToPair forMessage, string reason, object context)
         {
-            MessageRejectPairing message = new MessageRejectPairing(forMessage, reason);
-            SendMessage(message, context);
+            SendMessage(new MessageRejectPairing(forMessage, reason), context);
         }
 
         /// <summary>
@@ -203,8 +193,7 @@ namespace Elbenix.AirMount.Core
         /// <param name="context">The sending context</param>
         public void SendMessageRequestToUnpair(string senderId, string receiverId, object context)
         {
-            MessageRequestToUnpair message = new MessageRequestToUnpair(senderId, receiverId);
-            SendMessage(message, context);
+            SendMessage(new MessageRequestToUnpair(senderId, receiverId), context);
         }
 
         /// <summary>
@@ -215,8 +204,7 @@ namespace Elbenix.AirMount.Core
         /// <param name="context">The sending context</param>
         public void SendMessageReadyToBeMounted(string senderId, string receiverId, object context)
         {
-            MessageReadyToBeMounted message = new MessageReadyToBeMounted(senderId, receiverId);
-            SendMessage(message, context);
+            SendMessage(new MessageReadyToBeMounted(senderId, receiverId), context);
         }
 
         /// <summary>
@@ -227,8 +215,7 @@ namespace Elbenix.AirMount.Core
         /// <param name="context">The sending context</param>
         public void SendMessageReadyToBeUnmounted(string senderId, string receiverId, object context)
         {
-            MessageReadyToBeUnmounted message = new MessageReadyToBeUnmounted(senderId, receiverId);
-            SendMessage(message, context);
+            SendMessage(new MessageReadyToBeUnmounted(senderId, receiverId), context);
         }
 
         /// <summary>
@@ -241,8 +228,7 @@ namespace Elbenix.AirMount.Core
         /// <param name="context">The sending context</param>
         public void SendMessageAMPRequest(string senderId, string receiverId, string content, AMPRequest request, object context)
         {
-            MessageAMPRequest message = new MessageAMPRequest(senderId, receiverId, content, request);
-            SendMessage(message, context);
+            SendMessage(new MessageAMPRequest(senderId, receiverId, content, request), context);
         }
 
         /// <summary>
@@ -290,8 +276,7 @@ namespace Elbenix.AirMount.Core
         /// <param name="context">The sending context</param>
         public void SendMessageRequestDeviceProperty(string senderId, string receiverId, object context)
         {
-            MessageRequestDeviceProperty message = new MessageRequestDeviceProperty(senderId, receiverId);
-            SendMessage(message, context);
+            SendMessage(new MessageRequestDeviceProperty(senderId, receiverId), context);
         }
 
         /// <summary>
@@ -304,8 +289,7 @@ namespace Elbenix.AirMount.Core
         /// <param name="context">The sending context</param>
         public void SendMessageDeviceProperty(string senderId, string receiverId, long totalStorageInBytes, long freeStorageInBytes, object context)
         {
-            MessageDeviceProperty message = new MessageDeviceProperty(senderId, receiverId, totalStorageInBytes, freeStorageInBytes);
-            SendMessage(message, context);
+            SendMessage(new MessageDeviceProperty(senderId, receiverId, totalStorageInBytes, freeStorageInBytes), context);
         }
 
         /// <summary>
@@ -317,8 +301,7 @@ namespace Elbenix.AirMount.Core
         /// <param name="context">The sending context</param>
         public void SendMessageRequestToUnpairAndSwitch(string senderId, string receiverId, bool switchRequired, object context)
         {
-            MessageRequestToUnpairAndSwitch message = new MessageRequestToUnpairAndSwitch(senderId, receiverId, switchRequired);
-            SendMessage(message, context);
+            SendMessage(new MessageRequestToUnpairAndSwitch(senderId, receiverId, switchRequired), context);
         }
 
         /// <summary>
@@ -329,8 +312,7 @@ namespace Elbenix.AirMount.Core
         /// <param name="context">The sending context</param>
         public void SendMessageCancelConnectionSwitch(string senderId, string receiverId, object context)
         {
-            MessageCancelConnectionSwitch message = new MessageCancelConnectionSwitch(senderId, receiverId);
-            SendMessage(message, context);
+            SendMessage(new MessageCancelConnectionSwitch(senderId, receiverId), context);
         }
 
         /// <summary>
@@ -342,8 +324,7 @@ namespace Elbenix.AirMount.Core
         /// <param name="context">The sending context</param>
         public void SendMessageFeatureEnable(string senderId, string receiverId, string content, object context)
         {
-            MessageFeatureEnable message = new MessageFeatureEnable(senderId, receiverId, content);
-            SendMessage(message, context);
+            SendMessage(new MessageFeatureEnable(senderId, receiverId, content), context);
         }
 
         /// <summary>
@@ -355,8 +336,7 @@ namespace Elbenix.AirMount.Core
         /// <param name="context">The sending context</param>
         public void SendMessageFeatureDisable(string senderId, string receiverId, string content, object context)
         {
-            MessageFeatureDisable message = new MessageFeatureDisable(senderId, receiverId, content);
-            SendMessage(message, context);
+            SendMessage(new MessageFeatureDisable(senderId, receiverId, content), context);
         }
 
         #endregion
