@@ -51,29 +51,25 @@ namespace Elbenix.AirMount.Core
         // MARK: Load
         public byte[] LoadDataAtOffset(long offset, long length, TimeSpan timeout, out string error, bool allowFetch, bool highPriority = false)
         {
-            var bytes = Adapter.LoadDataAtOffset(offset, length, timeout, out error, allowFetch, (long handleOffset, long handleLength, TimeSpan handleTimeout, bool hp) =>
+            return Adapter.LoadDataAtOffset(offset, length, timeout, out error, allowFetch, (long handleOffset, long handleLength, TimeSpan handleTimeout, bool hp) =>
             {
                 if (Callback != null)
                 {
                     Callback.FileAdapterRequestToFetchWithOffset(this, handleOffset, handleLength, handleTimeout, Context, hp);
                 }
             }, highPriority);
-
-            return bytes;
         }
 
         // MARK: Upload
         public bool SaveAndUploadData(byte[] data, long offset, TimeSpan timeout)
         {
-            var success = Adapter.SaveAndUploadData(data, offset, timeout, (byte[] dataToUpload, long offsetToUpload, TimeSpan timeoutToUpload) =>
+            return Adapter.SaveAndUploadData(data, offset, timeout, (byte[] dataToUpload, long offsetToUpload, TimeSpan timeoutToUpload) =>
             {
                 if (Callback != null)
                 {
                     Callback.FileAdapterRequestToUploadData(this, dataToUpload, offsetToUpload, timeoutToUpload, Context);
                 }
             });
-
-            return success;
         }
 
         /// <summary>

@@ -97,8 +97,7 @@ namespace Elbenix.AirMount.Core
 
 			// The event is raised outside the lock, so handlers may call back into this manager
 			// without deadlocking.
-			TargetManagerUpdatedEventArgs e = new TargetManagerUpdatedEventArgs(TargetManagerUpdatedEventArgs.ActionType.AddAction, device);
-			OnTargetManagerUpdated(e);
+			OnTargetManagerUpdated(new TargetManagerUpdatedEventArgs(TargetManagerUpdatedEventArgs.ActionType.AddAction, device));
 		}
 
 		/// <summary>
@@ -122,8 +121,7 @@ namespace Elbenix.AirMount.Core
 
 			if(device != null)
 			{
-				TargetManagerUpdatedEventArgs e = new TargetManagerUpdatedEventArgs(TargetManagerUpdatedEventArgs.ActionType.RemoveAction, device);
-				OnTargetManagerUpdated(e);
+				OnTargetManagerUpdated(new TargetManagerUpdatedEventArgs(TargetManagerUpdatedEventArgs.ActionType.RemoveAction, device));
 			}
 		}
 
@@ -148,8 +146,7 @@ namespace Elbenix.AirMount.Core
 			}
 
 			// Raised even when the dictionary was already empty; Device is null for this action.
-			TargetManagerUpdatedEventArgs e = new TargetManagerUpdatedEventArgs(TargetManagerUpdatedEventArgs.ActionType.RemoveAllAction, null);
-			OnTargetManagerUpdated(e);
+			OnTargetManagerUpdated(new TargetManagerUpdatedEventArgs(TargetManagerUpdatedEventArgs.ActionType.RemoveAllAction, null));
 		}
 
 		/// <summary>
@@ -169,8 +166,7 @@ namespace Elbenix.AirMount.Core
 				targetDevices.Set(advertisedName, device);
 			}
 
-			TargetManagerUpdatedEventArgs e = new TargetManagerUpdatedEventArgs(TargetManagerUpdatedEventArgs.ActionType.UpdateAction, device);
-			OnTargetManagerUpdated(e);
+			OnTargetManagerUpdated(new TargetManagerUpdatedEventArgs(TargetManagerUpdatedEventArgs.ActionType.UpdateAction, device));
 		}
 
 

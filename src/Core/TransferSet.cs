@@ -85,8 +85,7 @@ namespace Elbenix.AirMount.Core
 				lock (itemsLock)
 				{
 					if (items.Count <= 0) return 0;
-					var firstItem = items.First().Value;
-					return firstItem.Total;
+					return items.First().Value.Total;
 				}
 			}
 		}
