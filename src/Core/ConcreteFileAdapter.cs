@@ -109,8 +109,7 @@ namespace Elbenix.AirMount.Core
 
             lock (uploadMetadata)
             {
-                var uploadMetadataBlock = new FileBlockMetadata(offset, length);
-                uploadMetadata.AddFileBlockMetadata(uploadMetadataBlock);
+                uploadMetadata.AddFileBlockMetadata(new FileBlockMetadata(offset, length));
                 uploadMetadata.Synchronized();
             }
         }
@@ -168,10 +167,9 @@ namespace Elbenix.AirMount.Core
             // raise event for fetched data
             lock (this)
             {   // Create a metadata per chunk of bytes.
-				var mdata = new FileBlockMetadata(offset, length);
                 // Save the block metadata to the metadata.
                 
-					metadata.AddFileBlockMetadata(mdata);
+					metadata.AddFileBlockMetadata(new FileBlockMetadata(offset, length));
 					metadata.Synchronized();
                 // Wakes every reader whose expected offset lies in [offset, offset + length - 1].
                 // For example, offset 0 and length 4096 wake offsets 0 through 4095.
@@ -285,8 +283,7 @@ namespace Elbenix.AirMount.Core
                 {
                     lock (uploadMetadata)
                     {
-                        FileBlockMetadata uploadBlockMetadata = new FileBlockMetadata(offset, length);
-                        uploadMetadata.AddFileBlockMetadata(uploadBlockMetadata);
+                        uploadMetadata.AddFileBlockMetadata(new FileBlockMetadata(offset, length));
                         uploadMetadata.Synchronized();
                     }
                 }

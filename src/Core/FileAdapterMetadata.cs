@@ -146,8 +146,7 @@ namespace Elbenix.AirMount.Core
                 {
                     lock (metadataSetLock)
                     {
-                        long fillLength = MetadataSet.Sum(block => block.Length);
-                        length = fillLength;
+                        length = MetadataSet.Sum(block => block.Length);
                     }
                 }
 
@@ -167,8 +166,7 @@ namespace Elbenix.AirMount.Core
                 {
                     lock (metadataSetLock)
                     {
-                        long maxLength = MetadataSet.Max(block => block.Length);
-                        length = maxLength;
+                        length = MetadataSet.Max(block => block.Length);
                     }
                 }
 
@@ -373,8 +371,7 @@ namespace Elbenix.AirMount.Core
             lock (metadataSetLock)
             {
                 MetadataSet.Clear();
-                FileBlockMetadata newBlock = new FileBlockMetadata(0, filesize);
-                MetadataSet.Add(newBlock);
+                MetadataSet.Add(new FileBlockMetadata(0, filesize));
                 SaveMetadata();
             }
 
@@ -450,9 +447,7 @@ namespace Elbenix.AirMount.Core
 
             long leftMostStartOffset = adjLeftChunks.Min(block => block.StartOffset);
             var leftChunkWithLeftMostStartOffset = adjLeftChunks.Where(block => block.StartOffset == leftMostStartOffset).ToList();
-            var leftChunk = leftChunkWithLeftMostStartOffset.FirstOrDefault();
-
-            return leftChunk;            
+            return leftChunkWithLeftMostStartOffset.FirstOrDefault();
         }                
 
         private FileBlockMetadata LeftChunkForChunk(FileBlockMetadata chunk)
@@ -466,9 +461,7 @@ namespace Elbenix.AirMount.Core
 
             long leftMostStartOffset = containsStartOffsetChunks.Min(block => block.StartOffset);
             var leftChunkWithLeftMostStartOffset = containsStartOffsetChunks.Where(block => block.StartOffset == leftMostStartOffset).ToList();
-            var leftChunk = leftChunkWithLeftMostStartOffset.FirstOrDefault();
-
-            return leftChunk;            
+            return leftChunkWithLeftMostStartOffset.FirstOrDefault();
         }
         
         private FileBlockMetadata AdjRightChunkForChunk(FileBlockMetadata chunk)
@@ -483,9 +476,7 @@ namespace Elbenix.AirMount.Core
 
             long rightMostEndOffset = adjRightChunks.Max(block => block.EndOffset);
             var rightChunksWithRightMostEndOffset = adjRightChunks.Where(block => block.EndOffset == rightMostEndOffset).ToList();
-            var rightChunk = rightChunksWithRightMostEndOffset.FirstOrDefault();
-
-            return rightChunk;
+            return rightChunksWithRightMostEndOffset.FirstOrDefault();
         }
 
         private FileBlockMetadata RightChunkForChunk(FileBlockMetadata chunk)
@@ -496,9 +487,7 @@ namespace Elbenix.AirMount.Core
 
             long rightMostEndOffset = containsEndOffsetChunks.Max(block => block.EndOffset);
             var rightChunksWithRightMostEndOffset = containsEndOffsetChunks.Where(block => block.EndOffset == rightMostEndOffset).ToList();
-            var rightChunk = rightChunksWithRightMostEndOffset.FirstOrDefault();
-
-            return rightChunk;
+            return rightChunksWithRightMostEndOffset.FirstOrDefault();
         }
 
         /// <summary>
@@ -508,9 +497,7 @@ namespace Elbenix.AirMount.Core
         private SortedSet<FileBlockMetadata> MiddleChunksForChunk(FileBlockMetadata chunk)
         {
             var middleChunks = MetadataSet.Where(block => block.StartOffset > chunk.StartOffset && block.EndOffset < chunk.EndOffset).ToList();            
-            var middleChunkSet = new SortedSet<FileBlockMetadata>(middleChunks);
-
-            return middleChunkSet;
+            return new SortedSet<FileBlockMetadata>(middleChunks);
         }        
 
         private void Dump()
@@ -578,8 +565,7 @@ namespace Elbenix.AirMount.Core
 
         public FileBlockMetadata Copy()
         {
-            var newBlock = new FileBlockMetadata(StartOffset, Length);
-            return newBlock;
+            return new FileBlockMetadata(StartOffset, Length);
         }
 
         public override string ToString()
