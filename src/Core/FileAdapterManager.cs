@@ -107,9 +107,9 @@ namespace Elbenix.AirMount.Core
             {
                 // StartsWith with an id of "ab" also matches keys whose id is "abc", because the
                 // separator is not part of the match.
-                List<string> find = fileAdapters.Keys.Where(item => item.StartsWith(deviceUUID)).ToList();
+                List<string> deviceKeys = fileAdapters.Keys.Where(item => item.StartsWith(deviceUUID)).ToList();
 
-                foreach (string item in find)
+                foreach (string item in deviceKeys)
                 {
                     fileAdapters.Remove(item);
                 }

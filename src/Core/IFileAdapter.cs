@@ -15,11 +15,11 @@ namespace Elbenix.AirMount.Core {
             bool highPriority);
 
         /// <summary>
-        /// The parameter named ofset is the write offset within the file.
+        /// The offset is the write offset within the file.
         /// </summary>
         void FileAdapterRequestToUploadData(
             FileAdapter adapter,
-            byte[] data, long ofset,
+            byte[] data, long offset,
             TimeSpan timeout,
             object context);
     }

@@ -59,16 +59,16 @@ namespace Elbenix.AirMount.Core
                 whitelist = new Dictionary<string, object>();            
         }
 
-        public void RegisterDevice(string uuidString, object o)
+        public void RegisterDevice(string uuidString, object device)
         {
-            if (string.IsNullOrEmpty(uuidString) || o == null)
+            if (string.IsNullOrEmpty(uuidString) || device == null)
                 return;
 
             lock (whitelist)
             {
                 // Adding an id that is already there replaces its value. Every change is written
                 // to disk straight away.
-                whitelist.Set(uuidString, o);
+                whitelist.Set(uuidString, device);
                 Save();
             }
         }
