@@ -28,7 +28,7 @@ namespace Elbenix.AirMount.Core {
         // Class Definitions -----------------------------------
         public enum Type { Create = 0, Read = 1, Update = 2, Delete = 3, Invalid = 4 }
 
-        // Propreties ---------------------------------------
+        // Properties ---------------------------------------
         public AMPRequest.Type RequestType { get; set; }
         public Elbenix.Kit.Url RequestUrl { get; set; }
         public string Content { get; set; }

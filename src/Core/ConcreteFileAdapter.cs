@@ -80,7 +80,7 @@ namespace Elbenix.AirMount.Core
         {
             if (string.IsNullOrEmpty(filePath))
             {
-                // this shouldn't happened
+                // this shouldn't happen
                 logger.Error("{0} FAILED to create directory ({1}) due to filepath is empty", this, filePath);
                 return false;
             }
@@ -89,7 +89,7 @@ namespace Elbenix.AirMount.Core
 
             if (string.IsNullOrEmpty(directoryPath))
             {
-                // this shouldn't happened
+                // this shouldn't happen
                 logger.Error("{0} FAILED to create directory ({1}) due to directory path is empty", this, filePath);
                 return false;
             }
@@ -148,7 +148,7 @@ namespace Elbenix.AirMount.Core
                     {
                         using (BinaryWriter writer = new BinaryWriter(fileStream))
                         {
-                            // Writer raw data                
+                            // Write raw data
                             writer.BaseStream.Seek(offset, SeekOrigin.Begin);
                             writer.Write(data);
                             logger.Debug("{0} saved data at offset: {1}, length: {2}", this, offset, length);

@@ -125,7 +125,7 @@ namespace Elbenix.AirMount.Core
 		public PeerID PeerId { get; set; }
 
 		/// <summary>
-		/// Apple Contect ID
+		/// Apple Contact ID
 		/// </summary>
 		public object ContactId { get; set; }
 

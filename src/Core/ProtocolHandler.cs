@@ -280,12 +280,12 @@ namespace Elbenix.AirMount.Core
         }
 
         /// <summary>
-        /// Method to send a message with properites of the device
+        /// Method to send a message with properties of the device
         /// </summary>
         /// <param name="senderId">The sender identifier string</param>
         /// <param name="receiverId">The receiver identifier string</param>
-        /// <param name="totalStorageInBytes">The total storage space in bytes of ther device</param>
-        /// <param name="freeStorageInBytes">The free storage space in bytes of ther device</param>
+        /// <param name="totalStorageInBytes">The total storage space in bytes of the device</param>
+        /// <param name="freeStorageInBytes">The free storage space in bytes of the device</param>
         /// <param name="context">The sending context</param>
         public void SendMessageDeviceProperty(string senderId, string receiverId, long totalStorageInBytes, long freeStorageInBytes, object context)
         {
