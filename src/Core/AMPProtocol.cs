@@ -708,7 +708,7 @@ namespace Elbenix.AirMount.Core {
                     object value;
                     // A missing "message" field leaves the name empty, so the type name becomes
                     // just namespace plus prefix.
-                    if (dict.TryGetValue("message", out value)) message = (string)value;
+                    if (dict.TryGetValue(ProtocolMessage.MESSAGE_KEY, out value)) message = (string)value;
 
                     // The concrete class is found by name: namespace of ProtocolMessage, then the
                     // prefix, then the "message" field. With prefix "Message" and message
