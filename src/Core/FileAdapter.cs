@@ -51,11 +51,11 @@ namespace Elbenix.AirMount.Core
         // MARK: Load
         public byte[] LoadDataAtOffset(long offset, long length, TimeSpan timeout, out string error, bool allowFetch, bool highPriority = false)
         {
-            return Adapter.LoadDataAtOffset(offset, length, timeout, out error, allowFetch, (long handleOffset, long handleLength, TimeSpan handleTimeout, bool hp) =>
+            return Adapter.LoadDataAtOffset(offset, length, timeout, out error, allowFetch, (long handleOffset, long handleLength, TimeSpan handleTimeout, bool handleHighPriority) =>
             {
                 if (Callback != null)
                 {
-                    Callback.FileAdapterRequestToFetchWithOffset(this, handleOffset, handleLength, handleTimeout, Context, hp);
+                    Callback.FileAdapterRequestToFetchWithOffset(this, handleOffset, handleLength, handleTimeout, Context, handleHighPriority);
                 }
             }, highPriority);
         }
