@@ -28,7 +28,7 @@ namespace Elbenix.AirMount.Core {
         // Class Definitions -----------------------------------
         public enum Type { Create = 0, Read = 1, Update = 2, Delete = 3, Invalid = 4 }
 
-        // Propreties ---------------------------------------
+        // Properties ---------------------------------------
         public AMPRequest.Type RequestType { get; set; }
         public Elbenix.Kit.Url RequestUrl { get; set; }
         public string Content { get; set; }
@@ -67,8 +67,7 @@ namespace Elbenix.AirMount.Core {
             dict.Add(OFFSET_KEY, Offset);
             dict.Add(LENGTH_KEY, Length);
 
-            var jsonString = JsonConvert.SerializeObject(dict);
-            return jsonString;
+            return JsonConvert.SerializeObject(dict);
         }
 
         /// <summary>
@@ -81,10 +80,9 @@ namespace Elbenix.AirMount.Core {
         // Private Methods -------------------------------------
         private bool SetupWithJsonString(string jsonString) {
 
-            var obj = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
-            if (obj.GetType() == typeof(Dictionary<string, object>)) {
+            var dict = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
+            if (dict.GetType() == typeof(Dictionary<string, object>)) {
 
-                var dict = (Dictionary<string, object>)obj;
                 object value;
 
                 // The type arrives as a JSON integer and is cast without a range check, so a value
@@ -384,10 +382,9 @@ namespace Elbenix.AirMount.Core {
                 string logicalUrl = (string)value;
 
                 try {
-                    var obj = JsonConvert.DeserializeObject<Dictionary<string, object>>(logicalUrl);
-                    if (obj.GetType() == typeof(Dictionary<string, object>)) {
+                    var dict = JsonConvert.DeserializeObject<Dictionary<string, object>>(logicalUrl);
+                    if (dict.GetType() == typeof(Dictionary<string, object>)) {
 
-                        var dict = (Dictionary<string, object>)obj;
                         if (dict.TryGetValue(LOGICAL_URL_KEY, out value)) this.LogicalUrl = new Url((string)value);
 
                     }
@@ -705,14 +702,13 @@ namespace Elbenix.AirMount.Core {
 
             try {
 
-                var obj = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
-                if (obj.GetType() == typeof(Dictionary<string, object>)) {
-                    var dict = (Dictionary<string, object>)obj;
+                var dict = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
+                if (dict.GetType() == typeof(Dictionary<string, object>)) {
 
                     object value;
                     // A missing "message" field leaves the name empty, so the type name becomes
                     // just namespace plus prefix.
-                    if (dict.TryGetValue("message", out value)) message = (string)value;
+                    if (dict.TryGetValue(ProtocolMessage.MESSAGE_KEY, out value)) message = (string)value;
 
                     // The concrete class is found by name: namespace of ProtocolMessage, then the
                     // prefix, then the "message" field. With prefix "Message" and message

@@ -34,7 +34,7 @@ namespace Elbenix.AirMount.Core
 		private const uint ADVERTISED_NAME_MAX_LENGTH = 63;
 		private static NLog.Logger logger = NLog.LogManager.GetLogger(typeof(DeviceInfo).Name);
 		private const string IDENTIFIER_KEY = "identifier";
-		private const string PLATOFRM_CODE_KEY = "platformCode";
+		private const string PLATFORM_CODE_KEY = "platformCode";
 		private const string DISPLAY_NAME_KEY = "displayName";
 		private const string PEER_ID_KEY = "peerID";
 		private const string NEARBY_KEY = "nearby";
@@ -125,7 +125,7 @@ namespace Elbenix.AirMount.Core
 		public PeerID PeerId { get; set; }
 
 		/// <summary>
-		/// Apple Contect ID
+		/// Apple Contact ID
 		/// </summary>
 		public object ContactId { get; set; }
 
@@ -201,8 +201,7 @@ namespace Elbenix.AirMount.Core
 		/// <returns>The Base64 UUID string.</returns>
 		public static string Base64UuidStringFromUuid(string uuid)
 		{
-			var g = new Guid(uuid);
-			return g.Base64String();
+			return new Guid(uuid).Base64String();
 		}
 
 		/// <summary>
@@ -220,8 +219,7 @@ namespace Elbenix.AirMount.Core
 			{
 				// The Guid byte constructor throws unless exactly 16 bytes are given; a valid
 				// Base64 string of another length is not caught here.
-				var guid = new Guid(decodedBytes);
-				return guid;
+				return new Guid(decodedBytes);
 			}
 			else
 			{
@@ -408,7 +406,7 @@ namespace Elbenix.AirMount.Core
 				dict.Add(IDENTIFIER_KEY, this.Identifier);
 
 			if (!string.IsNullOrEmpty(this.PlatformCode))
-				dict.Add(PLATOFRM_CODE_KEY, this.PlatformCode);
+				dict.Add(PLATFORM_CODE_KEY, this.PlatformCode);
 
 			if (!string.IsNullOrEmpty(this.DisplayName))
 				dict.Add(DISPLAY_NAME_KEY, this.DisplayName);
@@ -485,7 +483,7 @@ namespace Elbenix.AirMount.Core
 			return new Dictionary<string, string>
 			{
 				{ DISPLAY_NAME_KEY, DisplayName == null ? string.Empty : this.DisplayName },
-				{ PLATOFRM_CODE_KEY, PlatformCode == null ? string.Empty : this.PlatformCode },
+				{ PLATFORM_CODE_KEY, PlatformCode == null ? string.Empty : this.PlatformCode },
 				{ NEARBY_KEY, this.Nearby.ToString() },
 				{ LAST_CONNECTION_KEY, this.LastConnectionState.ToString() }
 			}.PrettyPrint();
@@ -531,18 +529,16 @@ namespace Elbenix.AirMount.Core
 		{
 			// A JSON array or scalar throws here instead of reaching the else branch; the byte[]
 			// constructor catches it, the string constructor does not.
-			var obj = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
-			if (obj.GetType() == typeof(Dictionary<string, object>))
+			var dict = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
+			if (dict.GetType() == typeof(Dictionary<string, object>))
 			{
-				var dict = (Dictionary<string, object>)obj;
-
 				object value;
 				// Direct casts: a key present with a non-string JSON value throws, and fields
 				// already set stay as they are.
 				if (dict.TryGetValue(IDENTIFIER_KEY, out value))
 					this.Identifier = (string)value;
 
-				if (dict.TryGetValue(PLATOFRM_CODE_KEY, out value))
+				if (dict.TryGetValue(PLATFORM_CODE_KEY, out value))
 					this.PlatformCode = (string)value;
 
 				if (dict.TryGetValue(DISPLAY_NAME_KEY, out value))
@@ -550,8 +546,7 @@ namespace Elbenix.AirMount.Core
 
 				if (dict.TryGetValue(PEER_ID_KEY, out value))
 				{
-					string peerString = (string)value;
-					this.PeerId = new PeerID(peerString);
+					this.PeerId = new PeerID((string)value);
 				}
 
 				if (dict.TryGetValue(NEARBY_KEY, out value))

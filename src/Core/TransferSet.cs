@@ -85,8 +85,7 @@ namespace Elbenix.AirMount.Core
 				lock (itemsLock)
 				{
 					if (items.Count <= 0) return 0;
-					var firstItem = items.First().Value;
-					return firstItem.Total;
+					return items.First().Value.Total;
 				}
 			}
 		}
@@ -175,7 +174,7 @@ namespace Elbenix.AirMount.Core
 			}
 		}
 
-		public TransferSetItem itemForIdentifier(string identifier)
+		public TransferSetItem ItemForIdentifier(string identifier)
 		{
 			if (string.IsNullOrEmpty(identifier)) return null;
 
